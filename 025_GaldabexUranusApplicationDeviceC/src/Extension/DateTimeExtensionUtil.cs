@@ -1,0 +1,58 @@
+using System;
+using Galdabex.Uranus.Framework.Environment;
+
+namespace Galdabex.Uranus.Application.DeviceCertificate.Infrastructure.Extension
+{
+    /// <summary>
+    /// Provides utility DateTime extension methods that return formatted string
+    /// </summary>
+    public static class DateTimeExtensionUtil
+    {
+        /// <summary>
+        /// "G" is the general date with long time, formatted with the culture returned by
+        /// UranusEnvironment.GetCultureRegion() rather than the thread culture.
+        /// </summary>
+        public static string FormatGeneralLongDateTimeWithCultureRegion(this DateTime dateTime)
+        {
+            return dateTime.ToString("G", UranusEnvironment.GetCultureRegion().DateTimeFormat);
+        }
+
+        public static string FormatShortTimeWithCultureRegion(this DateTime dateTime)
+        {
+            return dateTime.ToString("t", UranusEnvironment.GetCultureRegion().DateTimeFormat);
+        }
+
+        public static string FormatLongTimeWithCultureRegion(this DateTime dateTime)
+        {
+            return dateTime.ToString("T", UranusEnvironment.GetCultureRegion().DateTimeFormat);
+        }
+
+        public static string FormatFullDateShortTimeWithCultureRegion(this DateTime dateTime)
+        {
+            return dateTime.ToString("f", UranusEnvironment.GetCultureRegion().DateTimeFormat);
+        }
+
+        /// <summary>
+        /// This subtracts only the millisecond component. For example, 10:15:30.742 becomes
+        /// 10:15:30.000, but ticks below one millisecond remain, so the result may not equal a
+        /// value built from whole seconds.
+        /// </summary>
+        public static DateTime TruncateMiliseconds(this DateTime dateTime)
+        {
+            return dateTime.AddMilliseconds(-(dateTime.Millisecond));
+        }
+
+        /// <summary>
+        /// "g" is the general date with short time, with no seconds shown.
+        /// </summary>
+        public static string FormatGeneralShortDateTimeWithCultureRegion(this DateTime dateTime)
+        {
+            return dateTime.ToString("g", UranusEnvironment.GetCultureRegion().DateTimeFormat);
+        }
+
+        public static string FormatShortDateWithCultureRegion(this DateTime dateTime)
+        {
+            return dateTime.ToString("d", UranusEnvironment.GetCultureRegion().DateTimeFormat);
+        }
+    }
+}

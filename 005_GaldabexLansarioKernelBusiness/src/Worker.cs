@@ -12,6 +12,13 @@ namespace Galdabex.Lansario.Kernel.Business
         BySystray = 1,
         ByWatchdog = 2,
         ByWatchdogSafeMode = 3,
+        Service = 4,
+        NTService = 5,
+        // Noms employés par les hôtes (service NT, console, WCF)
+        Systray = BySystray,
+        Exe = BySystray,
+        Watchdog = ByWatchdog,
+        WatchdogSafeMode = ByWatchdogSafeMode,
     }
 
     public enum EnumWorkerStopMode
@@ -19,6 +26,11 @@ namespace Galdabex.Lansario.Kernel.Business
         Anonymous = 0,
         BySystray = 1,
         OutOfOrder = 2,
+        End = 3,
+        NTService = 4,
+        // Noms employés par les hôtes : arrêt demandé par l'utilisateur
+        Install = BySystray,
+        Exit = BySystray,
     }
 
     #region " Etat du service "
@@ -47,6 +59,13 @@ namespace Galdabex.Lansario.Kernel.Business
         Stopped = 5,
         [EnumMemberAttribute]
         Unknown = 6,
+        // Noms employés par le sélecteur de mode et le service (sans EnumMember : même valeur sur le fil)
+        INIT = Starting,
+        RUNNING = Started,
+        ERROR = OutOfOrder,
+        STOPPING = Stopping,
+        STOPPED = Stopped,
+        NotLoaded = Unknown,
     }
 
     #endregion  // Etat du service

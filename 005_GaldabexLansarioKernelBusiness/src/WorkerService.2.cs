@@ -3,13 +3,10 @@ using Galdabex.Lansario.Application.Cooperate.CommunicationManager;
 using Galdabex.Lansario.Application.Cooperate.ConfigurationManager;
 using Galdabex.Lansario.Application.Cooperate.DataTransfer.Services;
 using Galdabex.Lansario.Application.Cooperate.OpcUaManager;
-using Galdabex.Lansario.Application.Cooperate.Program;
 using Galdabex.Lansario.Application.Kernel.Kernel.Business;
 using Galdabex.Lansario.Application.Kernel.Kernel.Business.Manager;
 using Galdabex.Lansario.Framework.Common.Events;
 using Galdabex.Lansario.Framework.Logger;
-using Galdabex.Lansario.Kernel.Business.Update.Service;
-using STCLicenceFactory;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -125,23 +122,23 @@ namespace Galdabex.Lansario.Kernel.Business
                     return;
                 }
 
-                // Any trace level not listed keeps the severity set by ConfigureLogs. Decoding
-                // maps to the most detailed severity.
+                // The configuration's levels (Error, Warning, Information, Verbose) map in order
+                // onto Low, Medium, High and the most detailed severity.
                 switch (m_Parameters.TraceLevel)
                 {
-                    case EnumTraceLevel.Low:
+                    case EnumTraceLevel.Error:
                         LogHandler.m_SeverityLevel = SeverityLevel.Low;
                         break;
 
-                    case EnumTraceLevel.Medium:
+                    case EnumTraceLevel.Warning:
                         LogHandler.m_SeverityLevel = SeverityLevel.Medium;
                         break;
 
-                    case EnumTraceLevel.High:
+                    case EnumTraceLevel.Information:
                         LogHandler.m_SeverityLevel = SeverityLevel.High;
                         break;
 
-                    case EnumTraceLevel.Decoding:
+                    case EnumTraceLevel.Verbose:
                         LogHandler.m_SeverityLevel = SeverityLevel.Verbose;
                         break;
                 }

@@ -1,4 +1,5 @@
 using Galdabex.Lansario.Application.Cooperate.BusinessObjects;
+using PLLockState = Galdabex.Lansario.Framework.CommTransferObjectData.PLLockState;
 using Galdabex.Lansario.Application.Cooperate.CommunicationManager;
 using Galdabex.Lansario.Application.Cooperate.ConfigurationManager;
 using Galdabex.Lansario.Application.Cooperate.DataTransfer.Services;

@@ -1,4 +1,5 @@
 using Galdabex.Lansario.Application.Cooperate.BusinessObjects;
+using PLLockState = Galdabex.Lansario.Framework.CommTransferObjectData.PLLockState;
 using Galdabex.Lansario.Application.Cooperate.OpcUaManager;
 using Galdabex.Lansario.Framework.Common.Events;
 using Galdabex.Lansario.Framework.Common.Interfaces;
@@ -347,8 +348,8 @@ namespace Galdabex.Lansario.Kernel.Business
 				else
 				{
 					LogHandler.Write(0, LOGID, string.Format("{4}\tLogical current status: name: {0}, number: {1}, value: {2}, date (utc): {3}, equipment: {4}", information.Label, information.NumberInStation, information.Value, information.UtcTimeStamp, information.ParentStation.Label), "DebugFile", SeverityLevel.Debug);
-					// The PL lock state is reduced to a boolean, true only for PLLocked.
-					OpcUaWorker.NotifyCurrentState(information.ParentStation.Label, information.ParentStation.Adress, information.ParentStation.SerialNumber.ToString(), information.NumberInStation, information.Value, information.UtcTimeStamp,information.IsPLLocked == PLLockState.PLLocked ? true : false, false);
+					// The PL lock state is reduced to a boolean, true only for Locked.
+					OpcUaWorker.NotifyCurrentState(information.ParentStation.Label, information.ParentStation.Adress, information.ParentStation.SerialNumber.ToString(), information.NumberInStation, information.Value, information.UtcTimeStamp,information.IsPLLocked == PLLockState.Locked ? true : false, false);
 				}
 			}
 			#endregion
@@ -426,7 +427,7 @@ namespace Galdabex.Lansario.Kernel.Business
 				else
 				{
 					LogHandler.Write(0, LOGID, string.Format("{4}\tNumerical current status: name: {0}, number: {1}, value: {2}, date (utc): {3}, equipment: {4}", information.Label, information.NumberInStation, information.Value, information.UtcTimeStamp, information.ParentStation.Label), "DebugFile", SeverityLevel.Debug);
-					OpcUaWorker.NotifyCurrentState(information.ParentStation.Label, information.ParentStation.Adress, information.ParentStation.SerialNumber.ToString(), information.NumberInStation, information.Value, information.UtcTimeStamp, information.IsPLLocked == PLLockState.PLLocked ? true : false, false);
+					OpcUaWorker.NotifyCurrentState(information.ParentStation.Label, information.ParentStation.Adress, information.ParentStation.SerialNumber.ToString(), information.NumberInStation, information.Value, information.UtcTimeStamp, information.IsPLLocked == PLLockState.Locked ? true : false, false);
 				}
 			}
 			#endregion

@@ -4,8 +4,6 @@ using Galdabex.Lansario.Application.Cooperate.DataTransfer.Services;
 using Galdabex.Lansario.Application.Cooperate.OpcUaManager;
 using Galdabex.Lansario.Application.Kernel.Kernel.Business;
 using Galdabex.Lansario.Application.Kernel.Kernel.Business.Manager;
-using Galdabex.Lansario.Application.Kernel.Kernel.DataContractModel;
-using Galdabex.Lansario.Application.Kernel.Kernel.Services.Kernel;
 using Galdabex.Lansario.Framework.Logger;
 using System;
 using System.Collections.Generic;
@@ -34,9 +32,9 @@ namespace Galdabex.Lansario.Kernel.Business
 
             // Listeners are told only after Stop has run, so they see the Stopped state unless
             // Stop threw part way through.
-            if (this.Stopping != null)
+            if (Stopping != null)
             {
-                this.Stopping(this, new System.EventArgs());
+                Stopping(this, new System.EventArgs());
             }
 
         }
@@ -190,6 +188,10 @@ namespace Galdabex.Lansario.Kernel.Business
                 if (DateTime.Compare(DateTime.Now, dt) > 0)
                 {
                     LogHandler.Write(0, LOGID, "All\tStop on expired date.", "Superviseur", SeverityLevel.Verbose);
+                    // Only an expired date runs the stop sequence; a stop from elsewhere just ends
+                    // the loop.
+                    StateService.Stop(true);
+                    this.InternalStop(false);
                     break;
                 }
 
@@ -197,11 +199,6 @@ namespace Galdabex.Lansario.Kernel.Business
                 // once and ends because the state is no longer Started or Starting.
                 m_DateVerificationEvent.WaitOne(new TimeSpan(6, 0, 0));
             }
-
-            // Reached both when the date has expired and when the worker was stopped from
-            // elsewhere; in the second case InternalStop runs the stop sequence again.
-            StateService.Stop(true);
-            this.InternalStop(false);          
         }
 
         /// <summary>

@@ -3,30 +3,20 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
 using System.Linq;
-using Galdabex.Lansario.Application.Cooperate.DataTransferServices;
-using Galdabex.Lansario.Kernel.Communication.Manager;
 using Galdabex.Lansario.Application.Cooperate.BusinessObjects;
+using PLLockState = Galdabex.Lansario.Framework.CommTransferObjectData.PLLockState;
 using System.ServiceModel;
-using Galdabex.Lansario.Kernel.Business.Communication.Ethernet.PL;
 using System.Data.SqlClient;
 using System.IO;
 using System.Reflection;
 using System.Security;
-using Galdabex.Lansario.Application.Cooperate.LicenseFactory;
-using Galdabex.Lansario.Kernel.Kernel.Communication.Identification;
-using Galdabex.Lansario.Kernel.Kernel.Communication.IdentificationModel;
-using AdministrationConsole.Helper;
 using System.Timers;
-using Galdabex.Lansario.Kernel.Kernel.Properties;
 using Galdabex.Lansario.Application.Cooperate.ConfigurationManager;
 using Galdabex.Lansario.Application.Cooperate.OpcUaManager;
-using Galdabex.Lansario.Application.Cooperate.Filter;
 using System.Net.Mail;
 using System.Net.Mime;
 using System.Xml.Serialization;
-using Galdabex.Lansario.Application.Kernel.Kernel.Business.ConcentratorDiagnostic;
 using Galdabex.Lansario.Application.Kernel.Kernel.Business.Manager;
-using Galdabex.Lansario.Kernel.BSTCenterSIG;
 namespace Galdabex.Lansario.Kernel.Business
 {
     public sealed partial class WorkerService
@@ -290,7 +280,7 @@ namespace Galdabex.Lansario.Kernel.Business
                                     line = reader.ReadLine();
                                     Channel channel = new Channel
                                     {
-                                        ChannelType = EnumChannelType.TS,
+                                        ChannelType = EnumChannelType.Logic,
                                         Name = tempLI.Label,
                                         Index = tempLI.NumberInStation,
                                         ReadOnly=!tempLI.IsUIEditable,
@@ -373,7 +363,7 @@ namespace Galdabex.Lansario.Kernel.Business
                                     line = reader.ReadLine();
                                     Channel channel = new Channel
                                     {
-                                        ChannelType = EnumChannelType.METER,
+                                        ChannelType = EnumChannelType.Numeric,
                                         Name = tempNI.Label,
                                         Index = tempNI.NumberInStation,
                                         ReadOnly = !tempNI.IsUIEditable,

@@ -1,20 +1,13 @@
 #region USINGS
 
 using System;
-using Galdabex.Lansario.Kernel.DataTransferServiceConsumer;
 using Galdabex.Lansario.Framework.Logger;
 using System.ServiceModel;
 using Galdabex.Lansario.Application.Cooperate.BusinessObjects;
 using Galdabex.Lansario.Application.Cooperate.ConfigurationManager;
 using Galdabex.Lansario.Application.Cooperate.OpcUaManager;
 using System.Linq;
-using Galdabex.Lansario.Kernel.Business.Helpers;
 using System.Linq.Expressions;
-using Slb.STS.Licensing.Licence;
-using Slb.STS.Licensing.Factory;
-using Galdabex.Lansario.Telecontrol.CommunicationManager;
-using Galdabex.Lansario.Application.Cooperate.Settings;
-using Galdabex.Lansario.Application.Cooperate.Mapping;
 
 #endregion USINGS
 
@@ -134,7 +127,7 @@ namespace Galdabex.Lansario.Kernel.Business
                             Label = equipementEos.Name,
                             NumberInNetwork = 1,
                             IsNewPL = false,
-                            Protocol = Protocol.PL,
+                            Protocol = Protocol.Lacbus, // PL stations speak LACBUS-RTU (the name the communication manager maps)
                             SiteNumber = OpcNoSite,
                             SerialNumber = ulong.Parse(equipementEos.SerialNumber),
                             ReadConfiguration = false,

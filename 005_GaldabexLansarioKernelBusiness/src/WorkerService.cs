@@ -411,7 +411,8 @@ namespace Galdabex.Lansario.Kernel.Business
         public void ConfigureLogs()
         {
             // Creation of the executable name for the log files
-            string configFile = AppDomain.CurrentDomain.FriendlyName + ".config";
+            // mono-service names the domain after the path it was given, so only the file name is kept.
+            string configFile = Path.GetFileName(AppDomain.CurrentDomain.FriendlyName) + ".config";
             // The path is built from the executing assembly's folder and the AppDomain's friendly
             // name, so the service must be started under its own executable name for the .config
             // file to be found.

@@ -36,6 +36,7 @@ namespace SelecteurDeMode
             {
                 // Si le programme est déjà lancé, on peut quitter sur la même instance
                 Shutdown();
+                return;
             }
 
             notifyIcon = (Hardcodet.Wpf.TaskbarNotification.TaskbarIcon)FindResource("NotifyIcon");

@@ -1,6 +1,7 @@
 using SelecteurDeMode.Properties;
 using Galdabex.Lansario.Application.Kernel.Kernel.Service;
 using Galdabex.Lansario.Kernel.Business;
+using Galdabex.Uranus.Application.DeviceCertificate.Shell;
 using System;
 using System.ComponentModel;
 using System.Configuration;

@@ -1,6 +1,4 @@
-using Galdabex.Lansario.Framework.Common.Enumeration;
 using Galdabex.Lansario.Framework.Common.Events;
-using Galdabex.Lansario.Framework.Common.StatusLog.Events;
 using System;
 using System.ServiceProcess;
 using System.Timers;
@@ -346,9 +344,9 @@ namespace Galdabex.Lansario.Application.WatchDog.WatchDog.Business
         /// </summary>
         internal static void Stop()
         {
-            // Disposes the timers but leaves m_IsInit true, so a later Start skips Initialize and
-            // runs with no timers.
+            // Disposes the timers; m_IsInit goes back to false so a later Start initializes again.
             m_WatchdogState = AutomateState.Stopped;
+            m_IsInit = false;
             m_CallsLostCount = 0;
             if (m_WchdgTimer != null)
             {

@@ -1,7 +1,4 @@
-using STF_NETCore.Services.Runtime;
 using System;
-using STF_NETCore.Services.StatusLog.Exceptions;
-using Galdabex.Lansario.Framework.Common.StatusLog.Events;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 

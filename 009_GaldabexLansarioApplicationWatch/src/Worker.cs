@@ -1,7 +1,6 @@
 using System;
 using System.ServiceModel;
 using System.ServiceProcess;
-using STFCommon;
 
 namespace Galdabex.Lansario.Application.WatchDog.WatchDog.Business
 {
@@ -66,6 +65,7 @@ namespace Galdabex.Lansario.Application.WatchDog.WatchDog.Business
             m_State = AutomateState.Running;
 
             // On démarre le process qui gère le controle de l'état des services
+            ServerStateBusiness.OnServiceStopDetected -= this.ServerStateBusiness_OnServiceStopDetected;
             ServerStateBusiness.OnServiceStopDetected += this.ServerStateBusiness_OnServiceStopDetected;
             ServerStateBusiness.Start();
         }
@@ -75,7 +75,7 @@ namespace Galdabex.Lansario.Application.WatchDog.WatchDog.Business
             Stop();
             // The owner is told only after the host is closed and the state is Stopped; sender and
             // arguments are passed as null.
-            OnServiceStop.Invoke(null, null);
+            OnServiceStop?.Invoke(null, null);
         }
 
         public void Stop()

@@ -1,5 +1,6 @@
 using System;
 using Galdabex.Lansario.Framework.Common.Interfaces;
+using PLLockState = Galdabex.Lansario.Framework.CommTransferObjectData.PLLockState;
 
 namespace Galdabex.Lansario.Application.Cooperate.BusinessObjects
 {

@@ -10,7 +10,6 @@ using Galdabex.Lansario.Application.Cooperate.DataTransfer.Services;
 using Galdabex.Lansario.Framework.Common;
 using Galdabex.Lansario.Framework.Common.Events;
 using Galdabex.Lansario.Framework.DataConversion;
-using Galdabex.Lansario.Framework.CommProtocol;
 using Galdabex.Lansario.Framework.ComIpManager;
 using Galdabex.Lansario.Framework.CommTransferObjectData;
 using Galdabex.Lansario.Framework.ExceptionHandling;
@@ -159,7 +158,10 @@ namespace Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business
                         // pas d'arrêt du driver, on continue le traitement
                         errCode = 21;
                     }
-                    lstData.Add(data);
+                    else
+                    {
+                        lstData.Add(data);
+                    }
                 }
                 // A single list can be sent both as current states and as archives when both flags
                 // are set.
@@ -311,12 +313,6 @@ namespace Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business
                     else
                     {
                         this.m_IsConnected = false;
-                        if (this.ConnexionEstablishedEvent != null)
-                        {
-                            this.ConnexionEstablishedEvent(sender, e);
-                            trace = string.Format(CultureInfo.InvariantCulture, ComIpDataTransferService.CONNECTIONFAILUREMESSAGE);
-                            LogHandler.Write((UInt32)LogPeriod.None, IDCOOPERATEDATATRANSFER, trace, "DebugFile", SeverityLevel.debug);
-                        }
 
                         if (this.State == AutomateState.Running)
                         {
@@ -324,9 +320,7 @@ namespace Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business
                             this.EstablishConnection();
                         }
                     }
-                    // The error is sent to subscribers here as well, so after losing an
-                    // established link ConnexionEstablishedEvent is raised twice for the same
-                    // error.
+                    // The error is sent to subscribers once, whether or not the link was up.
                     if (this.ConnexionEstablishedEvent != null)
                     {
                         trace = string.Format(CultureInfo.InvariantCulture, ComIpDataTransferService.CONNECTIONFAILUREMESSAGE);
@@ -335,11 +329,9 @@ namespace Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business
                     }
                     break;
                 case ConnexionState.ConnexionEstablished:
+                    this.m_IsConnected = true;
                     if (this.ConnexionEstablishedEvent != null)
                     {
-                        // The connected flag is set only when there are subscribers; with none, a
-                        // later error is treated as a failure to connect, not as a lost link.
-                        this.m_IsConnected = true;
                         this.ConnexionEstablishedEvent(sender, e);
                         trace = string.Format(CultureInfo.InvariantCulture, ComIpDataTransferService.ESTABLISHEDCONNECTIONMESSAGE);
                         LogHandler.Write((UInt32)LogPeriod.None, IDCOOPERATEDATATRANSFER, trace, "DebugFile", SeverityLevel.debug);

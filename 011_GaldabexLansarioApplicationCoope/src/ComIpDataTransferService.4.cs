@@ -5,21 +5,17 @@ using System.Linq;
 using System.Threading;
 using System.Globalization;
 using Galdabex.Lansario.Framework.Common.Events;
-using Galdabex.Lansario.Framework.ComIpTransferObjectData;
-using Galdabex.Lansario.Framework.ComIpVariables;
 using Galdabex.Lansario.Framework.CommunicationProtocol;
 using Galdabex.Lansario.Framework.DataConversion;
 using Galdabex.Lansario.Framework.ExceptionHandling;
 using Galdabex.Lansario.Framework.Logger;
 using Galdabex.Lansario.Framework.Modbus;
-using Galdabex.Lansario.Framework.ModbusDriver;
 using Galdabex.Lansario.Framework.Modbus.Message;
 using Galdabex.Lansario.Framework.LacbusPcMessage;
 using Galdabex.Lansario.Application.Cooperate.DataTransfer.Services;
 using Galdabex.Lansario.Application.Cooperate.ConfigurationManager;
 using Timer = System.Timers.Timer;
 using TimerCallback = System.Threading.TimerCallback;
-using Galdabex.Lansario.Application.Cooperate.DataTransfer.Exceptions;
 
 namespace Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business
 {

@@ -12,7 +12,6 @@ namespace Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business
     using Galdabex.Lansario.Framework.Common;
     using Galdabex.Lansario.Framework.Common.Events;
     using Galdabex.Lansario.Framework.CommTransferObjectData;
-    using Galdabex.Lansario.Framework.Configuration;
     using Galdabex.Lansario.Framework.ExceptionHandling;
     using Galdabex.Lansario.Framework.Logger;
     using Galdabex.Lansario.Framework.LacbusPcMessage;

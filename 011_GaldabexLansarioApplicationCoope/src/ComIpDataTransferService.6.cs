@@ -1,8 +1,6 @@
 #region
 
 using Galdabex.Lansario.Application.Cooperate.DataTransfer.Services;
-using Galdabex.Lansario.Application.Cooperate.DataTransfer.Services.Exceptions;
-using Galdabex.Lansario.Application.Cooperate.DataTransfer.Services.MemoryStructure;
 using Galdabex.Lansario.Framework.Common;
 using Galdabex.Lansario.Framework.Logger;
 using System;
@@ -10,7 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Security;
 using System.Threading;
-using static Galdabex.Lansario.Application.Cooperate.DataTransfer.Services.Services.IDataTransferService;
 
 #endregion
 
@@ -140,7 +137,7 @@ namespace Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business
                                         {
                                             if (!m_Default_PL.ContainsKey(actionToExecute.PLinfos.SiteLabel))
                                             {
-                                                AddDefaultPLDictionary(actionToExecute.PLinfos.SiteLabel, actionToExecute.LinkNumber);
+                                                AddDefaultPLDictionary(actionToExecute.PLinfos.SiteLabel, actionToExecute.LinkNumber, false);
                                             }
                                         }
                                         // The current priority is published and the order is

@@ -786,6 +786,7 @@ namespace Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business
 				m_ReceivingThread = new Thread(ReceivingThread);
 				m_ReceivingThreadTele = new Thread(ReceivingThreadTele);
 				m_SendingThreadTele = new Thread(SendingThreadTele);
+				m_ScheduleThread = new Thread(ScheduleTreatment);
 
 				// start thread
 				m_State = AutomateState.STARTED;

@@ -187,6 +187,7 @@ namespace Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business
                 m_ComIpManager.PlConnectionEvent -= ComIpManagerOnPlConnectionEvent;
                 m_ComIpManager.S500ConnectionEvent -= ComIpManagerOnS500ConnectionEvent;
                 m_ComIpManager.PlDisconnectionEvent -= ComIpManagerOnPlDisconnectionEvent;
+                m_ComIpManager.S500DisconnectionEvent -= ComIpManagerOnS500DisconnectionEvent;
                 m_ComIpManager.RaiseRvcMsgTeleEvent -= m_ComIpManager_RaiseRvcMsgTeleEvent;
                 m_ComIpManager = null;
 

@@ -1,5 +1,4 @@
 using Galdabex.Lansario.Application.Cooperate.DataTransfer.Services;
-using Galdabex.Lansario.Application.Cooperate.DataTransferServices.Contracts;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
@@ -16,30 +15,22 @@ using System;
 using System.Globalization;
 using System.Threading;
 using System.Runtime.CompilerServices;
-using Galdabex.Lansario.Framework.Common.System;
 using System.Configuration;
 using Galdabex.Lansario.Application.Cooperate.ConfigurationManager;
 using System.ComponentModel;
 using System.Text;
 using System.Timers;
 using Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business;
-using Galdabex.Lansario.Framework.Common.Crossroad;
 using Galdabex.Lansario.Framework.Common.Events;
-using Galdabex.Lansario.Framework.ComIpManager.Events;
-using Galdabex.Lansario.Application.Cooperate.ConfigurationManager.Data;
-using Galdabex.Lansario.Framework.Common.Galdabex.Config;
 
-using Galdabex.Lansario.Application.Cooperate.DataTransfer.Business;
 using Galdabex.Lansario.Framework.Common.Utils;
 using System.Threading;
 using System.Globalization;
 using Galdabex.Lansario.Framework.Logger;
-using Galdabex.Lansario.Framework.Common.System;
 using System.Configuration;
 using Galdabex.Lansario.Framework.Common.Queue;
 using Galdabex.Lansario.Framework.LacbusPcMessage;
 using Galdabex.Lansario.Framework.CommTransferObjectData;
-using Galdabex.Lansario.Application.Cooperate.DataTransferServices.Contracts;
 using Galdabex.Lansario.Application.Cooperate.DataTransfer.Services;
 using Galdabex.Lansario.Framework.Common.Events;
 
@@ -49,24 +40,16 @@ using Galdabex.Lansario.Framework.LacbusPcMessage;
 using Galdabex.Lansario.Framework.ComIpManager;
 using Galdabex.Lansario.Framework.Logger;
 using Galdabex.Lansario.Framework.DataConversion;
-using Galdabex.Lansario.Framework.DataConversion.Tools;
 using System.Threading;
 using Galdabex.Lansario.Framework.Common.Queue;
-using Galdabex.Lansario.Framework.Common.System;
 using Galdabex.Lansario.Framework.CommunicationProtocol;
 using System.Globalization;
 using Galdabex.Lansario.Application.Cooperate.DataTransfer.Services;
 using Galdabex.Lansario.Framework.Common.Events;
-using Galdabex.Lansario.Framework.Common.Crossroad;
-using Galdabex.Lansario.Application.Cooperate.DataTransfer.Business.Configurations;
 using Galdabex.Lansario.Application.Cooperate.ConfigurationManager;
-using Galdabex.Lansario.Application.Cooperate.ConfigurationManager.Data;
-using Galdabex.Lansario.Application.Cooperate.ConfigurationManager.Data.Connection;
 using System.Configuration;
 using System.Net.Sockets;
 using System.Net.Security;
-using Galdabex.Lansario.Framework.Common.Galdabex.Logger;
-using Galdabex.Lansario.Framework.Reflection;
 using Galdabex.Lansario.Framework.Common;
 using Galdabex.Lansario.Framework.ExceptionHandling;
 
@@ -733,15 +716,12 @@ namespace Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business
                     // The same msg.Stream is written on every pass, so the value matches the
                     // assignment made before the loop.
                     orig.Binarystream = msg.Stream;
-                    // StationLabelSize is filled from the incoming InformationLabelSize, and
-                    // InformationLabelSize is not set in this initializer. The log line below
-                    // prints both, so it shows the value as mapped here and not the separate
-                    // fields of the frame.
                     UiConfigurationStationMsgTOD surfaceconfiguration = new UiConfigurationStationMsgTOD
                     {
                         Date = unitConfig.Date,
                         BatteryParameter = unitConfig.BatteryParameter,
-                        StationLabelSize = unitConfig.InformationLabelSize,
+                        StationLabelSize = unitConfig.StationLabelSize,
+                        InformationLabelSize = unitConfig.InformationLabelSize,
                         NumericInformationUnitSize = unitConfig.NumericInformationUnitSize,
                         LogicalInformationSuffixeSize = unitConfig.LogicalInformationSuffixeSize,
                         DerogationPeriodMaxCount = unitConfig.DerogationPeriodeMaxCount,

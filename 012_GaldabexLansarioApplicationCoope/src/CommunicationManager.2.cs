@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Galdabex.Lansario.Application.Cooperate.BusinessObjects;
-using Galdabex.Lansario.Application.Cooperate.CommTransferObjectData;
 using Galdabex.Lansario.Application.Cooperate.CommunicationManager;
 using Galdabex.Lansario.Application.Cooperate.DataTransfer.Services;
 using Galdabex.Lansario.Framework.CommTransferObjectData;
@@ -12,11 +11,8 @@ using Galdabex.Lansario.Framework.Common.Events;
 using Galdabex.Lansario.Framework.Common.Interfaces;
 using Galdabex.Lansario.Framework.Common.Patterns;
 using Galdabex.Lansario.Framework.Common.Queue;
-using Galdabex.Lansario.Framework.ConfigurationManager;
 using Galdabex.Lansario.Framework.ExceptionHandling;
 using Galdabex.Lansario.Framework.Logger;
-using Galdabex.Lansario.Framework.Distributor.InterFrameworks;
-using Galdabex.Lansario.Framework.LacbusPCManager.InterFrameworks;
 
 
 namespace Galdabex.Lansario.Application.Cooperate.CommunicationManager

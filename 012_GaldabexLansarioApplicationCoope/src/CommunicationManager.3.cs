@@ -2,18 +2,14 @@ namespace Galdabex.Lansario.Application.Cooperate.CommunicationManager
 {
     using Galdabex.Lansario.Application.Cooperate;
     using Galdabex.Lansario.Application.Cooperate.BusinessObjects;
-    using Galdabex.Lansario.Application.Cooperate.ConfigurationManager.BusinessObjects;
     using Galdabex.Lansario.Framework.Common;
     using Galdabex.Lansario.Framework.Common.Events;
     using Galdabex.Lansario.Framework.Common.Interfaces;
     using Galdabex.Lansario.Framework.Common.Patterns;
     using Galdabex.Lansario.Framework.Common.Queue;
     using Galdabex.Lansario.Framework.CommTransferObjectData;
-    using Galdabex.Lansario.Framework.DataTransferServices;
     using Galdabex.Lansario.Framework.ExceptionHandling;
     using Galdabex.Lansario.Framework.Logger;
-    using Galdabex.Lansario.LacbusPC.Manager;
-    using Galdabex.Lansario.LacbusPC.Message;
     using System;
     using System.Globalization;
     using System.Linq;

@@ -91,15 +91,13 @@ namespace Galdabex.Lansario.Application.Cooperate.CommunicationManager
                                 }
 
                                 string[] files = Directory.GetFiles(path);
-                                // Part 1 starts a new configuration set, so every file whose path
-                                // contains the station label is removed first; the match is a
-                                // substring test on the full path, so a label contained in another
-                                // station's label also removes that station's files.
+                                // Part 1 starts a new configuration set, so every
+                                // "<Label>_<part>.csv" file of the station is removed first.
                                 if(currentConfiguration.CurrentConfigurationUi == 1)
                                 {
                                     foreach (var f in files)
                                     {
-                                        if(f.Contains(matchingStation.Label))
+                                        if(Path.GetFileName(f).StartsWith(matchingStation.Label + "_"))
                                         {
                                             File.Delete(f);
                                         }

@@ -11,7 +11,6 @@ using Galdabex.Lansario.Framework.Common.Patterns;
 using Galdabex.Lansario.Framework.Common.Queue;
 using Galdabex.Lansario.Framework.ExceptionHandling;
 using Galdabex.Lansario.Framework.Logger;
-using Galdabex.Lansario.Framework.LacbusPcManager;
 using Galdabex.Lansario.Application.Cooperate.ConfigurationManager;
 
 namespace Galdabex.Lansario.Application.Cooperate.CommunicationManager
@@ -85,12 +84,12 @@ namespace Galdabex.Lansario.Application.Cooperate.CommunicationManager
                         // Si il y a un METEO
                         if (PlStation.CommunicationModel.MediaSupportTypes.Count > 0)
                         {
-                            iocom = new InitComIp(PlStation.PLSupport.ToArray()[0].IPAdress, PlStation.PLSupport.ToArray()[1].IPAdress, PlStation.SiteNumber, PlStation.Label, PlStation.CommunicationModel.AuthenticationPwd, PlStation.CommunicationModel.PLIAlarmAcknowledgement, PlStation.CommunicationModel.Pwd, PlStation.PLSupport.ToArray()[0].NbRetry, PlStation.PLSupport.ToArray()[1].NbRetry, PlStation.CommunicationModel.NumberPC, PlStation.CommunicationModel.PLISettingDate, PlStation.CommunicationModel.AuthenticationChallenge, PlStation.SerialNumber, PlStation.ReadConfiguration, PlStation.NoHistory, initComObject.CommunicationParameters.PortNumber, initComObject.CommunicationParameters.PortNumberSecure, PlStation.CommunicationModel.SecuredAuthentication, PlStation.EquipmentType, PlStation.Adress, PlStation.NbHistoryToRead, PlStation.PLSupport.ToArray()[0].MinimumCommunicationInterval, PlStation.PLSupport.ToArray()[1].MinimumCommunicationInterval);
+                            iocom = new InitComIp(PlStation.PLSupport.ToArray()[0].IPAdress, PlStation.PLSupport.ElementAtOrDefault(1)?.IPAdress, PlStation.SiteNumber, PlStation.Label, PlStation.CommunicationModel.AuthenticationPwd, PlStation.CommunicationModel.PLIAlarmAcknowledgement, PlStation.CommunicationModel.Pwd, PlStation.PLSupport.ToArray()[0].NbRetry, (PlStation.PLSupport.ElementAtOrDefault(1)?.NbRetry ?? 0), PlStation.CommunicationModel.NumberPC, PlStation.CommunicationModel.PLISettingDate, PlStation.CommunicationModel.AuthenticationChallenge, PlStation.SerialNumber, PlStation.ReadConfiguration, PlStation.NoHistory, initComObject.CommunicationParameters.PortNumber, initComObject.CommunicationParameters.PortNumberSecure, PlStation.CommunicationModel.SecuredAuthentication, PlStation.EquipmentType, PlStation.Adress, PlStation.NbHistoryToRead, PlStation.PLSupport.ToArray()[0].MinimumCommunicationInterval, (PlStation.PLSupport.ElementAtOrDefault(1)?.MinimumCommunicationInterval ?? 0));
                         }
                         // Si on a un FTA
                         else
                         {
-                            iocom = new InitComIp(PlStation.PLSupport.ToArray()[0].IPAdress, PlStation.PLSupport.ToArray()[1].IPAdress, PlStation.SiteNumber, PlStation.Label, PlStation.CommunicationModel.AuthenticationPwd, PlStation.CommunicationModel.PLIAlarmAcknowledgement, PlStation.CommunicationModel.Pwd, 3, 3, PlStation.CommunicationModel.NumberPC, PlStation.CommunicationModel.PLISettingDate, PlStation.CommunicationModel.AuthenticationChallenge, PlStation.SerialNumber, PlStation.ReadConfiguration, PlStation.NoHistory, initComObject.CommunicationParameters.PortNumber, initComObject.CommunicationParameters.PortNumberSecure, PlStation.CommunicationModel.SecuredAuthentication, PlStation.EquipmentType, PlStation.Adress, PlStation.NbHistoryToRead, PlStation.PLSupport.ToArray()[0].MinimumCommunicationInterval, PlStation.PLSupport.ToArray()[1].MinimumCommunicationInterval);
+                            iocom = new InitComIp(PlStation.PLSupport.ToArray()[0].IPAdress, PlStation.PLSupport.ElementAtOrDefault(1)?.IPAdress, PlStation.SiteNumber, PlStation.Label, PlStation.CommunicationModel.AuthenticationPwd, PlStation.CommunicationModel.PLIAlarmAcknowledgement, PlStation.CommunicationModel.Pwd, 3, 3, PlStation.CommunicationModel.NumberPC, PlStation.CommunicationModel.PLISettingDate, PlStation.CommunicationModel.AuthenticationChallenge, PlStation.SerialNumber, PlStation.ReadConfiguration, PlStation.NoHistory, initComObject.CommunicationParameters.PortNumber, initComObject.CommunicationParameters.PortNumberSecure, PlStation.CommunicationModel.SecuredAuthentication, PlStation.EquipmentType, PlStation.Adress, PlStation.NbHistoryToRead, PlStation.PLSupport.ToArray()[0].MinimumCommunicationInterval, (PlStation.PLSupport.ElementAtOrDefault(1)?.MinimumCommunicationInterval ?? 0));
                         }
 
                         // Ajout du PLStation aux PLStation successfully registered
@@ -128,7 +127,7 @@ namespace Galdabex.Lansario.Application.Cooperate.CommunicationManager
                             PcNumber = initComObject.CommunicationParameters.PCNumber,
                             RegistredPL = m_PLIList,
                             TimeOutReceiveData = initComObject.CommunicationParameters.TimeOutReceiveData,
-                            SecuredAuthentification = (initComObject.CommunicationParameters.AuthenticationMethod != Galdabex.Lansario.Application.Cooperate.ConfigurationManager.SecurizationLevel.SmartGaldabexSecured ? false : true),
+                            SecuredAuthentification = (initComObject.CommunicationParameters.AuthenticationMethod != Galdabex.Lansario.Application.Cooperate.ConfigurationManager.EnumAuthenticationMethod.Secured ? false : true),
                             TimeBetweenInterrogation = initComObject.CommunicationParameters.TimeBetweenInterrogation,
                             NbFrameTry = initComObject.CommunicationParameters.NbFrameTry,
                             SetDateTime = initComObject.CommunicationParameters.SetDateTime,
@@ -172,7 +171,7 @@ namespace Galdabex.Lansario.Application.Cooperate.CommunicationManager
                 // from an earlier run is discarded.
                 m_ReceivedExploitationParameter = new QueueThreadSafe<IEnumerable<TransmissionExploitationParameterTOD>>();
                 m_ReceivedCurrentStates = new QueueThreadSafe<List<ReceivedInformationTOD>>();
-                m_ReceivedArchive = new QueueTh<ReceivedInformationTOD>();
+                m_ReceivedArchive = new QueueThreadSafe<ReceivedInformationTOD>();
                 m_ReceivedConfiguration = new QueueThreadSafe<ReceivedConfigurationTOD>();
                 m_ReceivedFrontEndStates = new QueueThreadSafe<ReceivedFrontEndStatesTOD>();
                 m_SendingData = new QueueThreadSafe<TransmissionTOD>();
@@ -386,7 +385,7 @@ namespace Galdabex.Lansario.Application.Cooperate.CommunicationManager
                 // station is only set when the configured information was found, so the Smart
                 // shortcut applies only to recognised information.
                 PLStation tmpPLStation = station as PLStation;
-                TransmissionTOD transmissionTOD = this.ConvertBOToTOD(info);
+                TransmissionTOD transmissionTOD = ConvertBOToTOD(info);
 
 
                 // For a Smart protocol station, TSH and TSHB transmissions are marked Sent and

@@ -6,17 +6,13 @@ using System.Linq;
 
 using Galdabex.Lansario.Framework.Logger;
 using Galdabex.Lansario.Framework.Common.Patterns;
-using Galdabex.Lansario.Framework.Common.Exceptions;
 using Galdabex.Lansario.Framework.Common.Interfaces;
 using Galdabex.Lansario.Framework.Common.Events;
-using Galdabex.Lansario.Framework.Ptts.LacbusPcMessage;
 using Galdabex.Lansario.Framework.Common;
 using Galdabex.Lansario.Framework.Common.Queue;
 using Galdabex.Lansario.Framework.ExceptionHandling;
 using Galdabex.Lansario.Framework.CommTransferObjectData;
 using Galdabex.Lansario.Application.Cooperate.DataTransfer.Services;
-using Galdabex.Lansario.Application.Cooperate.LacbusPcManager;
-using Galdabex.Lansario.Application.Cooperate.Business;
 using Galdabex.Lansario.Application.Cooperate.BusinessObjects;
 
 #endregion

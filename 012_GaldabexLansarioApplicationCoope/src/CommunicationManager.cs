@@ -5,21 +5,13 @@ using System.Threading;
 using Galdabex.Lansario.Framework.ExceptionHandling;
 using Galdabex.Lansario.Framework.Logger;
 using Galdabex.Lansario.Framework.Distributor;
-using Galdabex.Lansario.Framework.Resources;
-using Galdabex.Lansario.Framework.Lacbus.Pc.Manager;
-using Galdabex.Lansario.Framework.Lacbus.Pc.Message;
 using Galdabex.Lansario.Framework.CommTransferObjectData;
 using Galdabex.Lansario.Framework.Common;
 using Galdabex.Lansario.Framework.Common.Interfaces;
 using Galdabex.Lansario.Framework.Common.Queue;
-using Galdabex.Lansario.Framework.Common.Constants;
-using Galdabex.Lansario.Framework.Common.Exceptions.Lacbus;
-using Galdabex.Lansario.Framework.Common.Exceptions.DataTransfer;
-using Galdabex.Lansario.Framework.Common.Operators;
 using Galdabex.Lansario.Framework.Common.Events;
 using Galdabex.Lansario.Application.Cooperate.BusinessObjects;
 using Galdabex.Lansario.Application.Cooperate.DataTransfer.Services;
-using Galdabex.Lansario.Application.Cooperate.ConfigurationManager.Business;
 using Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business;
 using Galdabex.Lansario.Framework.Common.Patterns;
 using System.Collections.ObjectModel;
@@ -634,7 +626,7 @@ namespace Galdabex.Lansario.Application.Cooperate.CommunicationManager
         /// <summary>
         /// Pile thread safe des mise à jour des archives.
         /// </summary>
-        private QueueTh<ReceivedInformationTOD> m_ReceivedArchive;
+        private QueueThreadSafe<ReceivedInformationTOD> m_ReceivedArchive;
 
         /// <summary>
         /// Pile thread safe des mise à jour de configuration.

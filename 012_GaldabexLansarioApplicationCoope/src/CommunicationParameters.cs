@@ -29,7 +29,7 @@ namespace Galdabex.Lansario.Application.Cooperate.CommunicationManager
 		/// <summary>
 		/// EnumAuthenticationMethod: Apop, Password, Password_cryptée, Serial number
 		/// </summary>
-		public EnumAuthenticationMethod AuthenticationMethod { get; set; }
+		public ConfigurationManager.EnumAuthenticationMethod AuthenticationMethod { get; set; }
 
 		/// <summary>
 		/// Nom du certificat (par souci de compatibilité avec TFS suppression simple de majuscules).
@@ -105,7 +105,7 @@ namespace Galdabex.Lansario.Application.Cooperate.CommunicationManager
 		/// <summary>
 		/// Constructeur
 		/// </summary>
-		public CommunicationParameters(int maxIncomingIPConnection, int maxOutgoingIPConnection, int timeOutReceiveData, bool ackAlarm, EnumAuthenticationMethod authenticationMethod, string certificate, string password, bool identifyBySerialNumber, int inactivityTime, int iPTestPeriod, int maxHistoFrames, int nbFrameTry, int pCNumber, int portNumber, int portNumberSecure, bool setDateTime, int timeBetweenInterrogation, int timeOutToConnect)
+		public CommunicationParameters(int maxIncomingIPConnection, int maxOutgoingIPConnection, int timeOutReceiveData, bool ackAlarm, ConfigurationManager.EnumAuthenticationMethod authenticationMethod, string certificate, string password, bool identifyBySerialNumber, int inactivityTime, int iPTestPeriod, int maxHistoFrames, int nbFrameTry, int pCNumber, int portNumber, int portNumberSecure, bool setDateTime, int timeBetweenInterrogation, int timeOutToConnect)
 		{
 			// The parameter order differs from the property declaration order:
 			// maxOutgoingIPConnection comes before timeOutReceiveData. Most arguments are ints, so

@@ -66,7 +66,9 @@ namespace Galdabex.Lansario.Application.Cooperate.ConfigurationManager
 
                 //Watch for changes in file name, directory name, size and LastWrite time.
                 //Notifications on LastAccess are disabled.
-                m_Watcher.Path = path;
+                // The watcher takes the path as is (no backslash mapping under Mono), so the
+                // separators are made native here.
+                m_Watcher.Path = path.Replace('\\', Path.DirectorySeparatorChar);
 
                 // The watcher covers only the single configuration file. Deleting or renaming that
                 // file also triggers a reload, which then fails and is reported as a deleted
@@ -106,7 +108,7 @@ namespace Galdabex.Lansario.Application.Cooperate.ConfigurationManager
                 m_DLConfiguration_Watcher = new FileSystemWatcher();
 
                 //Watch files in DLUpdate folder.
-                m_DLConfiguration_Watcher.Path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\" + CONFIGURATION_DL_PATH;
+                m_DLConfiguration_Watcher.Path = (Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\" + CONFIGURATION_DL_PATH).Replace('\\', Path.DirectorySeparatorChar);
                 // Subdirectories are watched, but the scan in the handler only reads the top level
                 // of the update folder. A change in a subfolder therefore only triggers a rescan
                 // of the top level.
@@ -220,13 +222,13 @@ namespace Galdabex.Lansario.Application.Cooperate.ConfigurationManager
                 // A null list means the file could not be read at all. The handler is invoked with
                 // null arguments so subscribers can tell this case apart from a successful reload,
                 // which passes a non-null EventArgs.
-                m_ConfigDeleted(null, null);
+                m_ConfigDeleted?.Invoke(null, null);
                 StartWatching();
                 return;
             }
 
             EventArgs args = new EventArgs();
-            m_ConfigDeleted(null, args);
+            m_ConfigDeleted?.Invoke(null, args);
 
             // An equipment counts as deleted when its name is gone from the new file. Equipment is
             // matched by name only.
@@ -255,8 +257,7 @@ namespace Galdabex.Lansario.Application.Cooperate.ConfigurationManager
                 }
 
                 // Only names not present in the current list are added. Equipments whose fields
-                // changed but whose name stayed the same are not reported, so the modified list is
-                // always empty.
+                // changed but whose name stayed the same are not reported.
                 if (!m_Equipments.Any(eq => eq.Name == e1.Name))
                 {
                     //Check for the max Data logger
@@ -304,8 +305,10 @@ namespace Galdabex.Lansario.Application.Cooperate.ConfigurationManager
                 ConfigurationChanged(sender, new ConfigurationChangedEventArgs { AddedEquipments = m_AddedEquipments, ModifiedEquipments = m_ModifiedEquipments, DeletedEquipments = m_DeletedEquipments });
             }
 
-            // The watcher is disposed and recreated on every reload. The stored list itself is not
-            // replaced with the reloaded one here.
+            // The stored list follows the reload: deleted equipments leave it, added ones join it.
+            m_Equipments = m_Equipments.Where(eq => !m_DeletedEquipments.Any(d => d.Name == eq.Name)).Concat(m_AddedEquipments).ToList();
+
+            // The watcher is disposed and recreated on every reload.
             StartWatching();
         }
 
@@ -732,15 +735,13 @@ namespace Galdabex.Lansario.Application.Cooperate.ConfigurationManager
                         // throws a null reference and the whole load fails.
                         LogHandler.Write(0, IDCONFIGURATIONMANAGER, ex.InnerException.Message, "Configuration", SeverityLevel.Normal);
                         property.SetValue(equipementRoot.Parameters, ex.InnerException.Data["DefaultValue"]);
-                        oValue = ex.InnerException.Data["DefaultValue"];
+                        // Read back through the getter, so the timeouts are in milliseconds as for
+                        // a valid value.
+                        oValue = property.GetValue(equipementRoot.Parameters);
 
-                        // The flag is overwritten, not combined with earlier results, so a
-                        // defaulted value here clears any error flagged by a previous property.
-                        if (oValue != null)
-                        {
-                            configurationError = false;
-                        }
-                        else
+                        // Only a property without default flags an error; a defaulted value does
+                        // not clear an error flagged by a previous property.
+                        if (oValue == null)
                         {
                             configurationError = true;
                         }

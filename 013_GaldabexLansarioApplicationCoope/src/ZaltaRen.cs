@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Xml.Serialization;
-using STF.Logger;
 using System.Text.RegularExpressions;
 using System.Globalization;
 
@@ -821,8 +820,10 @@ namespace Galdabex.Lansario.Application.Cooperate.ConfigurationManager
 
     #region Enum
 
-    public enum EnumAuthenticationMethod { Challenge = 0, Password = 1, Authority = 2, None = 3 }
-    public enum EnumEquipmentType { S500 = 0, AS = 1, S4 = 2, DL = 3 }
+    public enum EnumAuthenticationMethod { Challenge = 0, Password = 1, Authority = 2, None = 3,
+        // Names used by the kernel for the same methods
+        LocalPassword = Challenge, LocalPasswordSent = Password, Secured = Authority, SecurisedNetworkAuthentication = Authority }
+    public enum EnumEquipmentType { S500 = 0, AS = 1, S4 = 2, DL = 3, NRTCP = 4, Supervisor = 5 }
 
     #region EnumIdentityToken
     /// <summary>

@@ -8,10 +8,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using Galdabex.Lansario.Framework.Common;
-using Galdabex.Lansario.Framework.Common.ComIpManager;
 using Galdabex.Lansario.Framework.Logger;
-using Galdabex.Lansario.Framework.LacbusPC;
-using Galdabex.Lansario.Framework.LacbusPC.Createurs;
 using Galdabex.Uranus.Framework.TlsCallback;
 
 #endregion

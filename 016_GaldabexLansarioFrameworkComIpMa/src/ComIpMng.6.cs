@@ -7,7 +7,6 @@ using Galdabex.Lansario.Framework.LacbusPcMessage;
 using Galdabex.Lansario.Framework.Modbus.Data;
 using Galdabex.Lansario.Framework.Modbus.Device;
 using Galdabex.Lansario.Framework.Modbus.Message;
-using Galdabex.Lansario.Framework.Modbus.Utility;
 using Galdabex.Uranus.Framework.Infrastructure;
 using Galdabex.Uranus.Framework.Security;
 using System;
@@ -28,6 +27,21 @@ namespace Galdabex.Lansario.Framework.ComIpManager
     {
         public bool StartConfigurationRequest(InitComIp PLinfos, bool firstSend, bool isDefaultPL, int nbFrameTry, string certificatPath, bool authBySerialNumber)
         {
+            // action fonctionnelle 01 (configuration), lecture des UI P (table de controle, octets 16-19)
+            return StartParameterRequest(PLinfos, PLinfos == null ? null : PLinfos.IpAdress1, firstSend, isDefaultPL, nbFrameTry, certificatPath, authBySerialNumber, 0x01, "P", 16);
+        }
+
+        /// <summary>
+        /// Operating-parameter call: functional action 02 on the first send, then the K UIs
+        /// (control table bytes 6-9), on the link given by linkNumber. Returns true on failure.
+        /// </summary>
+        public bool StartExploitationRequest(string plAddress, InitComIp PLinfos, bool isDefaultPL, bool firstSend, int linkNumber, bool authBySerialNumber, bool? needSecuredAuth, string certificatPath, string certificatPassword, int nbFrameTry)
+        {
+            return StartParameterRequest(PLinfos, PLinfos == null ? null : (linkNumber == 0 ? PLinfos.IpAdress1 : PLinfos.IpAdress2), firstSend, isDefaultPL, nbFrameTry, certificatPath, authBySerialNumber, 0x02, "K", 6);
+        }
+
+        private bool StartParameterRequest(InitComIp PLinfos, string ipAdress, bool firstSend, bool isDefaultPL, int nbFrameTry, string certificatPath, bool authBySerialNumber, byte functionalAction, string kindOfUi, int tableOffset)
+        {
             int pcAddress = 0;
             List<LacbusRtuMsg> receptionLcb = new List<LacbusRtuMsg>();
             List<LacbusRtuMsg> retour = new List<LacbusRtuMsg>();
@@ -42,10 +56,10 @@ namespace Galdabex.Lansario.Framework.ComIpManager
             EventLogComplements eventLogComplements = new EventLogComplements();
             if (PLinfos != null)
             {
-                string TargetAddress = PLinfos.IpAdress1;
+                string TargetAddress = ipAdress;
                 eventLogComplements.StationNumber = PLinfos.SiteNumber.ToString();
                 string TargetPort = string.Empty;
-                var IpAdressPort = PLinfos.IpAdress1.Split(':');
+                var IpAdressPort = ipAdress.Split(':');
                 if (IpAdressPort.Count() > 1)
                 {
                     TargetPort = IpAdressPort[1];
@@ -105,7 +119,7 @@ namespace Galdabex.Lansario.Framework.ComIpManager
 
                 byte SiteNumberLSB = BitConverter.GetBytes(PLinfos.SiteNumber)[0];
                 byte SiteNumberMSB = BitConverter.GetBytes(PLinfos.SiteNumber)[1];
-                var newConnectedPl = new PlConnectedObject(PLinfos.IpAdress1);
+                var newConnectedPl = new PlConnectedObject(ipAdress);
                 newConnectedPl.PlAddress = PLinfos.Address; 
                 bool isPlAlreadyConnected = false;
                 lock (m_PlConnectedDicLock)
@@ -322,7 +336,7 @@ namespace Galdabex.Lansario.Framework.ComIpManager
                                         {
                                             if (authBySerialNumber)
                                             {
-                                                if (PLinfos.Type != EquipmentType.Lift)
+                                                if (PLinfos.Type != EquipmentType.LACBUS_SOFBUS_UNDEFINED)
                                                 {
                                                     LogHandler.Write(0, IDFRAMEWORKCOMIPMANAGER, string.Format("Communication\t{0}\tIdentification by serial number requested", PLinfos.SiteNumber), "DebugFile", SeverityLevel.INFO);
                                                     int serialNumberOffset = 21;
@@ -545,7 +559,7 @@ namespace Galdabex.Lansario.Framework.ComIpManager
                                         {
                                             if (firstSend)
                                             {
-                                                byte[] write1 = new byte[] { 0x00, 0x06, SiteNumberMSB, SiteNumberLSB, 0x43, 0x00, 0x00, 0x00, 0x41, 0x00, 0x01, 0x01 }; //Sent if gateway in default	 
+                                                byte[] write1 = new byte[] { 0x00, 0x06, SiteNumberMSB, SiteNumberLSB, 0x43, 0x00, 0x00, 0x00, 0x41, 0x00, 0x01, functionalAction }; //Sent if gateway in default	 
                                                 BitStream wr1 = new BitStream(write1);
                                                 string textMsg = string.Format("Sending setpoint to equipment n°{0} : {1}", PLinfos.SiteNumber, wr1.ToString().Replace("-", ""));
                                                 Framework.Logger.LogHandler.Write(0, IDFRAMEWORKCOMIPMANAGER, textMsg, "DebugFile", SeverityLevel.DEBUG);
@@ -597,8 +611,8 @@ namespace Galdabex.Lansario.Framework.ComIpManager
                                         {
                                             BitStream bsResponse = new BitStream(trame);
                                             byte slave_address = response.SlaveAddress;
-                                            UInt16 address = bsResponse.ReadUInt16(16);
-                                            UInt16 numberOfAddress = bsResponse.ReadUInt16(18);
+                                            UInt16 address = bsResponse.ReadUInt16(tableOffset);
+                                            UInt16 numberOfAddress = bsResponse.ReadUInt16(tableOffset + 2);
                                             if (!firstSend)
                                             {
                                                 while (address != 0 && numberOfAddress != 0 && !hasError)
@@ -606,7 +620,7 @@ namespace Galdabex.Lansario.Framework.ComIpManager
                                                     LacbusRtuMsg dataReceiveFromPl = new LacbusRtuMsg();
                                                     try
                                                     {
-                                                        dataReceiveFromPl = ReadInformations(PLinfos, master, "P", slave_address, address, numberOfAddress, PLun, PLinfos.Address, 0, ExternalTextPrefix, out pcAddress);
+                                                        dataReceiveFromPl = ReadInformations(PLinfos, master, kindOfUi, slave_address, address, numberOfAddress, PLun, PLinfos.Address, 0, ExternalTextPrefix, out pcAddress);
                                                         if (dataReceiveFromPl != null && RaiseRvcMsgTeleEvent != null)
                                                             RaiseRvcMsgTeleEvent(this, new GenericEventArgs<LacbusRtuMsg>(dataReceiveFromPl));
                                                     }
@@ -646,8 +660,8 @@ namespace Galdabex.Lansario.Framework.ComIpManager
                                                     }
                                                     BitStream bsResponse2 = new BitStream(trame);
                                                     slave_address = response.SlaveAddress;
-                                                    address = bsResponse2.ReadUInt16(16);
-                                                    numberOfAddress = bsResponse2.ReadUInt16(18);
+                                                    address = bsResponse2.ReadUInt16(tableOffset);
+                                                    numberOfAddress = bsResponse2.ReadUInt16(tableOffset + 2);
                                                 }
                                             }
                                         }

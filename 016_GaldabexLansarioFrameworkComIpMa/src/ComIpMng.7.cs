@@ -8,21 +8,13 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.ServiceModel.Security;
 using System.Text;
-using Galdabex.Lansario.Framework.Exception;
-using Galdabex.Lansario.Framework.Lacbus;
 using Galdabex.Lansario.Framework.LacbusPcMessage;
 using Galdabex.Lansario.Framework.Logger;
 using Galdabex.Lansario.Framework.Modbus.Device;
 using Galdabex.Lansario.Framework.Modbus.Message;
 using Galdabex.Lansario.Framework.CommunicationProtocol;
-using Galdabex.Lansario.Framework.ModelExtensions;
-using Galdabex.Lansario.Framework.PEM;
 using Galdabex.Lansario.Framework.ResourcesLoading;
-using Galdabex.Lansario.Framework.Validator;
 using Galdabex.Lansario.Application.Cooperate.DataTransfer.Services;
-using SUF.Infrastructure.Cryptography.Managers;
-using SUF.Security.Cryptography;
-using Galdabex.Lansario.Framework.Tools;
 using Galdabex.Lansario.Framework.Distributor;
 
 namespace Galdabex.Lansario.Framework.ComIpManager

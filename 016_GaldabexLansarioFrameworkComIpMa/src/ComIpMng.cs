@@ -13,20 +13,11 @@ using Galdabex.Lansario.Framework.Common;
 using Galdabex.Lansario.Framework.Common.Events;
 using Galdabex.Lansario.Framework.Common.Queue;
 using Galdabex.Lansario.Framework.CommunicationProtocol;
-using Galdabex.Lansario.Framework.CommunicationProtocol.ResultMng;
 using Galdabex.Lansario.Framework.Distributor;
-using Galdabex.Lansario.Framework.Exception.ExceptionHandling;
-using Galdabex.Lansario.Framework.Exception.ExceptionHandling.ErrorCodeException;
 using Galdabex.Lansario.Framework.Logger;
 using Galdabex.Lansario.Framework.LacbusPcMessage;
-using Galdabex.Lansario.Framework.ModbusRTU;
 using Galdabex.Lansario.Framework.Modbus.Device;
-using Galdabex.Lansario.Framework.ModbusRTU.Logic;
-using Galdabex.Lansario.Framework.ModbusRTU.PDU;
-using Galdabex.Lansario.Framework.ModbusRTU.PDU.FunctionCode;
 using Galdabex.Lansario.Framework.ResourcesLoading;
-using Galdabex.Lansario.Framework.Security;
-using Galdabex.Lansario.Framework.Security.Tls;
 
 namespace Galdabex.Lansario.Framework.ComIpManager
 {  
@@ -344,10 +335,10 @@ namespace Galdabex.Lansario.Framework.ComIpManager
         /// </summary>
         private int PORT
         {
-            get { return m_port; }
+            get { return m_Port; }
             set
             {
-                m_port = value;
+                m_Port = value;
             }
         }
 
@@ -356,10 +347,10 @@ namespace Galdabex.Lansario.Framework.ComIpManager
         /// </summary>
         private int PORT_SECURED
         {
-            get { return m_port_secured; }
+            get { return m_Port_Secured; }
             set
             {
-                m_port_secured = value;
+                m_Port_Secured = value;
             }
         }
 

@@ -8,7 +8,7 @@ using System.Reflection;
 using Galdabex.Lansario.Framework.CommTransferObjectData;
 using Galdabex.Lansario.Framework.LacbusPcMessage;
 using Galdabex.Lansario.Framework.Logger;
-using Galdabex.Lansario.Framework.Common.System;
+using Galdabex.Lansario.Framework.Common.Utils;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -577,10 +577,9 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                     {
                         info.Value = infoTransmissionTOD.Value;
                     }
-                    else if (info.Type == DataType.ALARM || info.Type == DataType.DIGITAL)
+                    else if (info.Type == DataType.ALARM || info.Type == DataType.DIGITAL || info.Type == DataType.MEASURE)
                     {
-                        // Alarm and digital values are cast to double. Measure values are left at
-                        // whatever InformationMsg defaults to.
+                        // Alarm, digital and measure values are cast to double.
                         info.Value = (double)infoTransmissionTOD.Value;
                     }
                     info.InformationType = MappInformationTypetoTOD(infoTransmissionTOD.InformationType);
@@ -1813,9 +1812,6 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                 {
                     errCode = SUCCESS;
                 }
-                // errCode is always 1 here whatever Encode returned, because the assignment
-                // overwrites the result of the line above.
-                errCode = 1;
 
                 return bodyMsg;
             }

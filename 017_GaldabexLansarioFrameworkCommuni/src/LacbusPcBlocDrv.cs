@@ -123,12 +123,12 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                     if (bloc.GetType() == typeof(BlocHourUpdateMsg))
                     {
                         blocBody = EncodeHourUpdateBody(bloc as BlocHourUpdateMsg);
-                        blocHeader = CommProtocol.EncodeBlocHeader(blocBody, (uint)ManagedBloc.HourUpdate, ERR_ID_HOURUPDATEBLOCBUILD);
+                        blocHeader = CommProtocol.EncodeBlocHeader(blocBody, (int)ManagedBloc.HourUpdate, ERR_ID_HOURUPDATEBLOCBUILD);
                     }
                     else if (bloc.GetType() == typeof(BlocConsigneMsg))
                     {
                         blocBody = EncodeInformationSettingBody(bloc as BlocConsigneMsg);
-                        blocHeader = CommProtocol.EncodeBlocHeader(blocBody, (uint)ManagedBloc.InformationSetting, ERR_ID_INFORMATIONSETTINGBLOCBUILD);
+                        blocHeader = CommProtocol.EncodeBlocHeader(blocBody, (int)ManagedBloc.InformationSetting, ERR_ID_INFORMATIONSETTINGBLOCBUILD);
                     }
                     else if (bloc.GetType() == typeof(BlocFunctionalActionMsg))
                     {
@@ -138,11 +138,11 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                         switch(fctAct.FunctionalActionType)
                         {
                             case FunctionalActionType.ConfigurationParameters:
-                                blocHeader = CommProtocol.EncodeBlocHeader(blocBody, (uint)ManagedBloc.ConfigurationQuerying, ERR_ID_CONFIGURATIONBLOCBUILD);
+                                blocHeader = CommProtocol.EncodeBlocHeader(blocBody, (int)ManagedBloc.ConfigurationQuerying, ERR_ID_CONFIGURATIONBLOCBUILD);
                                 break;
 
                             case FunctionalActionType.CommunicationParameters:
-                                blocHeader = CommProtocol.EncodeBlocHeader(blocBody, (uint)ManagedBloc.CommunicationTimeout, ERR_ID_COMMTIMEOUTBLOCBUILD);
+                                blocHeader = CommProtocol.EncodeBlocHeader(blocBody, (int)ManagedBloc.CommunicationTimeout, ERR_ID_COMMTIMEOUTBLOCBUILD);
                                 break;
 
                             default:
@@ -288,7 +288,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
         /// <returns>The encoded bloc.</returns>
         private static BitStream EncodeHourUpdateBody(BlocHourUpdateMsg bloc)
         {
-            return CommProtocol.EncodeBlocBody(ERR_ID_HOURUPDATEBLOCBUILD, (uint)ManagedBloc.HourUpdate,
+            return CommProtocol.EncodeBlocBody(ERR_ID_HOURUPDATEBLOCBUILD, (int)ManagedBloc.HourUpdate,
                 (x) =>
                 {
                     x.WriteByte(0, (byte)bloc.UpdateDate.Day);
@@ -310,7 +310,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
         /// </remarks>
         private static BitStream EncodeInformationSettingBody(BlocConsigneMsg bloc)
         {
-            return CommProtocol.EncodeBlocBody(ERR_ID_INFORMATIONSETTINGBLOCBUILD, (uint)ManagedBloc.InformationSetting,
+            return CommProtocol.EncodeBlocBody(ERR_ID_INFORMATIONSETTINGBLOCBUILD, (int)ManagedBloc.InformationSetting,
                 (x) =>
                 {
                     int numInfoFormat = 0;
@@ -354,7 +354,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
         /// <returns>The encoded bloc.</returns>
         private static BitStream EncodeFunctionalActionBody(BlocFunctionalActionMsg bloc)
         {
-            return CommProtocol.EncodeBlocBody(ERR_ID_COMMTIMEOUTBLOCBUILD, (uint)ManagedBloc.CommunicationTimeout,
+            return CommProtocol.EncodeBlocBody(ERR_ID_COMMTIMEOUTBLOCBUILD, (int)ManagedBloc.CommunicationTimeout,
                 (x) =>
                    {
                        switch (bloc.FunctionalActionType)
@@ -418,7 +418,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
             BitStream blocBodyStream = new BitStream(blocBodyLength / 8);
             blocBodyStream.WriteBytes(0, m_UIStream.ReadBytes(blocOffset + LacbusPcDrv.BLOCHEADERLENGTH, blocBodyLength / 8));
 
-            if (blocHeaderStream.ReadByte(0) == (uint)ManagedBloc.InternalInformations)
+            if (blocHeaderStream.ReadByte(0) == (int)ManagedBloc.InternalInformations)
             {
                 while (infoStart < blocBodyLength)
                 {

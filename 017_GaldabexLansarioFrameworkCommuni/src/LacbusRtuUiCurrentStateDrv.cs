@@ -1,6 +1,5 @@
 using System;
 using Galdabex.Lansario.Framework.LacbusPcMessage;
-using System.Bitstream;
 
 namespace Galdabex.Lansario.Framework.CommunicationProtocol
 {
@@ -90,7 +89,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                                     break;
                                 case 3:
                                     dResult = RawStream.ReadSingle(pos);
-                                    pos += 8;
+                                    pos += 4;
                                     infotmp = new InformationMsg(idir, firstAddress, TransmissionTypeMsg.Dynamic, dtype, dResult);
                                     break;
                                 default:
@@ -105,6 +104,10 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                             }
                             firstAddress += 1;
                         }
+                    }
+                    else
+                    {
+                        pos += 1; // octet de bourrage
                     }
                 }
                 if (Count == 0)

@@ -59,7 +59,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
 						blocHeaderStream = CommProtocol.EncodeBlocHeader(blocBodyStream, (int)ManagedBlocF.WeeklyPeriod, ERR_ID_WEEKLYPERIODBLOCBUILD);
 					} else if (bloc.GetType() == typeof(BlocConsigneMsg)) {
 						blocBodyStream = EncodeConsigneMsgBody(bloc as BlocConsigneMsg);
-						blocHeaderStream = CommProtocol.EncodeBlocHeader(blocBodyStream, (int)ManagedBlocF.ConsigneTelegestion, ERR_ID_CONSIGNETELEGESTIONBLOCBUILD);
+						blocHeaderStream = CommProtocol.EncodeBlocHeader(blocBodyStream, (byte)bloc.BlocType, ERR_ID_CONSIGNETELEGESTIONBLOCBUILD); // 0x66 consigne, 0x5A acquit
 					} else if (bloc.GetType() == typeof(BlocFunctionalActionMsg)) {
 						var blocfunct = bloc as BlocFunctionalActionMsg;
 

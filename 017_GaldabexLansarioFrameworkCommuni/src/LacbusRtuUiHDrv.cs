@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Galdabex.Lansario.Framework.LacbusPcMessage;
-using System.Bitstream;
 using Galdabex.Lansario.Framework.Logger;
 using System.Globalization;
 

@@ -40,6 +40,12 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
         {
         }
 
+        public override bool Encode(LacbusPcMsg msg, out int errCode)
+        {
+            errCode = 0;
+            throw new NotSupportedException("Encoding is not supported by this driver");
+        }
+
         /// <summary>
         /// Decode a parsed message to a world view message
         /// </summary>
@@ -108,7 +114,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                         int plnumber = stream.ReadUInt16(2 + readIdx);
                         byte[] serialNumber = stream.ReadBytes(4 + readIdx, 5);
                         BitStream fromageBit = new BitStream(8);
-                        _ = fromageBit.WriteBytes(3, serialNumber);
+                        fromageBit.WriteBytes(3, serialNumber);
                         ulong sn = fromageBit.ReadUInt64(0);
                         readIdx = readIdx + 9;
                         msg.SerialNumber = sn;
@@ -126,7 +132,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                         }
 
                         BitStream fromageBit = new BitStream(8);
-                        _ = fromageBit.WriteBytes(0, fullSerial);
+                        fromageBit.WriteBytes(0, fullSerial);
                         ulong sn = fromageBit.ReadUInt64(0);
                         readIdx = readIdx + blocLen;
                         msg.SerialNumber = sn;

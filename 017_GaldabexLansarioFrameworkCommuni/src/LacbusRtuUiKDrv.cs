@@ -40,6 +40,12 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
         {
         }
 
+        public override bool Encode(LacbusPcMsg msg, out int errCode)
+        {
+            errCode = 0;
+            throw new NotSupportedException("Encoding is not supported by this driver");
+        }
+
         /// <summary>
         /// Decode a parsed message to a world view message
         /// </summary>
@@ -121,7 +127,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                     }
 
                     BitStream fromageBit = new BitStream(8);
-                    _ = fromageBit.WriteBytes(0, fullSerial);
+                    fromageBit.WriteBytes(0, fullSerial);
                     ulong sn = fromageBit.ReadUInt64(0);
                     readIdx = readIdx + blocLen;
                     msg.SerialNumber = sn;

@@ -131,6 +131,12 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
 
         #region Public Methods
 
+        public override bool Encode(LacbusPcMsg msg, out int errCode)
+        {
+            errCode = 0;
+            throw new NotSupportedException("Encoding is not supported by this driver");
+        }
+
         /// <summary>
         /// Decode a parsed message to a world view message
         /// </summary>
@@ -264,11 +270,11 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
             }
 
             BitStream bloc = new BitStream(3);
-            _ = bloc.WriteBytes(0, m_RawStream.ReadBytes(cursor, 3));
+            bloc.WriteBytes(0, m_RawStream.ReadBytes(cursor, 3));
             int blocLen = bloc.ReadUInt16(1);
 
             BitStream stream = new BitStream(blocLen);
-            _ = stream.WriteBytes(0, m_RawStream.ReadBytes(cursor + 3, blocLen));
+            stream.WriteBytes(0, m_RawStream.ReadBytes(cursor + 3, blocLen));
             ManagedBlocP blocType = (ManagedBlocP)bloc.ReadByte(0);
             int readIdx = 0;
             bool succes = true;
@@ -301,7 +307,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                     byte[] serialNumber = stream.ReadBytes(4 + readIdx, 5);
 
                     BitStream fromageBit = new BitStream(8);
-                    _ = fromageBit.WriteBytes(3, serialNumber);
+                    fromageBit.WriteBytes(3, serialNumber);
                     m_PLSerialNumber = fromageBit.ReadUInt64(0);
 
                     readIdx += 9;
@@ -319,7 +325,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                     }
 
                     BitStream fromageBit2 = new BitStream(8);
-                    _ = fromageBit2.WriteBytes(0, fullSerial);
+                    fromageBit2.WriteBytes(0, fullSerial);
                     ulong sn = fromageBit2.ReadUInt64(0);
                     readIdx = readIdx + blocLen;
                     msg.SerialNumber = sn;
@@ -415,7 +421,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                             readIdx += 2;
 
                             BitStream flagsByte = new BitStream(2);
-                            _ = flagsByte.WriteBytes(0, stream.ReadBytes(readIdx, 2));
+                            flagsByte.WriteBytes(0, stream.ReadBytes(readIdx, 2));
                             readIdx += 2;
 
                             byte[] temp = flagsByte.ReadBits(15, 1, 1);
@@ -479,7 +485,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                             readIdx += 2;
 
                             BitStream flagsByte = new BitStream(2);
-                            _ = flagsByte.WriteBytes(0, stream.ReadBytes(readIdx, 2));
+                            flagsByte.WriteBytes(0, stream.ReadBytes(readIdx, 2));
                             readIdx += 2;
 
                             byte[] temp = flagsByte.ReadBits(15, 1, 1);

@@ -34,6 +34,12 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
 
         #region "Override functions"
 
+        public override bool Encode(LacbusPcMsg msg, out int errCode)
+        {
+            errCode = 0;
+            throw new NotSupportedException("Encoding is not supported by this driver");
+        }
+
         /// <summary>
         /// This method decodes a supervision message (create the LacbusRtuPcMessage instance
         /// containing data relative to the binary stream msg)

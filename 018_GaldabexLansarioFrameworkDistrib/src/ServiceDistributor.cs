@@ -5,7 +5,8 @@ using System.Globalization;
 using System.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Configuration;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Lifetime;
 using Microsoft.Practices.Unity.Configuration;
 
 namespace Galdabex.Lansario.Framework.Distributor

@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Threading;
-using Galdabex.Lansario.Application.Cooperate.DataTransfer.Services;
 using Galdabex.Lansario.Framework.BeepProtocol;
 using Galdabex.Lansario.Framework.Common.Events;
 using Galdabex.Lansario.Framework.Common.Queue;
@@ -1167,6 +1166,7 @@ namespace Galdabex.Lansario.Framework.LacbusPcManager
                 {
                     // Marquer la connexion comme établie
                     m_CnxEstablished = true;
+                    m_LastCommunicationDate = DateTime.Now;
 
                     return true;
                 }

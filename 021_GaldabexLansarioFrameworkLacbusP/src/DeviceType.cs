@@ -12,6 +12,7 @@ namespace Galdabex.Lansario.Framework.LacbusPcMessage
         S500 = 3,
         AS = 4,
         DeviceSMS = 5,
+        Gtb = DeviceSMS,
         S4 = 20
     }
 }

@@ -10,5 +10,10 @@ namespace Galdabex.Lansario.Framework.LacbusPcMessage
         Exploitation = 1,
 
         RtuInterrogation = 2,
+
+        // Noms employés par les appelants
+        CONFIGURATIONPARAMETERS = Configuration, ConfigurationParameters = Configuration,
+        INTERROGATION = Exploitation, ExploitParameters = Exploitation,
+        CHANGEDATEORWP = RtuInterrogation, CommunicationParameters = RtuInterrogation,
     }
 }

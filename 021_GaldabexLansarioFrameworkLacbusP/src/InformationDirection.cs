@@ -8,5 +8,9 @@ namespace Galdabex.Lansario.Framework.LacbusPcMessage
         Undef = -1,
         Input = 0,
         Output = 1
+        ,
+        // Noms employés par les appelants
+        IN = Input, Backup = Input, MachineState = Input,
+        ORDER = Output, Value = Output, UO = Output
     }
 }

@@ -8,6 +8,9 @@ namespace Galdabex.Lansario.Framework.LacbusPcMessage
     /// </summary>
     public class InformationMsg
     {
+        // Longueur maximale (octets) d'une information texte
+        public const int MAXLENGTHOFTEXTITEMINBYTE = 32;
+
         #region Private Attributs
         // Direction de l'information ( R, W ou U)
         private InformationDirection m_Direction;

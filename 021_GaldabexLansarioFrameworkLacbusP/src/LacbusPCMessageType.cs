@@ -18,5 +18,12 @@ namespace Galdabex.Lansario.Framework.LacbusPcMessage
         Sms = 'S',			// Message de SMS
         SmsText = 'T',			// Message de SMS texte
         InformationUnit = 'U',		// Message supervision Unitée
+
+        // Noms employés par les appelants (même lettre)
+        MEASURE = SpontaneousEmission,
+        UI = InformationUnit,
+        SYSTEM = InternalStates,
+        SMSREAD = Sms,
+        SMSWRITE = SmsText,
     }
 }

@@ -18,7 +18,16 @@ namespace Galdabex.Lansario.Framework.LacbusPcMessage
             AskControlTable,
             Error,
             Consigne,
-            Configuration
+            Configuration,
+
+            // Noms employés par les appelants (016, 011)
+            RequestResponse = Receipt, UIOK = Receipt,
+            TimeSync = Time, U_STOK = Time,
+            TableSync = ControlTable, CTTCOK = ControlTable,
+            AskTableSync = AskControlTable,
+            ERREUR = Error,
+            ConfSync = Configuration, SCOK = Configuration, Normal = Configuration,
+            Nothing = 8
         };
 
         /// <summary>
@@ -30,7 +39,14 @@ namespace Galdabex.Lansario.Framework.LacbusPcMessage
             UnknownFunctionCode = 0x01,    // function code unknown
             UnknownAddress = 0x02,    // address of data unknown
             InvalidValue = 0x03,     // value not wait for data
-            IncorrectLength = 0x04      // length doesn't correspond to the function code
+            IncorrectLength = 0x04,     // length doesn't correspond to the function code
+
+            // Noms employés par les appelants (016, 011)
+            None = 0x00,
+            ERR_0_FN_RELATED = UnknownFunctionCode, Errorfunction = UnknownFunctionCode,
+            ERR_1_ADDR_RELATED = UnknownAddress,
+            ERR_2_DATA_OUT = InvalidValue,
+            ERR_3_OVERLAP_BUFFER2SMALL = IncorrectLength, Errorlacbus = IncorrectLength
         };
         #endregion
 

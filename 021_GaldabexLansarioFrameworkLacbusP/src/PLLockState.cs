@@ -11,5 +11,10 @@ namespace Galdabex.Lansario.Framework.LacbusPcMessage
         None = 2,
         PLLocked = 1,
         PLUnlocked = 0
+        ,
+        // Noms employés par les appelants
+        UNLOCKED = PLUnlocked, LockOff = PLUnlocked, NotLock = PLUnlocked,
+        LOCKED = PLLocked, LockOn = PLLocked, Locked = PLLocked, Lock = PLLocked,
+        FROM_IHM = None
     }
 }

@@ -17,5 +17,9 @@ namespace Galdabex.Lansario.Framework.LacbusPcMessage
 
         /// <summary>représente la "SofbusPL"</summary>
         SofbusPL = 3,
+
+        // Noms employés par les appelants
+        Lacbus = LacbusRTU,
+        LacbusPcV2 = LacbusSMS,
     }
 }

@@ -10,5 +10,13 @@ namespace Galdabex.Lansario.Framework.LacbusPcMessage
         SMS = 2,
         SofbusPL = 3,
         SMSText = 4
+        ,
+        // Noms employés par les appelants (même valeur sur le fil)
+        UNDEFINED = LacbusPC, LacbusPc = LacbusPC, SmsSend = LacbusPC,
+        LACBUSR = LacbusRTU, LACBUS_RTU = LacbusRTU, LacbusRtu = LacbusRTU, Rtu = LacbusRTU, B101 = LacbusRTU,
+        NORMAL = LacbusRTU, LacbusRequestSend = LacbusRTU, Lacbus = LacbusRTU, AT30 = LacbusRTU,
+        RtuCurrentValueAnswer = SMS,
+        SOFBUSPL = SofbusPL, CommunicationSofbus_PL = SofbusPL, LacbusInformationAnswer = SofbusPL, Galdabex = SofbusPL, ApplicationUserP13 = SofbusPL,
+        SMSTEXT = SMSText, SmsReceived = SMSText
     }
 }

@@ -591,7 +591,7 @@ namespace Galdabex.Uranus.Application.DeviceCertificate.Infrastructure
                 // product certificate and its chain must already be in this store before the CRL
                 // import.
                 subjectName = CertificateManager.GetNormalizedDistinguishedName((CertificateManager.GetApplicationCertificate(CertificateBank.CurrentUser, commonName).SubjectName.Name));
-                rootName = CertificateManager.GetApplicationCertificateRootAuthorityName(CertificateBank.CurrentUser, CertificateManager.FieldType.SerialNumber, subjectName);
+                rootName = CertificateManager.GetApplicationCertificateRootAuthorityName(CertificateBank.CurrentUser, CertificateManager.FieldType.SubjectName, subjectName);
 
                 if (!CertificateManager.ImportAuthorityRevokedCertificateList(CertificateBank.CurrentUser, fileName, rootName))
                 {
@@ -603,7 +603,7 @@ namespace Galdabex.Uranus.Application.DeviceCertificate.Infrastructure
             if (localMachine)
             {
                 subjectName = CertificateManager.GetNormalizedDistinguishedName((CertificateManager.GetApplicationCertificate(CertificateBank.LocalMachine, commonName).SubjectName.Name));
-                rootName = CertificateManager.GetApplicationCertificateRootAuthorityName(CertificateBank.LocalMachine, CertificateManager.FieldType.SerialNumber, subjectName);
+                rootName = CertificateManager.GetApplicationCertificateRootAuthorityName(CertificateBank.LocalMachine, CertificateManager.FieldType.SubjectName, subjectName);
 
                 if (!CertificateManager.ImportAuthorityRevokedCertificateList(CertificateBank.LocalMachine, fileName, rootName))
                 {

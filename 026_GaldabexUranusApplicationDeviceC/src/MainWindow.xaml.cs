@@ -3,7 +3,6 @@ using System.Threading;
 using System.Windows;
 using FirstFloor.ModernUI.Windows.Controls;
 using Microsoft.Win32;
-using Galdabex.Uranus.Application.DeviceCertificate.Infrastructure.CertificateFacade;
 using Galdabex.Uranus.Application.DeviceCertificate.Shell.Properties;
 using Galdabex.Uranus.Application.DeviceCertificate.Shell.ViewModels;
 using Galdabex.Uranus.Application.DeviceCertificate.Shell.Views;
@@ -41,7 +40,7 @@ namespace Galdabex.Uranus.Application.DeviceCertificate.Shell
 				DefaultExt = defaultExt,
 				InitialDirectory = initialDirectory,
 				FileName = defaultFileName,
-				Title = Resources.CertificateToolWindow_ShowOpenFileDialog_Title
+				Title = Properties.Resources.CertificateToolWindow_ShowOpenFileDialog_Title
 			};
 			bool? flag = openFileDialog.ShowDialog(this);
 			bool flag2 = true;
@@ -65,7 +64,7 @@ namespace Galdabex.Uranus.Application.DeviceCertificate.Shell
 				DefaultExt = defaultExt,
 				InitialDirectory = initialDirectory,
 				FileName = defaultFileName,
-				Title = Resources.CertificateToolWindow_ShowSaveFileDialog_Title
+				Title = Properties.Resources.CertificateToolWindow_ShowSaveFileDialog_Title
 			};
 			bool? flag = saveFileDialog.ShowDialog(this);
 			bool flag2 = true;

@@ -53,7 +53,7 @@ namespace Galdabex.Uranus.Framework.LicenseFactory {
                         }
                     }
 
-                    if (retcode != 0) {
+                    if (retcode != 0 || ramData == 0) {
                         i++;
                     }
                 }
@@ -118,7 +118,7 @@ namespace Galdabex.Uranus.Framework.LicenseFactory {
                     }
                 }
 
-                if (retcode != 0) {
+                if (retcode != 0 || ramData == 0) {
                     i++;
                 }
             }

@@ -73,7 +73,8 @@ namespace Galdabex.Uranus.Framework.Security
         public enum FieldType
         {
             SubjectName,
-            Thumbprint
+            Thumbprint,
+            SerialNumber
         }
 
         /// <summary>
@@ -2240,6 +2241,10 @@ namespace Galdabex.Uranus.Framework.Security
                 else if (outputFieldType == FieldType.Thumbprint)
                 {
                     importedCertificateOutputFieldValue = certificate.Thumbprint;
+                }
+                else if (outputFieldType == FieldType.SerialNumber)
+                {
+                    importedCertificateOutputFieldValue = certificate.SerialNumber;
                 }
             }
 

@@ -85,7 +85,7 @@ namespace Galdabex.Uranus.Framework.Security
         /// CRL date format.
         /// Modeled on http://fr.wikipedia.org/wiki/ANSI_C#Formatage_des_dates.
         /// </summary>
-        private const string DATE_FORMAT = @"MMM dd HH:mm:ss yyyy \G\M\T";
+        private const string DATE_FORMAT = @"MMM d HH:mm:ss yyyy \G\M\T";
 
         /// <summary>
         /// Normalized DN separator.
@@ -1692,10 +1692,9 @@ namespace Galdabex.Uranus.Framework.Security
                         DateTime lastUpdateDateTime;
                         DateTime nextUpdateDateTime;
                         // The dates follow the OpenSSL text form, such as "Mar  1 10:00:00 2030
-                        // GMT". A day padded with a space does not fit "dd", so the parse fails
-                        // and returnValue keeps the result of the CA check.
-                        if (DateTime.TryParseExact(lastUpdate, DATE_FORMAT, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out lastUpdateDateTime) &&
-                            DateTime.TryParseExact(nextUpdate, DATE_FORMAT, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out nextUpdateDateTime))
+                        // GMT": a day padded with a space is read through AllowInnerWhite.
+                        if (DateTime.TryParseExact(lastUpdate, DATE_FORMAT, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AllowInnerWhite, out lastUpdateDateTime) &&
+                            DateTime.TryParseExact(nextUpdate, DATE_FORMAT, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AllowInnerWhite, out nextUpdateDateTime))
                         {
                             lastUpdateDateTime = lastUpdateDateTime.ToUniversalTime();
                             nextUpdateDateTime = nextUpdateDateTime.ToUniversalTime();

@@ -137,9 +137,9 @@ namespace Galdabex.Uranus.Framework.TlsCallback
             {
                 // A plain X509Certificate is wrapped in an X509Certificate2 just for this lookup.
                 // SimpleName returns the subject CN when present and otherwise falls back to
-                // another name. The match ignores case.
+                // another name. The CN must start with the expected prefix ("product."), ignoring case.
                 var certificateCommonName = (x509Certificate2 ?? new X509Certificate2(certificate)).GetNameInfo(X509NameType.SimpleName, false);
-                if (!string.Equals(certificateCommonName, commonName, StringComparison.OrdinalIgnoreCase))
+                if (!certificateCommonName.StartsWith(commonName, StringComparison.OrdinalIgnoreCase))
                 {
                     var customerLog = string.Format("{0}-{1}", Convert.ToInt32(InternalError.BadCommonName), commonName);
                     customLog = string.Format(Resources.TlsCallback_NonCompliantCertificate, ipAddress, certificate.Subject,

@@ -466,7 +466,7 @@ namespace NormeTra.UaBase
 
 					ICertificate certificate = null;
 
-					using (ICertificateStore store = SecurityUtils.CreateStore(CertificateStoreType.Directory, storePath))
+					using (ICertificateStore store = SecurityUtils.CreateStore(CertificateStoreType.Directory, storePath, false))
 					{
 						// PEM output is looked up without its private key. A password-protected
 						// key needs the directory store overload that takes the password; every
@@ -491,12 +491,12 @@ namespace NormeTra.UaBase
 						// again through a new store instance. The caller gets the copy held by the
 						// Windows store, not the one loaded from the temporary folder that is
 						// about to be deleted.
-						using (ICertificateStore store = SecurityUtils.CreateStore("Windows", temporaryDirectory))
+						using (ICertificateStore store = SecurityUtils.CreateStore("Windows", temporaryDirectory, false))
 						{
-							store.Add(certificate, true);
+							store.Add(certificate, true, true);
 						}
 
-						using (ICertificateStore store = SecurityUtils.CreateStore("Windows", temporaryDirectory))
+						using (ICertificateStore store = SecurityUtils.CreateStore("Windows", temporaryDirectory, false))
 						{
 							certificate = store.Find(thumbprint, true);
 						}
@@ -910,7 +910,7 @@ namespace NormeTra.UaBase
 					}
 					#endregion
 
-					using (ICertificateStore store = SecurityUtils.CreateStore(CertificateStoreType.Directory, storePath))
+					using (ICertificateStore store = SecurityUtils.CreateStore(CertificateStoreType.Directory, storePath, false))
 					{
 						ICertificate certificate = store.Find(thumbprint, true);
 

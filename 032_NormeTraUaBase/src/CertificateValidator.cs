@@ -24,7 +24,7 @@ namespace NormeTra.UaBase
         /// When an endpoint is given, its trusted store, issuer store and certificate replace the
         /// application's. The rejected store always comes from the application.
         /// </summary>
-        public CertificateValidator(ApplicationInstance application, EndpointConfiguration endpoint, CertificateCheckSettings settings)
+        public CertificateValidator(ApplicationInstance application, NormeTra.UaSchema.EndpointConfiguration endpoint, CertificateCheckSettings settings)
         {
             if (application == null) { throw new ArgumentNullException("application"); }
             m_settings = settings;

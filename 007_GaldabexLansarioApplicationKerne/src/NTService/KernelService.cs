@@ -20,11 +20,27 @@ namespace Galdabex.Lansario.Application.Kernel.Kernel.NTService
 
         public KernelService(bool LaunchedBySystray, bool LaunchedByWatchdog, bool LaunchedByWatchdogSafeMode)
         {
+            InitializeComponent();
 
+            // Mode given by the command line switch; a start argument read in OnStart overrides it.
+            if (LaunchedBySystray)
+                m_StartMode = EnumWorkerStarMode.Systray;
+            else if (LaunchedByWatchdogSafeMode)
+                m_StartMode = EnumWorkerStarMode.WatchdogSafeMode;
+            else if (LaunchedByWatchdog)
+                m_StartMode = EnumWorkerStarMode.Watchdog;
+
+            WorkerService.Stopping += WorkerService_Stopping;
         }
 
+        private EnumWorkerStarMode m_StartMode = EnumWorkerStarMode.NTService;
+
+        /// <summary>
+        /// The worker stopped itself (licence, configuration): the service stops too.
+        /// </summary>
         private void WorkerService_Stopping(object sender, EventArgs e)
         {
+            Stop();
         }
 
         private WorkerService worker;
@@ -33,11 +49,11 @@ namespace Galdabex.Lansario.Application.Kernel.Kernel.NTService
         {
             try
             {
-                EnumWorkerStarMode mode = EnumWorkerStarMode.NTService;
+                EnumWorkerStarMode mode = m_StartMode;
 
                 // Only the first start argument selects the mode, compared case-insensitively. Any
-                // other value keeps the NTService mode.
-                if (args != null && args.Count() > 0 && args[0] != null && args[0].Length > 1)
+                // other value keeps the mode of the command line.
+                if (args != null && args.Count() > 0 && args[0] != null && args[0].Length > 0)
                 {
                     switch (args[0].ToLower())
                     {
@@ -156,12 +172,14 @@ namespace Galdabex.Lansario.Application.Kernel.Kernel.NTService
     [RunInstaller(true)]
     public class KernelServiceInstaller : System.Configuration.Install.Installer
     {
+        public const string SERVICENAME = " STAKernelNTService";
+
         public KernelServiceInstaller()
         {
             System.ServiceProcess.ServiceProcessInstaller ProcessInstaller = new System.ServiceProcess.ServiceProcessInstaller();
             ProcessInstaller.Account = System.ServiceProcess.ServiceAccount.LocalSystem;
 
-            System.ServiceProcess.ServiceInstaller ServiceInstaller = new ServiceInstaller { StartType = ServiceStartMode.Automatic, ServiceName = " STAKernelNTService", DisplayName = " STAKernelNTService", Description = "GALDABEX LANSARIO Noyau du Serveur OPC-UA" };
+            System.ServiceProcess.ServiceInstaller ServiceInstaller = new ServiceInstaller { StartType = ServiceStartMode.Automatic, ServiceName = SERVICENAME, DisplayName = " STAKernelNTService", Description = "GALDABEX LANSARIO Noyau du Serveur OPC-UA" };
             this.Installers.Add(ServiceInstaller);
             this.Installers.Add(ProcessInstaller);
 

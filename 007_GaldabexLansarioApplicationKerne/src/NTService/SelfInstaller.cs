@@ -1,3 +1,4 @@
+extern alias scm;
 using System;
 using System.Configuration.Install;
 using System.Linq;
@@ -20,7 +21,9 @@ namespace Galdabex.Lansario.Application.Kernel.Kernel.NTService
             {
                 // Any failure is swallowed, and only the return value reports it. Main ignores
                 // that value.
-                ManagedInstallerClass.InstallHelper(new[] { _exePath });
+                // Mono's ManagedInstallerClass throws NotImplementedException: the service is
+                // registered with the SCM stand-in (stubs/ServiceController) instead.
+                scm::System.ServiceProcess.ServiceRegistry.Register(KernelServiceInstaller.SERVICENAME, _exePath);
             }
             catch (Exception)
             {
@@ -34,7 +37,7 @@ namespace Galdabex.Lansario.Application.Kernel.Kernel.NTService
         {
             try
             {
-                ManagedInstallerClass.InstallHelper(new[] { "/u", _exePath });
+                scm::System.ServiceProcess.ServiceRegistry.Unregister(KernelServiceInstaller.SERVICENAME);
             }
             catch (Exception)
             {

@@ -105,11 +105,11 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
 
 
         /// <summary>
-        /// Station properties are stored with IdChannel 0.
+        /// Station properties are stored with IdChannel 0, under the name of their node.
         /// </summary>
         public static CurrentState GetSavedContextForProperties(string p_StationName, string p_PropertyName)
         {
-            return GetSavedContext(p_StationName, 0, p_PropertyName, false, false);
+            return GetSavedContext(p_StationName, 0, EquipmentPropertyNodes.NodeName(p_PropertyName), false, false);
         }
 
 

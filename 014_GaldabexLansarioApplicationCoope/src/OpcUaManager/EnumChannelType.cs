@@ -7,6 +7,9 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
 	public enum EnumChannelType
 	{
 		Numeric = 0,
-		Logic = 1
+		Logic = 1,
+		// names the core gives the channels it reads from a station file: telesignal (logic), meter (numeric)
+		TS = Logic,
+		METER = Numeric
 	};
 }

@@ -736,7 +736,7 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
         {
             if (nm is GaldabexUANodeManager)
             {
-                (nm as GaldabexUANodeManager).PushPropertyValue(p_EquipmentName, p_Adress, p_Property.ToString(), p_NewValue, p_TimeStamp, p_SN);
+                (nm as GaldabexUANodeManager).PushPropertyValue(p_EquipmentName, p_Adress, EquipmentPropertyNodes.NodeName(p_Property.ToString()), p_NewValue, p_TimeStamp, p_SN);
             }
         }
 

@@ -690,9 +690,9 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
                         if (property != null)
                         {
                             val = property.GetValue(p_Equipment);
-                            // When a property exists but returns null, val.ToString() throws here;
-                            // the same applies to the UInt64 and String conversions below.
-                            LogHandler.Write(0, LOGID, name + " " + nodeRef.DisplayName.Text.Replace("/", "_") + " " + val.ToString(), "DebugFile", SeverityLevel.Debug);
+                            // A property that returns null (no address or serial number yet) is
+                            // logged and served as an empty value.
+                            LogHandler.Write(0, LOGID, name + " " + nodeRef.DisplayName.Text.Replace("/", "_") + " " + Convert.ToString(val), "DebugFile", SeverityLevel.Debug);
                         }
                         else
                         {
@@ -709,7 +709,7 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
                         }
                         else if ((uint)nodeRef.DataType.Identifier == (uint)BuiltInType.UInt64)
                         {
-                            myDatasource = new UInt64DataSource(UInt64.Parse(val.ToString()))
+                            myDatasource = new UInt64DataSource(UInt64.TryParse(Convert.ToString(val), out ulong serialNumber) ? serialNumber : 0UL)
                             {
                                 TypeInfo = new TypeInfo(nodeRef.DataType, nodeRef.ValueRank, Server.TypeManager)
                             };
@@ -730,7 +730,7 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
                         }
                         else if ((uint)nodeRef.DataType.Identifier == (uint)BuiltInType.String)
                         {
-                            myDatasource = new StringDataSource(val.ToString())
+                            myDatasource = new StringDataSource(Convert.ToString(val))
                             {
                                 TypeInfo = new TypeInfo(nodeRef.DataType, nodeRef.ValueRank, Server.TypeManager)
                             };
@@ -819,7 +819,7 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
                 {
                     val = property.GetValue(p_Equipment);
 
-                    LogHandler.Write(0, LOGID, (variableNode.DisplayName.Text.Replace("/", "_")) + " " + val.ToString(), "DebugFile", SeverityLevel.Debug);
+                    LogHandler.Write(0, LOGID, (variableNode.DisplayName.Text.Replace("/", "_")) + " " + Convert.ToString(val), "DebugFile", SeverityLevel.Debug);
                 }
                 else
                 {
@@ -837,7 +837,7 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
                 }
                 else if ((uint)variableNode.DataType.Identifier == (uint)BuiltInType.UInt64)
                 {
-                    myDatasource = new UInt64DataSource(UInt64.Parse(val.ToString()))
+                    myDatasource = new UInt64DataSource(UInt64.TryParse(Convert.ToString(val), out ulong serialNumber) ? serialNumber : 0UL)
                     {
                         TypeInfo = new TypeInfo(variableNode.DataType, variableNode.ValueRank, Server.TypeManager)
                     };
@@ -858,7 +858,7 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
                 }
                 else if ((uint)variableNode.DataType.Identifier == (uint)BuiltInType.String)
                 {
-                    myDatasource = new StringDataSource(val.ToString())
+                    myDatasource = new StringDataSource(Convert.ToString(val))
                     {
                         TypeInfo = new TypeInfo(variableNode.DataType, variableNode.ValueRank, Server.TypeManager)
                     };

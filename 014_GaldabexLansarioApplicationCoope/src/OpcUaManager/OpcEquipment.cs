@@ -128,7 +128,7 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
         }
         public void SetValue(ValueDataSource Source, Variant value, DateTime SourceTimeStamp)
         {            
-            Source.Write(value, StatusCode.Good, SourceTimeStamp);
+            Source.Write(value, StatusCodes.Good, SourceTimeStamp);
         }
         public void SetValue(string ValueName, Variant value, DateTime SourceTimeStamp)
         {
@@ -136,7 +136,7 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
             // source is written.
             if (Properties.Any(p => p.NodeName == ValueName))
             {
-                Properties.First(p => p.NodeName == ValueName).Write(value, StatusCode.Good, SourceTimeStamp);
+                Properties.First(p => p.NodeName == ValueName).Write(value, StatusCodes.Good, SourceTimeStamp);
             }
         }
         //adresse de l'appareil sur le réseau:

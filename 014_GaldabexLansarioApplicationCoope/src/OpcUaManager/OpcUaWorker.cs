@@ -1,7 +1,6 @@
 using System.Threading;
 using NormeTra.UaBase;
 using Galdabex.Lansario.Framework.Logger;
-using Galdabex.Lansario.Framework.Signaling;
 using System.Collections.Generic;
 using Galdabex.Lansario.Framework.Common.Queue;
 using NormeTra.UaServer;
@@ -13,7 +12,6 @@ using System.Configuration;
 using System.Xml.Linq;
 using System;
 using System.Net;
-using STFCommon;
 using IdentityToken = NormeTra.UaBase.IdentityToken;
 
 namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
@@ -258,6 +256,8 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
                 ApplicationLicenseManager.AddProcessLicenses(null, "License.lic");
                 m_application = new ApplicationInstance();
                 m_ServerManager = new GaldabexServerManager(p_Clients, p_EndPoints, p_CfgError, p_HistoDelay, p_IndentifyBySerialNumber, saveContextDelay, maxClientConnection, p_Redundancy, maxSessionTimeout, p_CfgReceived);
+                m_ServerManager.ServerStarted += Server_ServerStarted;
+                m_ServerManager.ServerStopped += Server_ServerStopped;
                 m_ServerManager.ConnexionAsked += OpcUaWorker_ConnexionAsked;
                 m_ServerManager.ExploitationParametersAsked += OpcUaWorker_ExploitationParametersAsked;
                 m_ServerManager.OrderAsked += OpcUaWorker_OrderAsked;
@@ -486,9 +486,9 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
             m_ServerManager.CertificateActivated = existCertificate;
 
             var uaNodeManagementServerExeName = AppDomain.CurrentDomain.FriendlyName + ".config";
-            var folderUaNodeManagementServerExe = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\";
+            var folderUaNodeManagementServerExe = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             ExeConfigurationFileMap map = new ExeConfigurationFileMap();
-            map.ExeConfigFilename = folderUaNodeManagementServerExe + uaNodeManagementServerExeName;
+            map.ExeConfigFilename = Path.Combine(folderUaNodeManagementServerExe, uaNodeManagementServerExeName);
             XDocument config = XDocument.Load(map.ExeConfigFilename);
 
             

@@ -80,6 +80,14 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
         }
 
         /// <summary>
+        /// True for a boxed integer or floating-point number.
+        /// </summary>
+        protected static bool IsNumber(object value)
+        {
+            return value != null && Type.GetTypeCode(value.GetType()) >= TypeCode.SByte && Type.GetTypeCode(value.GetType()) <= TypeCode.Decimal;
+        }
+
+        /// <summary>
         /// Read data from the data source object.
         /// </summary>
         /// <returns>the DataValue.</returns>
@@ -548,9 +556,9 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
                 Status = StatusCodes.BadNoDataAvailable;
                 this.ServerTimestamp = new DateTime(2000, 1, 1, 0, 0, 0);
             }
-            // Only a boxed double is accepted. A boxed int or float does not match, so the value
-            // and status stay unchanged and only the source timestamp moves.
-            double? val = NewValue as double?;
+            // Any boxed number is accepted (a station may give an int or a float); other types
+            // leave the value and status unchanged and only the source timestamp moves.
+            double? val = IsNumber(NewValue) ? Convert.ToDouble(NewValue) : (double?)null;
             if (val.HasValue)
             {
                 InternalValue = val.Value;
@@ -663,9 +671,9 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
                 this.SourceTimestamp = TimeStamp;
                 this.ServerTimestamp = new DateTime(2000, 1, 1, 0, 0, 0);
             }
-            // Only a boxed bool is accepted. Any other type leaves the value, status and
-            // timestamps untouched.
-            bool? val = NewValue as bool?;
+            // A boxed bool, or a number (0 is false), is accepted. Any other type leaves the
+            // value, status and timestamps untouched.
+            bool? val = IsNumber(NewValue) ? Convert.ToBoolean(NewValue) : NewValue as bool?;
             if (val.HasValue)
             {
                 InternalValue = val.Value;

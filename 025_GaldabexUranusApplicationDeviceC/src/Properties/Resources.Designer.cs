@@ -229,7 +229,7 @@ namespace Galdabex.Uranus.Application.DeviceCertificate.Infrastructure.Propertie
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Import:.
+        ///   Looks up a localized string similar to Import: {0}.
         /// </summary>
         internal static string CertificateToolWindow_Label_Content_Import {
             get {

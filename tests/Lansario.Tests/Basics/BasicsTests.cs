@@ -56,11 +56,13 @@ namespace Lansario.Tests.Basics
         }
 
         [Fact]
-        public void Environment_falls_back_to_defaults_without_a_section()
+        public void Environment_reads_its_section_with_defaults_for_missing_keys()
         {
-            Assert.Equal("FENVITOR Galdabex", UranusEnvironment.GetCompany());
-            Assert.Equal("fr", UranusEnvironment.GetLanguage());
-            Assert.Equal(Path.Combine(System.Environment.CurrentDirectory, "fr"), UranusEnvironment.GetLanguageResourcesFolder());
+            // The test process's App.config sets company, product and language, but no copyright.
+            Assert.Equal("Lansario.Tests", UranusEnvironment.GetCompany());
+            Assert.Equal("en", UranusEnvironment.GetLanguage());
+            Assert.StartsWith("Copyright (C) FENVITOR", UranusEnvironment.GetCopyright());
+            Assert.Equal(System.Environment.CurrentDirectory, UranusEnvironment.GetLanguageResourcesFolder());
         }
     }
 }

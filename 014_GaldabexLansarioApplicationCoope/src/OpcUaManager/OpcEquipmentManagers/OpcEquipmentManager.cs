@@ -296,7 +296,7 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager.OpcEquipmentManag
 							{
 								// After a removal j is stepped back, so the item shifted into slot
 								// j is checked next.
-								if (i.MonitoredItems[j].SessionId.Contains(sSessionId))
+								if (i.MonitoredItems[j].SessionId == sSessionId)
 								{
 									DataSourceMonitoredItem[] tmp_mi = null;
 									// When the last item is removed the array becomes null rather

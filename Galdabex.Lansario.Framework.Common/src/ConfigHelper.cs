@@ -2,7 +2,7 @@ using System.Configuration;
 using System.Collections;
 using System.Globalization;
 
-namespace Galdabex.Uranus.Framework.LicenseFactory
+namespace Galdabex.Lansario.Framework.Common
 {
     public static class ConfigHelper
     {

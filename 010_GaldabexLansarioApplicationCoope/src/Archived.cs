@@ -1,0 +1,43 @@
+using System;
+using Galdabex.Lansario.Framework.Common.Interfaces;
+
+namespace Galdabex.Lansario.Application.Cooperate.BusinessObjects
+{
+    /// <summary>
+    /// A time-stamped (archived) value received from a station.
+    /// </summary>
+    [Serializable]
+    public abstract class Archived : IMessage
+    {
+        protected Archived()
+        {
+        }
+
+        public DateTime Date { get; set; }
+
+        public DateTime UtcDate
+        {
+            get { return Date.ToUniversalTime(); }
+        }
+
+        #region IMessage Members
+
+        public bool UpdateWithDiff(IMessage compared, IMessage updated)
+        {
+            throw new NotSupportedException();
+        }
+
+        public object CloneExploitation()
+        {
+            throw new NotSupportedException();
+        }
+
+        public int Identifier
+        {
+            get { throw new NotSupportedException(); }
+            set { throw new NotSupportedException(); }
+        }
+
+        #endregion
+    }
+}

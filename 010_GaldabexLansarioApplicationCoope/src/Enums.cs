@@ -1,0 +1,152 @@
+namespace Galdabex.Lansario.Application.Cooperate.BusinessObjects
+{
+    #region Information
+
+    /// <summary>
+    /// Category of an information. Acquired and METER name the same category: the kernel creates
+    /// the equipment informations as METER and the communication manager forwards the OPC writes
+    /// of Acquired informations.
+    /// </summary>
+    public enum Category
+    {
+        Unknown = 0,
+        Acquired = 1,
+        METER = Acquired,
+        Calculated = 2,
+        Diagnostic = 3,
+        Trigger = 4,
+        System = 5,
+        Internal = 6,
+        Information = 7,
+        Descriptive = 8,
+        ApplicationParameter = 9,
+        LU = 10,
+        TC = 11,
+        TS = 12,
+        RtuConnection = 13
+    }
+
+    /// <summary>
+    /// Direction of a transmission information. ToPLI, ClientToServer and Output are the values
+    /// written towards the station; Acquisition, UP and ServerToClient the values read from it.
+    /// </summary>
+    public enum TransferDirection
+    {
+        Acquisition = 0,
+        UP = Acquisition,
+        ServerToClient = Acquisition,
+        Output = 1,
+        ToPLI = Output,
+        ClientToServer = Output,
+        Request = 2,
+        BOTH = 3
+    }
+
+    /// <summary>
+    /// Routing state of an information or an exploitation parameter. ToBeSend (set by the kernel
+    /// on an OPC write), Received and Idle (awaited by the communication manager) are one state;
+    /// so are Success/Accepted (state after loading) and Acquired/Updated (state after a reception).
+    /// </summary>
+    public enum RoutingState
+    {
+        Success = 0,
+        Accepted = Success,
+        Acquired = 1,
+        Updated = Acquired,
+        ToBeSend = 2,
+        Received = ToBeSend,
+        Idle = ToBeSend,
+        WaitingForTransmission = 3,
+        ToSend = 4,
+        Sent = 5,
+        Waiting = 6,
+        Routing = 7,
+        Routed = 8,
+        Forbidden = 9
+    }
+
+    public enum ConversionType
+    {
+        None = 0,
+        Affine = 1,
+        Durostur = 2
+    }
+
+    public enum TransmissionType
+    {
+        Undef = 0,
+        TS, TC, TM, TL, TR,
+        Common, Attr, Detr,
+        BalanceAverageTM, BalanceIndexTL, BalanceMaxTM, BalanceMinTM,
+        BalanceTLSlice1, BalanceTLSlice2, BalanceTLSlice3, BalanceTS, BalanceTSDurationOnHigh,
+        AlarmEvent, ArchiveEvent, ComebackEvent, CurrentStateEvent, DisturbanceEvent,
+        EndOfDisturbanceEvent, EndOfTechnicalDefault, FallEvent, FloatingAlarmEvent,
+        FloatingDisturbanceEvent, InformationalEvent, ResetEvent
+    }
+
+    /// <summary>
+    /// Function of a diagnostic information. MainPlSupport and SecondaryPlSupport are the names the
+    /// communication manager uses for the support diagnostics.
+    /// </summary>
+    public enum DiagnosticFunction
+    {
+        Unknown = 0,
+        BatteryDiag,
+        PLICommunicationStateDiag,
+        MainPLSupportDiag,
+        MainPlSupport = MainPLSupportDiag,
+        SecondaryPLSupportDiag,
+        SecondaryPlSupport = SecondaryPLSupportDiag,
+        FrontEndDiagnostic,
+        NSD,
+        CommunicationFault,
+        Communication_State,
+        EquipmentFault,
+        IPFault,
+        IP_Alarm,
+        Local_IP_Alarm,
+        PrimaryLinkFault,
+        SecondaryLinkFault,
+        Time_Lock_Time
+    }
+
+    #endregion
+
+    #region Station
+
+    public enum Protocol
+    {
+        NA = 0,
+        PL,
+        IECTK,
+        Lacbus,
+        Galdabex,
+        Smart,
+        AT30,
+        ApplicationUserP13,
+        ProductionP13
+    }
+
+    public enum SupportKind
+    {
+        Ethernet = 0,
+        RTC
+    }
+
+    public enum RackSlots
+    {
+        Slot0 = 0
+    }
+
+    public enum BatteryKind
+    {
+    }
+
+    public enum ParamExploitationCategory
+    {
+        Period = 0,
+        StationParameter = 1
+    }
+
+    #endregion
+}

@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.ServiceModel;
+using System.Threading;
+using Galdabex.Lansario.Application.WatchDog.WatchDog.Business;
+using Lansario.Stubs.Stations;
+using Lansario.Tests.OpcUa;
+using Xunit;
+
+namespace Lansario.Tests.Kernel
+{
+    /// <summary>
+    /// The kernel glue behind the licence check (KernelGlueHost), in a program folder named like the NT service: the
+    /// sample configuration (013) with the stand-in RTU on loopback, its equipment files, and an OPC client.
+    /// </summary>
+    [Collection("Stand-in stations")]
+    public class KernelGlueTests : IDisposable
+    {
+        static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+        readonly string m_Folder = Path.Combine(Path.GetTempPath(), "kernelglue-" + Guid.NewGuid().ToString("N"));
+        readonly string m_Record;
+        readonly Rtu m_Rtu;
+        readonly int m_OpcPort = FreePort();
+        readonly WatchdogCalls m_Calls = new WatchdogCalls();
+        readonly ServiceHost m_Watchdog;
+        AppDomain m_Domain;
+
+        [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
+        class WatchdogCalls : IServerStateService
+        {
+            public readonly List<string> Calls = new List<string>();
+            void Add(string call) { lock (Calls) Calls.Add(call); }
+            public void SetState(bool Active) { Add("SetState " + Active); }
+            public void IAmAlive() { Add("IAmAlive"); }
+            public void SetParameters(int WatchdogDelay, int WatchdogNbLost) { Add("SetParameters " + WatchdogDelay + " " + WatchdogNbLost); }
+            public void StopMe() { Add("StopMe"); }
+            public string[] Get() { lock (Calls) return Calls.ToArray(); }
+        }
+        KernelGlueHost m_Host;
+
+        static int FreePort()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        public KernelGlueTests()
+        {
+            string bin = AppDomain.CurrentDomain.BaseDirectory;
+            Directory.CreateDirectory(Path.Combine(m_Folder, "Configuration"));
+            Directory.CreateDirectory(Path.Combine(m_Folder, "Equipments"));
+            foreach (string file in Directory.GetFiles(bin, "*.dll").Concat(Directory.GetFiles(bin, "softwareOptions.config")))
+                File.Copy(file, Path.Combine(m_Folder, Path.GetFileName(file)));
+            foreach (string csv in Directory.GetFiles(Path.Combine(bin, "Kernel", "Data"), "*.csv"))
+                File.Copy(csv, Path.Combine(m_Folder, "Equipments", Path.GetFileName(csv)));
+
+            m_Record = Path.Combine(m_Folder, "rtu-record.txt");
+            m_Rtu = new Rtu(Path.Combine(Root, "stubs", "Stations", "Data", "rtu-sample.txt"), m_Record);
+            m_Rtu.Start(0);
+            File.WriteAllText(Path.Combine(m_Folder, "Configuration", "GaldabexOPCUAServer.xml"),
+                File.ReadAllText(Path.Combine(Root, "013_GaldabexLansarioApplicationCoope", "Configuration", "GaldabexOPCUAServer.xml"))
+                    .Replace("127.0.0.1:15503", "127.0.0.1:" + m_Rtu.Port).Replace(">15502<", ">" + FreePort() + "<")
+                    // no certificate here for the secured listener
+                    .Replace("<PortNumberSecure>", "<Certificate></Certificate><WatchdogLifeDelay>1</WatchdogLifeDelay><PortNumberSecure>"));
+            // the watchdog's contract (009), recording the kernel's heartbeat calls
+            int watchdogPort = FreePort();
+            m_Watchdog = new ServiceHost(m_Calls, new Uri("http://localhost:" + watchdogPort + "/Galdabex.Lansario.Application.WatchDog.WatchDog.Business.ServerStateService"));
+            m_Watchdog.AddServiceEndpoint(typeof(IServerStateService), new BasicHttpBinding(), "");
+            m_Watchdog.Open();
+            string config = Path.Combine(m_Folder, "STAKernelNTService.exe.config");
+            File.WriteAllText(config, File.ReadAllText(Path.Combine(Root, "007_GaldabexLansarioApplicationKerne", "App.config"))
+                .Replace("127.0.0.1:48040", "127.0.0.1:" + m_OpcPort).Replace("localhost:8733/", "localhost:" + watchdogPort + "/").Replace("%CommonApplicationData%\\Galdabex\\Lansario", m_Folder));
+
+            m_Domain = AppDomain.CreateDomain("STAKernelNTService.exe", null, new AppDomainSetup { ApplicationBase = m_Folder, ConfigurationFile = config });
+            m_Host = (KernelGlueHost)m_Domain.CreateInstanceAndUnwrap(typeof(KernelGlueHost).Assembly.FullName, typeof(KernelGlueHost).FullName);
+        }
+
+        public void Dispose()
+        {
+            try { m_Host.Stop(); } catch (Exception) { }
+            AppDomain.Unload(m_Domain);
+            m_Watchdog.Close();
+            try { Directory.Delete(m_Folder, true); } catch (Exception) { }
+            m_Rtu.Stop();
+        }
+
+        string Record()
+        {
+            return File.Exists(m_Record) ? File.ReadAllText(m_Record) : string.Empty;
+        }
+
+        [Fact]
+        public void Equipment_CalledFromOpc_ValuesAndSetpointFlow()
+        {
+            Assert.Equal("Started", m_Host.Start());
+            using (UaLineClient client = new UaLineClient(m_OpcPort))
+            {
+                Assert.StartsWith("OK", client.Send("LOGIN ANONYMOUS"));
+                // the equipment and its channels (file RTU1_1.csv) appear
+                string nodes = client.Send("BROWSE ns=2;s=RTU1");
+                Assert.True(nodes.Contains("ns=2;s=RTU1.NI_0001="), nodes);
+                Assert.True(nodes.Contains("ns=2;s=RTU1.NO_0003="), nodes);
+                Assert.StartsWith("OK", client.Send("SUBSCRIBE ns=2;s=RTU1.NI_0001.Value"));
+                client.NextData();
+
+                // a call asked by the client: the kernel calls the RTU, its current value (21.5) reaches the client
+                Assert.Equal("OK", client.Send("WRITE ns=2;s=RTU1.Connection.AskedPrimary true"));
+                string data = client.NextData();
+                for (int i = 0; i < 5 && !data.EndsWith(" 21.5"); i++)
+                    data = client.NextData();
+                Assert.Equal("Good 21.5", data);
+
+                // a setpoint written by the client reaches the RTU (UI C)
+                Assert.Equal("OK", client.Send("WRITE ns=2;s=RTU1.NO_0003.Value 12.5"));
+                for (int i = 0; i < 100 && !Record().Contains("UI C, setpoints"); i++)
+                    Thread.Sleep(200);
+                Assert.Contains("UI C, setpoints", Record());
+            }
+
+            // heartbeat to the watchdog: parameters and activation at start, IAmAlive every second, deactivation at stop
+            Assert.Equal(new[] { "SetParameters 1 3", "SetState True" }, m_Calls.Get().Take(2));
+            for (int i = 0; i < 50 && !m_Calls.Get().Contains("IAmAlive"); i++)
+                Thread.Sleep(100);
+            Assert.Contains("IAmAlive", m_Calls.Get());
+            m_Host.Stop();
+            Assert.Equal("SetState False", m_Calls.Get().Last());
+        }
+    }
+}

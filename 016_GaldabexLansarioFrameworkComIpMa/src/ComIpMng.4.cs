@@ -997,7 +997,7 @@ namespace Galdabex.Lansario.Framework.ComIpManager
 													#endregion
 													#region Read control table
 
-													if (!Trytoresend && !m_StopDmd && (uiARecevied != null) && !mbValueReadError)
+													if (!Trytoresend && !m_StopDmd && !mbValueReadError)
 													{
 														try
 														{
@@ -1115,7 +1115,7 @@ namespace Galdabex.Lansario.Framework.ComIpManager
 													}
 													#region Read control table
 
-													if (!Trytoresend && !m_StopDmd && (uiARecevied != null) && !mbValueReadError)
+													if (!Trytoresend && !m_StopDmd && !mbValueReadError)
 													{
 														try
 														{

@@ -155,6 +155,28 @@ namespace Lansario.Tests.ComIp
     
 
         [Fact]
+        public void Interrogation_goes_on_past_an_area_that_fails_to_decode()
+        {
+            // The P area holds a UI of unknown type 'Z': the control table must be read again. Without that, the
+            // area is read again; the stand-in has cleared it, refuses the read and the call fails.
+            string data = Path.GetTempFileName();
+            File.WriteAllText(data, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ComIp", "Data", "rtu.txt"))
+                .Replace("0051000C50000000", "0051000C5A000000"));
+            var rtu = new Rtu(data, m_Record);
+            rtu.Start(0);
+            try
+            {
+                Assert.False(Interrogate(Station(rtu.Port, 123456), true).Key);
+                Assert.Contains((int)'K', ReceivedUis());
+            }
+            finally
+            {
+                rtu.Stop();
+                File.Delete(data);
+            }
+        }
+
+        [Fact]
         public void Challenge_authentication_writes_the_answer_before_reading()
         {
             string data = Path.GetTempFileName();

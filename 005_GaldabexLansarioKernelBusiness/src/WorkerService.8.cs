@@ -127,7 +127,7 @@ namespace Galdabex.Lansario.Kernel.Business
                             Label = equipementEos.Name,
                             NumberInNetwork = 1,
                             IsNewPL = false,
-                            Protocol = Protocol.Lacbus, // PL stations speak LACBUS-RTU (the name the communication manager maps)
+                            Protocol = Protocol.PL,
                             SiteNumber = OpcNoSite,
                             SerialNumber = ulong.Parse(equipementEos.SerialNumber),
                             ReadConfiguration = false,

@@ -60,7 +60,7 @@ namespace Galdabex.Lansario.Kernel.Business
             var newConfigInfo = new LogicalInformation()
             {
                 Category = Category.RtuConnection,
-                Label = Information.NEWCONFIGINFORMATIONLABEL,
+                Label = EnumEquipmentProperty.Connection_ConfigurationDate.ToString(), // nom cherché par SetNewConfigFlag (012)
                 Value = false,
                 Archiving = false,
                 ParentStation = stationBO

@@ -27,17 +27,18 @@ namespace Galdabex.Lansario.Application.Cooperate.BusinessObjects
     }
 
     /// <summary>
-    /// Direction of a transmission information. ToPLI, ClientToServer and Output are the values
-    /// written towards the station; Acquisition, UP and ServerToClient the values read from it.
+    /// Direction of a transmission information. ToPLI, ServerToClient and Output are the values
+    /// written towards the station; Acquisition, UP and ClientToServer the values read from it
+    /// (the equipment CSV written by the communication manager marks inputs true, read as ClientToServer).
     /// </summary>
     public enum TransferDirection
     {
         Acquisition = 0,
         UP = Acquisition,
-        ServerToClient = Acquisition,
+        ClientToServer = Acquisition,
         Output = 1,
         ToPLI = Output,
-        ClientToServer = Output,
+        ServerToClient = Output,
         Request = 2,
         BOTH = 3
     }
@@ -117,9 +118,10 @@ namespace Galdabex.Lansario.Application.Cooperate.BusinessObjects
     public enum Protocol
     {
         NA = 0,
-        PL,
         IECTK,
         Lacbus,
+        // the kernel's name for its LACBUS stations
+        PL = Lacbus,
         Galdabex,
         Smart,
         AT30,

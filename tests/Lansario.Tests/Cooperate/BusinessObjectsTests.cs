@@ -11,7 +11,7 @@ namespace Lansario.Tests.Cooperate
         {
             // As the kernel builds an equipment output from its CSV line.
             var info = new NumericInformation { Category = Category.METER, NumberInStation = 5, IsPLLocked = PLLockState.Unlocked, ParentStation = station };
-            info.ExtendedInformation = new TransmissionInformation { Information = info, TransferNumber = 5, TransferDirection = TransferDirection.ClientToServer, RoutingState = RoutingState.Success };
+            info.ExtendedInformation = new TransmissionInformation { Information = info, TransferNumber = 5, TransferDirection = TransferDirection.ServerToClient, RoutingState = RoutingState.Success };
             station.AddNumericInformations(info);
             return info;
         }

@@ -54,7 +54,7 @@ namespace Lansario.Tests.Cooperate
             };
             m_Temperature.ExtendedInformation = new TransmissionInformation
             {
-                Information = m_Temperature, TransferNumber = 1, TransferDirection = TransferDirection.ServerToClient,
+                Information = m_Temperature, TransferNumber = 1, TransferDirection = TransferDirection.ClientToServer,
                 TransmissionType = TransmissionType.Common, RoutingState = RoutingState.Success,
             };
             station.AddNumericInformations(m_Temperature);
@@ -90,7 +90,7 @@ namespace Lansario.Tests.Cooperate
             };
             m_LoggerValue.ExtendedInformation = new TransmissionInformation
             {
-                Information = m_LoggerValue, TransferNumber = 1, TransferDirection = TransferDirection.ServerToClient,
+                Information = m_LoggerValue, TransferNumber = 1, TransferDirection = TransferDirection.ClientToServer,
                 TransmissionType = TransmissionType.Common, RoutingState = RoutingState.Success,
             };
             logger.AddNumericInformations(m_LoggerValue);

@@ -103,6 +103,12 @@ namespace Lansario.Tests.Kernel
             return "Started";
         }
 
+        // the flag 005 gives a station with no configuration file, which 012 raises once it has written one
+        public bool NewConfigurationFlag(string label)
+        {
+            return ((List<Station>)Get("m_stationList")).First(x => x.Label == label).LogicalInformations.First(x => x.Category == Category.RtuConnection).Value;
+        }
+
         public void Stop()
         {
             m_Worker.Stop(EnumWorkerStopMode.Exit);

@@ -132,5 +132,22 @@ namespace Lansario.Tests.Kernel
             m_Host.Stop();
             Assert.Equal("SetState False", m_Calls.Get().Last());
         }
+
+        [Fact]
+        public void Configuration_read_from_Opc_for_an_equipment_without_file_raises_its_new_configuration_flag()
+        {
+            File.Delete(Path.Combine(m_Folder, "Equipments", "RTU1_1.csv"));
+            Assert.Equal("Started", m_Host.Start());
+            Assert.False(m_Host.NewConfigurationFlag("RTU1"));
+            using (UaLineClient client = new UaLineClient(m_OpcPort))
+            {
+                Assert.StartsWith("OK", client.Send("LOGIN ANONYMOUS"));
+                Assert.Equal("OK", client.Send("WRITE ns=2;s=RTU1.Connection.ConfigurationRead true"));
+                for (int i = 0; i < 100 && !m_Host.NewConfigurationFlag("RTU1"); i++)
+                    Thread.Sleep(100);
+            }
+            Assert.True(m_Host.NewConfigurationFlag("RTU1"));
+            Assert.True(File.Exists(Path.Combine(m_Folder, "Equipments", "RTU1_1.csv")));
+        }
     }
 }

@@ -19,25 +19,5 @@ namespace Galdabex.Lansario.Application.Cooperate.BusinessObjects
         {
             get { return Date.ToUniversalTime(); }
         }
-
-        #region IMessage Members
-
-        public bool UpdateWithDiff(IMessage compared, IMessage updated)
-        {
-            throw new NotSupportedException();
-        }
-
-        public object CloneExploitation()
-        {
-            throw new NotSupportedException();
-        }
-
-        public int Identifier
-        {
-            get { throw new NotSupportedException(); }
-            set { throw new NotSupportedException(); }
-        }
-
-        #endregion
     }
 }

@@ -160,67 +160,7 @@ namespace Galdabex.Lansario.Application.Cooperate.BusinessObjects
 
         public override Station GetMainStation()
         {
-            Station main = null;
-            Station default_ = this.ParentStation;
-            // Calculated and Internal categories look first for a network station.
-            if (Category == Category.Calculated || Category == Category.Internal)
-            {
-                //Cas ou il y a plusieurs stations, les catégories internes sont typiquement rattachées à une Station réseau
-                //                                            calculées sont sur une Station Réseau ou Station de diagnostic
-                main = Stations.OfType<NetworkStation>().FirstOrDefault();
-            }
-            else if (Category == Category.Trigger)
-            {
-                //Les déclenchements sont sur une GS et les périodiques sont sur la GS.
-                main = Stations.OfType<GlobalStation>().FirstOrDefault();
-            }
-            else if (Category == Category.Diagnostic)
-            {
-                // A Diagnostic without a Diagnostic extended information looks for no typed
-                // station and falls back below.
-                Diagnostic info = this.ExtendedInformation as Diagnostic;
-                if (info != null)
-                {
-                    // These diagnostics belong to the PL station; every other diagnostic goes to
-                    // the global station.
-                    if (info.Function == DiagnosticFunction.BatteryDiag
-                        || info.Function == DiagnosticFunction.Unknown
-                        || info.Function == DiagnosticFunction.PLICommunicationStateDiag
-                        || info.Function == DiagnosticFunction.MainPLSupportDiag
-                        || info.Function == DiagnosticFunction.SecondaryPLSupportDiag)
-                    {
-                        main = Stations.OfType<PLStation>().FirstOrDefault();
-                    }
-                    else
-                    {
-                        main = Stations.OfType<GlobalStation>().FirstOrDefault();
-                    }
-                }
-            }
-            else
-            {
-                main = Stations.OfType<PLStation>().FirstOrDefault();
-            }
-
-            // When no station of the preferred type is linked, the first linked station is used,
-            // and after that ParentStation.
-            if (main == null)
-            {
-                main = Stations.FirstOrDefault();
-            }
-
-            if (main == null && default_ == null)
-            {
-                return null;
-            }
-            else
-            {
-                if (main != null)
-                {
-                    default_ = main;
-                }
-                return default_;
-            }
+            return GetMainStation(Stations);
         }
 
         [SelfValidation]

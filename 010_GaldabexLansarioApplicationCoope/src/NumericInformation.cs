@@ -111,50 +111,9 @@ namespace Galdabex.Lansario.Application.Cooperate.BusinessObjects
 
         #endregion
 
-        /// <summary>
-        /// Same rule as LogicalInformation: the station of the type the category calls for, else
-        /// the first linked station, else ParentStation.
-        /// </summary>
         public override Station GetMainStation()
         {
-            Station main = null;
-            if (Category == Category.Calculated || Category == Category.Internal)
-            {
-                main = Stations.OfType<NetworkStation>().FirstOrDefault();
-            }
-            else if (Category == Category.Trigger)
-            {
-                main = Stations.OfType<GlobalStation>().FirstOrDefault();
-            }
-            else if (Category == Category.Diagnostic)
-            {
-                Diagnostic info = this.ExtendedInformation as Diagnostic;
-                if (info != null)
-                {
-                    if (info.Function == DiagnosticFunction.BatteryDiag
-                        || info.Function == DiagnosticFunction.Unknown
-                        || info.Function == DiagnosticFunction.PLICommunicationStateDiag
-                        || info.Function == DiagnosticFunction.MainPLSupportDiag
-                        || info.Function == DiagnosticFunction.SecondaryPLSupportDiag)
-                    {
-                        main = Stations.OfType<PLStation>().FirstOrDefault();
-                    }
-                    else
-                    {
-                        main = Stations.OfType<GlobalStation>().FirstOrDefault();
-                    }
-                }
-            }
-            else
-            {
-                main = Stations.OfType<PLStation>().FirstOrDefault();
-            }
-
-            if (main == null)
-            {
-                main = Stations.FirstOrDefault();
-            }
-            return main ?? this.ParentStation;
+            return GetMainStation(Stations);
         }
 
         public override string ToString()

@@ -23,7 +23,7 @@ namespace Lansario.Tests.ComIp
         private static readonly string DATA = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ComIp", "Data");
         private readonly string m_Record = Path.GetTempFileName();
         private readonly Rtu m_Rtu;
-        private readonly int m_ListenPort = FreePort();
+        private readonly int m_ListenPort = Loopback.FreePort();
         private readonly ComIpDataTransferService m_Service = new ComIpDataTransferService();
         private readonly List<ReceivedInformationTOD> m_States = new List<ReceivedInformationTOD>();
         private readonly ManualResetEvent m_StateReceived = new ManualResetEvent(false);
@@ -65,15 +65,6 @@ namespace Lansario.Tests.ComIp
             m_Service.Stop(false, out err);
             m_Rtu.Stop();
             File.Delete(m_Record);
-        }
-
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
 
         private bool WaitState(int number)

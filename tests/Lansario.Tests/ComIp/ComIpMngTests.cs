@@ -48,15 +48,6 @@ namespace Lansario.Tests.ComIp
                 serial, false, false, 0, 0, false, "S500", "12/3/7", 0, 0, 0);
         }
 
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         private KeyValuePair<bool, bool> Interrogate(InitComIp pl, bool bySerial)
         {
             SslStream ssl = null;
@@ -126,7 +117,7 @@ namespace Lansario.Tests.ComIp
         [Fact]
         public void Interrogation_of_a_station_that_does_not_answer_fails()
         {
-            var result = Interrogate(Station(FreePort(), 123456), false);
+            var result = Interrogate(Station(Loopback.FreePort(), 123456), false);
 
             Assert.True(result.Key);
         }

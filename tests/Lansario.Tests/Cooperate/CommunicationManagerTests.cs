@@ -28,7 +28,7 @@ namespace Lansario.Tests.Cooperate
         private readonly NumericInformation m_Setpoint;
         private readonly AnnualPeriod m_Period;
         private readonly NumericInformation m_LoggerValue;
-        private readonly int m_ListenPort = FreePort();
+        private readonly int m_ListenPort = Loopback.FreePort();
         private readonly List<IMessage> m_Arrived = new List<IMessage>();
 
         public CommunicationManagerTests()
@@ -112,15 +112,6 @@ namespace Lansario.Tests.Cooperate
             m_Manager.Stop(false);
             m_Rtu.Stop();
             File.Delete(m_Record);
-        }
-
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
 
         private static Galdabex.Lansario.Application.Cooperate.BusinessObjects.Action Order(string method, params object[] labelsAndValues)

@@ -24,7 +24,7 @@ namespace Lansario.Tests.Kernel
         readonly string m_Folder = Path.Combine(Path.GetTempPath(), "kernelglue-" + Guid.NewGuid().ToString("N"));
         readonly string m_Record;
         readonly Rtu m_Rtu;
-        readonly int m_OpcPort = FreePort();
+        readonly int m_OpcPort = Loopback.FreePort();
         readonly WatchdogCalls m_Calls = new WatchdogCalls();
         readonly ServiceHost m_Watchdog;
         AppDomain m_Domain;
@@ -42,15 +42,6 @@ namespace Lansario.Tests.Kernel
         }
         KernelGlueHost m_Host;
 
-        static int FreePort()
-        {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         public KernelGlueTests()
         {
             string bin = AppDomain.CurrentDomain.BaseDirectory;
@@ -66,11 +57,11 @@ namespace Lansario.Tests.Kernel
             m_Rtu.Start(0);
             File.WriteAllText(Path.Combine(m_Folder, "Configuration", "GaldabexOPCUAServer.xml"),
                 File.ReadAllText(Path.Combine(Root, "013_GaldabexLansarioApplicationCoope", "Configuration", "GaldabexOPCUAServer.xml"))
-                    .Replace("127.0.0.1:15503", "127.0.0.1:" + m_Rtu.Port).Replace(">15502<", ">" + FreePort() + "<")
+                    .Replace("127.0.0.1:15503", "127.0.0.1:" + m_Rtu.Port).Replace(">15502<", ">" + Loopback.FreePort() + "<")
                     // no certificate here for the secured listener
                     .Replace("<PortNumberSecure>", "<Certificate></Certificate><WatchdogLifeDelay>1</WatchdogLifeDelay><PortNumberSecure>"));
             // the watchdog's contract (009), recording the kernel's heartbeat calls
-            int watchdogPort = FreePort();
+            int watchdogPort = Loopback.FreePort();
             m_Watchdog = new ServiceHost(m_Calls, new Uri("http://localhost:" + watchdogPort + "/Galdabex.Lansario.Application.WatchDog.WatchDog.Business.ServerStateService"));
             m_Watchdog.AddServiceEndpoint(typeof(IServerStateService), new BasicHttpBinding(), "");
             m_Watchdog.Open();

@@ -104,10 +104,7 @@ namespace Lansario.Tests.OpcUa
             string bin = AppDomain.CurrentDomain.BaseDirectory;
             foreach (string dll in Directory.GetFiles(bin, "*.dll"))
                 File.Copy(dll, Path.Combine(Folder, Path.GetFileName(dll)), true);
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            Port = Loopback.FreePort();
             File.WriteAllText(ConfigFile, File.ReadAllText(Path.Combine(bin, "OpcUa", "Data", "OpcUaKernel.exe.config.xml")).Replace("%PORT%", Port.ToString()).Replace("%FOLDER%", Folder));
             m_Domain = AppDomain.CreateDomain("OpcUaKernel.exe", null, new AppDomainSetup { ApplicationBase = Folder, ConfigurationFile = ConfigFile });
             Host = (OpcUaWorkerHost)m_Domain.CreateInstanceAndUnwrap(typeof(OpcUaWorkerHost).Assembly.FullName, typeof(OpcUaWorkerHost).FullName);

@@ -15,7 +15,7 @@ namespace Lansario.Tests.OpcUa
         [Fact]
         public void ConfiguredEndpoint_ServesRequestsScheduledThroughServerBase()
         {
-            int port = FreePort();
+            int port = Loopback.FreePort();
             ApplicationInstance application = new ApplicationInstance { ConfigurationFilePath = WriteConfig(port, false), NoAutoStartService = true };
             using (ServerManager server = new ServerManager())
             {
@@ -43,7 +43,7 @@ namespace Lansario.Tests.OpcUa
         [Fact]
         public void NoSecurityDisabledWithoutCertificate_StartRefused()
         {
-            ApplicationInstance application = new ApplicationInstance { ConfigurationFilePath = WriteConfig(FreePort(), true), NoAutoStartService = true };
+            ApplicationInstance application = new ApplicationInstance { ConfigurationFilePath = WriteConfig(Loopback.FreePort(), true), NoAutoStartService = true };
             using (ServerManager server = new ServerManager())
             {
                 StatusException e = Assert.Throws<StatusException>(() => application.Start(server, null, null));
@@ -62,13 +62,5 @@ namespace Lansario.Tests.OpcUa
             return configFile;
         }
 
-        private static int FreePort()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
     }
 }

@@ -55,10 +55,7 @@ class K : ServiceBase {
         void StartWatchDog()
         {
             // 002's config, on a free port.
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            string port = ((IPEndPoint)l.LocalEndpoint).Port.ToString();
-            l.Stop();
+            string port = Loopback.FreePort().ToString();
             string bin = AppDomain.CurrentDomain.BaseDirectory, config = Path.Combine(m_Dir, "WatchDog.config");
             string text = File.ReadAllText(Path.Combine(bin, "WatchDog", "Data", "WatchDog.config"));
             File.WriteAllText(config, text.Replace("18733", port));

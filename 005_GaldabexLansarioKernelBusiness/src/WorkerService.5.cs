@@ -36,7 +36,7 @@ namespace Galdabex.Lansario.Kernel.Business
 			{
 				LogicalInformation information = e.Data as LogicalInformation;
 				#region ConfigurationReceived
-				if (information.Category == Category.Descriptive && information.Label == EnumEquipmentProperty.CONFIGURATIONDATE.ToString())
+				if (information.Category == Category.Descriptive && information.Label == EnumEquipmentProperty.Connection_ConfigurationDate.ToString())
 				{
 					// Marks that a configuration date has been received. The configuration then
 					// stops being in progress for this station.
@@ -314,6 +314,8 @@ namespace Galdabex.Lansario.Kernel.Business
 								OpcUaWorker.NotifyEquipmentState(information.ParentStation.Label, information.ParentStation.Adress, EnumEquipmentProperty.CALLRETRYCOUNT, 0, information.UtcTimeStamp, information.ParentStation.SerialNumber.ToString());
 								OpcUaWorker.NotifyEquipmentState(information.ParentStation.Label, information.ParentStation.Adress, EnumEquipmentProperty.SERIALNUMBER, information.ParentStation.SerialNumber, information.UtcTimeStamp, information.ParentStation.SerialNumber.ToString());
 								OpcUaWorker.NotifyEquipmentState(information.ParentStation.Label, information.ParentStation.Adress, EnumEquipmentProperty.ADDRESS, information.ParentStation.Adress, information.UtcTimeStamp, information.ParentStation.SerialNumber.ToString());
+								// The connection is over: the asked flags and the connection duration go back to rest.
+								OpcUaWorker.AskConnectionEnded(information.ParentStation.Label, information.ParentStation.Adress, information.ParentStation.SerialNumber.ToString());
 							}
 							OpcUaWorker.NotifyEquipmentState(information.ParentStation.Label, information.ParentStation.Adress, EnumEquipmentProperty.COMMUNICATIONSTATE, information.Value, information.UtcTimeStamp, information.ParentStation.SerialNumber.ToString());
 							break;
@@ -361,7 +363,7 @@ namespace Galdabex.Lansario.Kernel.Business
 				#region ConfigurationReceived
 				// A numeric LASTCOMMUNICATIONDATE counts toward startup like a configuration date.
 				// Its identity and date are then published whether or not startup is pending.
-				if (information.Category == Category.Descriptive && information.Label == EnumEquipmentProperty.LASTCOMMUNICATIONDATE.ToString())
+				if (information.Category == Category.Descriptive && information.Label == EnumEquipmentProperty.Connection_Date.ToString())
 				{
 					LogHandler.Write(0, LOGID, string.Format("{4}\tDate of last communication: name: {0}, number: {1}, value: {2}, date (utc): {3}, equipment: {4}", information.Label, information.NumberInStation, information.Value, information.UtcTimeStamp, information.ParentStation.Label), "DebugFile", SeverityLevel.Debug);
 					if (m_IsFirstStart || m_UpdateAsked)

@@ -443,7 +443,7 @@ namespace Galdabex.Lansario.Kernel.Business
 
 
             logIntInfo.AddStations(stationBO);
-            new PLDiag() { Information = logIntInfo };
+            new PLDiag() { Information = logIntInfo, Function = DiagnosticFunction.EquipmentFault };
 
             stationBO.AddLogicalInformations(logIntInfo);
 
@@ -531,7 +531,7 @@ namespace Galdabex.Lansario.Kernel.Business
             var numInfo = new NumericInformation()
             {
                 Category = Category.ApplicationParameter,
-                Label = EnumEquipmentProperty.Last_Cor_Date.ToString(),
+                Label = EnumEquipmentProperty.Connection_Date.ToString(),
                 Unit = string.Empty,
                 Max = double.MaxValue,
                 NumberInStation = 0,

@@ -5,7 +5,11 @@ namespace Galdabex.Lansario.Application.Cooperate.BusinessObjects
     /// <summary>
     /// Category of an information. Acquired and METER name the same category: the kernel creates
     /// the equipment informations as METER and the communication manager forwards the OPC writes
-    /// of Acquired informations.
+    /// of Acquired informations. Information, Descriptive, ApplicationParameter, RtuConnection and
+    /// TS are the one category of a station's own informations (diagnostics, last call date, new
+    /// configuration flag): the kernel creates them under the first three names, its handler reads
+    /// Descriptive, the communication manager RtuConnection, and the reload of an equipment file
+    /// keeps the TC and TS informations of the station while it drops the file's lines.
     /// </summary>
     public enum Category
     {
@@ -18,12 +22,12 @@ namespace Galdabex.Lansario.Application.Cooperate.BusinessObjects
         System = 5,
         Internal = 6,
         Information = 7,
-        Descriptive = 8,
-        ApplicationParameter = 9,
+        Descriptive = Information,
+        ApplicationParameter = Information,
+        RtuConnection = Information,
+        TS = Information,
         LU = 10,
-        TC = 11,
-        TS = 12,
-        RtuConnection = 13
+        TC = 11
     }
 
     /// <summary>
@@ -87,7 +91,10 @@ namespace Galdabex.Lansario.Application.Cooperate.BusinessObjects
 
     /// <summary>
     /// Function of a diagnostic information. MainPlSupport and SecondaryPlSupport are the names the
-    /// communication manager uses for the support diagnostics.
+    /// communication manager uses for the support diagnostics; NSD (communication manager),
+    /// Communication_State (kernel's creator) and CommunicationFault (kernel's handler) name the
+    /// station's communication state; Local_IP_Alarm (the global station's "IP fault") is the IPFault
+    /// the kernel's handler publishes for no station.
     /// </summary>
     public enum DiagnosticFunction
     {
@@ -99,13 +106,13 @@ namespace Galdabex.Lansario.Application.Cooperate.BusinessObjects
         SecondaryPLSupportDiag,
         SecondaryPlSupport = SecondaryPLSupportDiag,
         FrontEndDiagnostic,
-        NSD,
         CommunicationFault,
-        Communication_State,
+        NSD = CommunicationFault,
+        Communication_State = CommunicationFault,
         EquipmentFault,
         IPFault,
+        Local_IP_Alarm = IPFault,
         IP_Alarm,
-        Local_IP_Alarm,
         PrimaryLinkFault,
         SecondaryLinkFault,
         Time_Lock_Time
@@ -144,10 +151,14 @@ namespace Galdabex.Lansario.Application.Cooperate.BusinessObjects
     {
     }
 
+    /// <summary>
+    /// Category of an exploitation parameter. The kernel creates the station's periods as Period and
+    /// the communication manager passes on the received StationParameter ones: one category.
+    /// </summary>
     public enum ParamExploitationCategory
     {
         Period = 0,
-        StationParameter = 1
+        StationParameter = Period
     }
 
     #endregion

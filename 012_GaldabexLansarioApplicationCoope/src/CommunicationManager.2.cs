@@ -202,9 +202,10 @@ namespace Galdabex.Lansario.Application.Cooperate.CommunicationManager
                                     if (oStat != null)
                                     {
 
-                                        // A parameter is matched by transfer number within the
-                                        // station; unknown transfer numbers are ignored.
-                                        ExploitationParameter oExploitationParam = ((ExploitableStation)oStat).ExploitationParameters.FirstOrDefault(x => x.TransfertNumber == paramTOD.TransferNumber);
+                                        // A parameter is matched by transfer number and kind (weekly
+                                        // and annual periods are numbered apart) within the station;
+                                        // unknown transfer numbers are ignored.
+                                        ExploitationParameter oExploitationParam = ((ExploitableStation)oStat).ExploitationParameters.FirstOrDefault(x => x.TransfertNumber == paramTOD.TransferNumber && (x is AnnualPeriod) == (paramTOD is APTOD));
                                         if (oExploitationParam != null)
                                         {
                                             ExploitationParameter ParameterTOTreat = oExploitationParam;

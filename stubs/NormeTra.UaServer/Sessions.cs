@@ -112,13 +112,14 @@ namespace NormeTra.UaServer
             m_server.SubscriptionManager.DeleteItems(session);
         }
 
-        // closes every open session (the manager keeps accepting new ones).
-        public void Shutdown()
+        // open sessions go on: 014 refuses new logins itself while it rebuilds an equipment.
+        public void Shutdown() { }
+
+        // closes every open session (the server stops).
+        public void Dispose()
         {
             foreach (Session session in GetSessions(null)) CloseSession(session);
         }
-
-        public void Dispose() { }
 
         private static void Raise(SessionEventHandler handler, Session session, SessionEventReason reason)
         {

@@ -3,7 +3,8 @@
 // message areas I, K, H and P; it clears a table entry once its area has been read (or announces the
 // next message of that area), accepts FC16 writes at 3000 (UI C setpoints, UI F end of call) and at
 // the authentication registers, and prints/records every write. The data file is read again at each
-// new connection.
+// new connection. Like an RTU whose configuration is known, it announces its configuration (P) only
+// once the kernel has asked for it (UI C with functional action 01), until the kernel has read it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -29,6 +30,7 @@ namespace Lansario.Stubs.Stations
         public const ushort CHALLENGE_ADDRESS = 0xF2F9;
         public const ushort CHALLENGE_SIZE = 33;
         public const ushort CHALLENGE_ANSWER_ADDRESS = 0xF32B;
+        public const byte CONFIGURATION_ACTION = 0x01;
 
         /// <summary>
         /// Byte offset of each area's (address, count) in the control table
@@ -58,6 +60,7 @@ namespace Lansario.Stubs.Stations
         private byte[] m_Challenge;
         private Dictionary<char, Queue<Area>> m_Pending;
         private Dictionary<char, Area> m_Current;
+        private bool m_ConfigurationAsked;
 
         public Rtu(string dataFilePath, string recordPath)
         {
@@ -130,6 +133,11 @@ namespace Lansario.Stubs.Stations
                                 ? m_Slave.ApplyRequest(request)
                                 : m_Slave.GetErrorModbusMessage(request.FunctionCode, ModbusConstants.ERR_ILLEGAL_DATA_ADDRESS);
                             Record(line + (accepted ? string.Empty : " refused"));
+                            if (accepted && write.StartAddress == UI_ADDRESS && IsConfigurationAsked(data))
+                            {
+                                m_ConfigurationAsked = true;
+                                Announce('P');
+                            }
                             break;
                         }
                     default:
@@ -193,7 +201,7 @@ namespace Lansario.Stubs.Stations
             {
                 throw new FormatException("The challenge holds at most " + (2 * CHALLENGE_SIZE - 2) + " bytes");
             }
-            m_Current = TABLE_OFFSETS.Keys.ToDictionary(k => k, k => m_Pending[k].Count > 0 ? m_Pending[k].Dequeue() : null);
+            m_Current = TABLE_OFFSETS.Keys.ToDictionary(k => k, k => (k != 'P' || m_ConfigurationAsked) && m_Pending[k].Count > 0 ? m_Pending[k].Dequeue() : null);
 
             lock (store.SyncRoot)
             {
@@ -223,6 +231,7 @@ namespace Lansario.Stubs.Stations
                 {
                     Area next = m_Pending[letter].Count > 0 ? m_Pending[letter].Dequeue() : null;
                     m_Current[letter] = next;
+                    m_ConfigurationAsked &= letter != 'P' || next != null;
                     if (next != null)
                     {
                         lock (m_Slave.DataStore.SyncRoot)
@@ -233,6 +242,31 @@ namespace Lansario.Stubs.Stations
                     PutTable(m_Slave.DataStore);
                     Print(string.Format("area {0} read, {1}", letter, next == null ? "entry cleared" : "next message announced"));
                 }
+            }
+        }
+
+        /// <summary>
+        /// UI C whose bloc A carries the functional action 01 (the kernel asks for the configuration)
+        /// </summary>
+        private static bool IsConfigurationAsked(byte[] data)
+        {
+            return data.Length >= 12 && data[4] == 'C' && data[8] == 'A' && data[11] == CONFIGURATION_ACTION;
+        }
+
+        /// <summary>
+        /// Announces the first message of an area that is not announced yet
+        /// </summary>
+        private void Announce(char letter)
+        {
+            if (m_Current[letter] == null && m_Pending[letter].Count > 0)
+            {
+                Area area = m_Current[letter] = m_Pending[letter].Dequeue();
+                lock (m_Slave.DataStore.SyncRoot)
+                {
+                    Put(m_Slave.DataStore, area.Address, area.Ui);
+                }
+                PutTable(m_Slave.DataStore);
+                Print(string.Format("area {0} announced", letter));
             }
         }
 

@@ -43,8 +43,7 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
 		NbHistoToRead,
 		IPFault,
 		TimeLockTime,
-		CommunicationState,
-		Last_Cor_Date
+		CommunicationState
 	}
 
 	/// <summary>

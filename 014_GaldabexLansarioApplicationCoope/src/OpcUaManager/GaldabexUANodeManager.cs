@@ -1902,7 +1902,9 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
                         for (int j = 0; j < opcValueDataSource.DataSources.Count; j++)
                         {
                             ValueDataSource datasource = opcValueDataSource.DataSources[j];
-                            if (datasource.ConstainsHistoricalValue())
+                            // Values held back by the refusal (no client to receive them) are
+                            // not waited for: the notification loop does not send them.
+                            if (datasource.ConstainsHistoricalValue() && !m_HistoricRefusal)
                             {
                                 stop = false;
                                 break;

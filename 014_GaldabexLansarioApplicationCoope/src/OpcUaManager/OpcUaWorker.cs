@@ -363,8 +363,6 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
         public static void StartSessionManager()
         {
             m_ServerManager.StartSessionManager();
-            // Clears the global received flag each time sessions restart.
-            SetGlobalReceived(false);
         }
 
         static void CtxLoading(List<OpcEquipment> equipments)

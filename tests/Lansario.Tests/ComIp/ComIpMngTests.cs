@@ -54,6 +54,12 @@ namespace Lansario.Tests.ComIp
             return m_Mng.StartRequest(pl.Address, pl, false, true, false, bySerial, 0, false, null, null, 1, false, ref ssl);
         }
 
+        // the first send of a configuration call (functional action 01): the RTU announces its configuration until read
+        private void AskConfiguration(InitComIp pl)
+        {
+            Assert.False(m_Mng.StartConfigurationRequest(pl, true, false, 1, null, false));
+        }
+
         private List<int> ReceivedUis()
         {
             lock (m_Received) return m_Received.Where(x => x.UiMsg != null).Select(x => x.UiMsg.UiType).ToList();
@@ -68,6 +74,7 @@ namespace Lansario.Tests.ComIp
         [Fact]
         public void Interrogation_reads_the_announced_areas_and_ends_the_call()
         {
+            AskConfiguration(Station(m_Rtu.Port, 123456));
             var result = Interrogate(Station(m_Rtu.Port, 123456), true);
 
             Assert.False(result.Key);
@@ -138,7 +145,7 @@ namespace Lansario.Tests.ComIp
         public void Configuration_call_reads_the_configuration_areas()
         {
             var pl = Station(m_Rtu.Port, 123456);
-
+            AskConfiguration(pl);
             Assert.False(m_Mng.StartConfigurationRequest(pl, false, false, 1, null, false));
 
             Assert.Contains((int)'P', ReceivedUis());
@@ -157,6 +164,7 @@ namespace Lansario.Tests.ComIp
             rtu.Start(0);
             try
             {
+                AskConfiguration(Station(rtu.Port, 123456));
                 Assert.False(Interrogate(Station(rtu.Port, 123456), true).Key);
                 Assert.Contains((int)'K', ReceivedUis());
             }

@@ -8,6 +8,7 @@ using Galdabex.Lansario.Application.Cooperate.ConfigurationManager;
 using Galdabex.Lansario.Application.Cooperate.OpcUaManager;
 using Galdabex.Lansario.Application.Kernel.Kernel.Business;
 using Galdabex.Lansario.Application.Kernel.Kernel.Business.Manager;
+using Galdabex.Lansario.Framework.Logger;
 using Galdabex.Lansario.Kernel.Business;
 
 namespace Lansario.Tests.Kernel
@@ -46,6 +47,8 @@ namespace Lansario.Tests.Kernel
             bool hasConfigFileError = ConfigurationBusiness.LoadConfiguration();
             Parameters parameters = ConfigurationBusiness.GetParameters();
             Set("m_Parameters", parameters);
+            if (parameters.TraceLevel == EnumTraceLevel.Verbose)
+                LogHandler.m_SeverityLevel = SeverityLevel.Verbose;
             List<Equipment> equipments = ConfigurationBusiness.GetEquipments();
             Set("m_EquipmentList", equipments);
             foreach (Equipment eqp in equipments.Where(x => x.Type != EnumEquipmentType.Supervisor))
@@ -106,7 +109,7 @@ namespace Lansario.Tests.Kernel
         // the flag 005 gives a station with no configuration file, which 012 raises once it has written one
         public bool NewConfigurationFlag(string label)
         {
-            return ((List<Station>)Get("m_stationList")).First(x => x.Label == label).LogicalInformations.First(x => x.Category == Category.RtuConnection).Value;
+            return ((List<Station>)Get("m_stationList")).First(x => x.Label == label).LogicalInformations.First(x => x.Label == "Connection_ConfigurationDate").Value;
         }
 
         public void Stop()

@@ -87,6 +87,19 @@ namespace Lansario.Tests.Kernel
             return File.Exists(m_Record) ? File.ReadAllText(m_Record) : string.Empty;
         }
 
+        // READ's value ("OK status timestamp value"), waited for until it passes the test
+        static string Value(UaLineClient client, string node, Func<string, bool> until = null)
+        {
+            for (int i = 0; ; i++)
+            {
+                string[] reply = client.Send("READ " + node).Split(new[] { ' ' }, 4);
+                string value = reply.Length == 4 ? reply[3] : string.Join(" ", reply);
+                if (until == null || until(value) || i == 100)
+                    return value;
+                Thread.Sleep(100);
+            }
+        }
+
         [Fact]
         public void Equipment_CalledFromOpc_ValuesAndSetpointFlow()
         {
@@ -98,15 +111,27 @@ namespace Lansario.Tests.Kernel
                 string nodes = client.Send("BROWSE ns=2;s=RTU1");
                 Assert.True(nodes.Contains("ns=2;s=RTU1.NI_0001="), nodes);
                 Assert.True(nodes.Contains("ns=2;s=RTU1.NO_0003="), nodes);
+                // an operating-parameters read: the RTU's annual period reaches its node
+                Assert.Equal("OK", client.Send("WRITE ns=2;s=RTU1.Connection.OperatingParametersRead true"));
+                Assert.Equal("01/06 08:00-31/08 18:00", Value(client, "ns=2;s=RTU1.UniversalPeriod_0001.Value", v => v.StartsWith("01/06")));
+
                 Assert.StartsWith("OK", client.Send("SUBSCRIBE ns=2;s=RTU1.NI_0001.Value"));
+                client.NextData();
+                Assert.StartsWith("OK", client.Send("SUBSCRIBE ns=2;s=RTU1.Connection.Established"));
                 client.NextData();
 
                 // a call asked by the client: the kernel calls the RTU, its current value (21.5) reaches the client
                 Assert.Equal("OK", client.Send("WRITE ns=2;s=RTU1.Connection.AskedPrimary true"));
-                string data = client.NextData();
-                for (int i = 0; i < 5 && !data.EndsWith(" 21.5"); i++)
-                    data = client.NextData();
-                Assert.Equal("Good 21.5", data);
+                List<string> data = new List<string> { client.NextData() };
+                for (int i = 0; i < 5 && !data.Last().EndsWith(" 21.5"); i++)
+                    data.Add(client.NextData());
+                Assert.Equal("Good 21.5", data.Last());
+                // the connection was established, then the call ended well at its date, and the asked flag is back to rest
+                Assert.Contains(data, x => x.EndsWith(" True"));
+                Assert.Equal("False", Value(client, "ns=2;s=RTU1.Connection.AskedPrimary", v => v == "False"));
+                Assert.Equal("False", Value(client, "ns=2;s=RTU1.Connection.Failed"));
+                Assert.Equal("False", Value(client, "ns=2;s=RTU1.Connection.Established"));
+                Assert.StartsWith(DateTime.UtcNow.ToString("yyyy-MM-dd"), Value(client, "ns=2;s=RTU1.Connection.Date"));
 
                 // a setpoint written by the client reaches the RTU (UI C)
                 Assert.Equal("OK", client.Send("WRITE ns=2;s=RTU1.NO_0003.Value 12.5"));
@@ -136,9 +161,13 @@ namespace Lansario.Tests.Kernel
                 Assert.Equal("OK", client.Send("WRITE ns=2;s=RTU1.Connection.ConfigurationRead true"));
                 for (int i = 0; i < 100 && !m_Host.NewConfigurationFlag("RTU1"); i++)
                     Thread.Sleep(100);
+                Assert.True(m_Host.NewConfigurationFlag("RTU1"));
+                Assert.True(File.Exists(Path.Combine(m_Folder, "Equipments", "RTU1_1.csv")));
+                // the RTU's informations appear as nodes while running, and the client is told a configuration was received
+                Assert.Equal("True", Value(client, "ns=2;s=Global.CfgReceived", v => v == "True"));
+                string nodes = client.Send("BROWSE ns=2;s=RTU1");
+                Assert.True(new[] { "NI_0001", "LI_0002", "NO_0003" }.All(x => nodes.Contains("ns=2;s=RTU1." + x + "=")), nodes);
             }
-            Assert.True(m_Host.NewConfigurationFlag("RTU1"));
-            Assert.True(File.Exists(Path.Combine(m_Folder, "Equipments", "RTU1_1.csv")));
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using Galdabex.Lansario.Application.Cooperate.OpcUaManager;
 using Xunit;
@@ -34,6 +35,32 @@ namespace Lansario.Tests.OpcUa
                 // Stop unhooks ServerStopped before stopping the server, so only Started reaches the core.
                 Assert.Equal(new[] { "Started" }, kernel.Host.Events());
                 Assert.Throws<SocketException>(() => kernel.Connect());
+            }
+        }
+
+        // Time-stamped values still queued when the last user client leaves are held back (the history is then
+        // refused): the stop does not wait for them.
+        [Fact]
+        public void Stop_DoesNotWaitForTimeStampedValuesHeldBack()
+        {
+            OpcUaKernel kernel = new OpcUaKernel();
+            {
+                Assert.True(kernel.Host.Start(true, 2));
+                using (UaLineClient client = kernel.Connect())
+                {
+                    Assert.StartsWith("OK", client.Send("LOGIN USER sup pw"));
+                    Assert.StartsWith("OK", client.Send("SUBSCRIBE ns=2;s=PL1.NI_0001.HValue"));
+                    client.NextData();
+                    for (int i = 0; i < 100; i++)
+                        kernel.Host.Worker("AddHistoricalData", "PL1", "12/3/4", 1, (double)i, DateTime.UtcNow.AddMinutes(i - 100), "A12");
+                    kernel.Host.WakeArchives();
+                    Assert.EndsWith(" 0", client.NextData());
+                }
+                // a stop that hangs leaves its domain behind rather than the test run
+                bool stopped = Task.Run(() => kernel.Host.Worker("Stop")).Wait(15000);
+                if (stopped)
+                    kernel.Dispose();
+                Assert.True(stopped);
             }
         }
 

@@ -36,7 +36,6 @@ namespace SelecteurDeMode
             {
                 // Si le programme est déjà lancé, on peut quitter sur la même instance
                 Shutdown();
-                return;
             }
 
             notifyIcon = (Hardcodet.Wpf.TaskbarNotification.TaskbarIcon)FindResource("NotifyIcon");

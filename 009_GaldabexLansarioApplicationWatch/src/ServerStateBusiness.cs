@@ -244,6 +244,9 @@ namespace Galdabex.Lansario.Application.WatchDog.WatchDog.Business
                     // one.
                     if (m_KernelStartCount == 0)
                         m_LastStartKernel = DateTime.Now;
+                    //Reset du compteur si le redémarrage précédent date de plus de 30 s
+                    if ((DateTime.Now - m_LastStartKernel).TotalSeconds > MAX_DELAY_BETWEEN_2STARTS)
+                        m_KernelStartCount = 0;
                     if (m_KernelStartCount < SERVICE_RESTARTCOUNT)
                     {
                         StartKernel(false);                        
@@ -262,11 +265,7 @@ namespace Galdabex.Lansario.Application.WatchDog.WatchDog.Business
                         if (OnServiceStopDetected != null) OnServiceStopDetected(null, null);
                     }
 
-                    //Reset du compteur si 
-                    if ((DateTime.Now - m_LastStartKernel).TotalSeconds <= MAX_DELAY_BETWEEN_2STARTS)
-                        m_KernelStartCount++;
-                    else
-                        m_KernelStartCount = 0;
+                    m_KernelStartCount++;
                     m_LastStartKernel = DateTime.Now;
                 }
             }

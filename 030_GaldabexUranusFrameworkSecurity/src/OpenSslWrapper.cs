@@ -1560,15 +1560,21 @@ namespace Galdabex.Uranus.Framework.Security
                 return false;
             }
 
+            // The package is read to PEM (its key under the new password), then exported again as PKCS#12.
+            string password = EscapeArgument(new NetworkCredential(string.Empty, newPassword).Password);
+            string pemFullFileName = packageFullFileName + ".pem";
             string arguments = string.Format(
-                "pkcs12 -in \"{0}\" -passin pass:\"{1}\" - out \"{2}\" -passout pass:{3}",
+                "pkcs12 -in \"{0}\" -passin pass:\"{1}\" -out \"{2}\" -passout pass:\"{3}\"",
                 packageFullFileName,
                 EscapeArgument(currentPassword),
-                packageFullFileName,
-                newPassword);
+                pemFullFileName,
+                password);
 
            bool returnValue = ProcessLauncher.ProcessAction(
-                UranusEnvironment.GetApplicationProgramTempFolder(), OpenSslExecutableFullFileName, arguments, EnvironmentVariables);
+                UranusEnvironment.GetApplicationProgramTempFolder(), OpenSslExecutableFullFileName, arguments, EnvironmentVariables)
+                && ProcessLauncher.ProcessAction(UranusEnvironment.GetApplicationProgramTempFolder(), OpenSslExecutableFullFileName,
+                string.Format("pkcs12 -export -in \"{0}\" -passin pass:\"{1}\" -out \"{2}\" -passout pass:\"{1}\"", pemFullFileName, password, packageFullFileName), EnvironmentVariables);
+            File.Delete(pemFullFileName);
 
             if (returnValue && !File.Exists(packageFullFileName))
             {

@@ -71,9 +71,14 @@ namespace System.ServiceProcess
             File.Delete(pidFile);
             string[] cmd = new[] { Path.Combine(monoLib, "mono-service.exe"), "-l:" + pidFile, "-d:" + Path.GetDirectoryName(exePath), Path.GetFileName(exePath) }
                 .Concat(args ?? new string[0]).ToArray();
-            // Started straight from the host (no shell between), so that mono names the process after it. The exe is
-            // named relative to its folder (-d:), so that the domain's FriendlyName is its file name, as on Windows.
-            ProcessStartInfo psi = new ProcessStartInfo(host, string.Join(" ", cmd.Select(a => "\"" + a + "\"")));
+            // Started straight from the host (no shell between), so that mono names the process after it, in a session of
+            // its own (the service outlives the program and terminal that start it): setsid execs it, from a copy named
+            // after the host, the name mono keeps for the children it starts. The exe is named relative to its folder
+            // (-d:), so that the domain's FriendlyName is its file name, as on Windows.
+            string session = Path.Combine(ServiceRegistry.Folder, "session", Path.GetFileName(host));
+            Directory.CreateDirectory(Path.GetDirectoryName(session));
+            if (!File.Exists(session)) File.Copy("/usr/bin/setsid", session);
+            ProcessStartInfo psi = new ProcessStartInfo(session, string.Join(" ", new[] { host }.Concat(cmd).Select(a => "\"" + a + "\"")));
             psi.UseShellExecute = false;
             Process.Start(psi);
         }

@@ -36,10 +36,12 @@ namespace Galdabex.Lansario.Application.Kernel.Kernel.NTService
         private EnumWorkerStarMode m_StartMode = EnumWorkerStarMode.NTService;
 
         /// <summary>
-        /// The worker stopped itself (licence, configuration): the service stops too.
+        /// The worker stopped itself (licence, configuration): the service stops too, and so does the worker, also when a
+        /// client's start (ServiceInteraction) refused it after the service had let the worker go.
         /// </summary>
         private void WorkerService_Stopping(object sender, EventArgs e)
         {
+            worker = WorkerService.Instance;
             Stop();
         }
 

@@ -8,7 +8,7 @@ namespace Galdabex.Uranus.Framework.LicenseFactory.Model
         #region Properties
         public int PLMaxCount
         {
-            get { return Math.Max(this[Encoding.NUMERIC, EncodedOption.PLIMAXCOUNT].Value, this[Encoding.NUMERIC, EncodedOption.PLIMAXCOUNT].Value); }
+            get { return Math.Max(this[Encoding.NUMERIC, EncodedOption.PLIMAXCOUNT].Value, this[Encoding.NUMERIC, EncodedOption.PLNIMAXCOUNT].Value); }
         }
 
         public int Version

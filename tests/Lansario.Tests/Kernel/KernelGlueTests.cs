@@ -59,7 +59,7 @@ namespace Lansario.Tests.Kernel
                 File.ReadAllText(Path.Combine(Root, "013_GaldabexLansarioApplicationCoope", "Configuration", "GaldabexOPCUAServer.xml"))
                     .Replace("127.0.0.1:15503", "127.0.0.1:" + m_Rtu.Port).Replace(">15502<", ">" + Loopback.FreePort() + "<")
                     // no certificate here for the secured listener
-                    .Replace("<PortNumberSecure>", "<Certificate></Certificate><WatchdogLifeDelay>1</WatchdogLifeDelay><PortNumberSecure>"));
+                    .Replace("<PortNumberSecure>", "<Certificate></Certificate><WatchdogLifeDelay>20</WatchdogLifeDelay><PortNumberSecure>"));
             // the watchdog's contract (009), recording the kernel's heartbeat calls
             int watchdogPort = Loopback.FreePort();
             m_Watchdog = new ServiceHost(m_Calls, new Uri("http://localhost:" + watchdogPort + "/Galdabex.Lansario.Application.WatchDog.WatchDog.Business.ServerStateService"));
@@ -104,6 +104,10 @@ namespace Lansario.Tests.Kernel
         public void Equipment_CalledFromOpc_ValuesAndSetpointFlow()
         {
             Assert.Equal("Started", m_Host.Start());
+            // heartbeat to the watchdog: parameters and activation at start, the first IAmAlive at once, not after the delay
+            for (int i = 0; i < 50 && !m_Calls.Get().Contains("IAmAlive"); i++)
+                Thread.Sleep(100);
+            Assert.Equal(new[] { "SetParameters 20 3", "SetState True", "IAmAlive" }, m_Calls.Get().Take(3));
             using (UaLineClient client = new UaLineClient(m_OpcPort))
             {
                 Assert.StartsWith("OK", client.Send("LOGIN ANONYMOUS"));
@@ -140,11 +144,7 @@ namespace Lansario.Tests.Kernel
                 Assert.Contains("UI C, setpoints", Record());
             }
 
-            // heartbeat to the watchdog: parameters and activation at start, IAmAlive every second, deactivation at stop
-            Assert.Equal(new[] { "SetParameters 1 3", "SetState True" }, m_Calls.Get().Take(2));
-            for (int i = 0; i < 50 && !m_Calls.Get().Contains("IAmAlive"); i++)
-                Thread.Sleep(100);
-            Assert.Contains("IAmAlive", m_Calls.Get());
+            // deactivation at stop
             m_Host.Stop();
             Assert.Equal("SetState False", m_Calls.Get().Last());
         }

@@ -164,6 +164,7 @@ namespace Lansario.Tests.Kernel
             kernel.Start();
             WaitLog("Superviseur", "Start-up on user request");
             Assert.Equal(2, Log("Superviseur").Split('\n').Count(l => l.Contains("Stop: Invalid protection key")));
+            Assert.Equal(EnumWorkerState.STOPPED, kernel.GetKernelState());
             kernel.Stop();
             Assert.Equal(EnumWorkerState.STOPPED, kernel.GetKernelState());
         }

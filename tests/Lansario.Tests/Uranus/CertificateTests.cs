@@ -156,6 +156,19 @@ namespace Lansario.Tests.Uranus
         }
 
         [Fact]
+        public void PackagePassword_IsChanged_WithTheSameCertificateAndKey()
+        {
+            string package = Path.Combine(m_Ca.Folder, "device.pfx");
+            string arguments = string.Format("pkcs12 -export -inkey \"{0}\" -in \"{1}\" -passin pass:\"<PKCS8_PASSWORD>\" -out \"{2}\" -passout pass:old", m_Ca.DeviceKey, m_Ca.DeviceCertificate, package);
+            Assert.True(ProcessLauncher.ProcessAction(m_Ca.Folder, "openssl", arguments, new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("HOME", UranusEnvironment.GetApplicationProgramTempFolder()) }));
+
+            Assert.True(CertificateManager.ChangePackagePassword(package, "old"));
+            X509Certificate2 changed = new X509Certificate2(package, "<PKCS8_PASSWORD>");
+            Assert.Equal(new X509Certificate2(m_Ca.DeviceCertificate).Thumbprint, changed.Thumbprint);
+            Assert.True(changed.HasPrivateKey);
+        }
+
+        [Fact]
         public void FileOpensslCannotRead_IsRejectedAsCrl()
         {
             string crl = Path.Combine(m_Ca.Folder, "garbage.crl");

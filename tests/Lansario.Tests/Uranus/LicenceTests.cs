@@ -80,13 +80,13 @@ namespace Lansario.Tests.Uranus
             Date16 deadline = new DateTime(2030, 1, 31).ToDate16();
             Assert.Equal((30 << 9) | (1 << 5) | 31, deadline.Value);
 
-            // Clear bits only: version 7, deadline, Opc 22235 (Specific), PL 40, DL 12 (Numeric), AlarmReport (Boolean).
+            // Clear bits only: version 7, deadline, Opc 22235 (Specific), PL 12, DL 40 (Numeric), AlarmReport (Boolean).
             byte[] raw = new byte[15];
             raw[0] = 7;
             BitConverter.GetBytes((ushort)deadline.Value).CopyTo(raw, 1);
             BitConverter.GetBytes((ushort)22235).CopyTo(raw, 3);
-            raw[6] = 40;
-            raw[8] = 12;
+            raw[6] = 12;
+            raw[8] = 40;
             raw[12] = 2;
             OperatingMode om = new SentinelHardwareProtectionService().GetDefaultOperatingMode("OPUA");
             om.SoftwareOptions.Read(new ProtectionNumber(raw));
@@ -94,8 +94,9 @@ namespace Lansario.Tests.Uranus
             Assert.Equal(7, om.SoftwareOptions.Version);
             Assert.Equal(new DateTime(2030, 1, 31), new Date16(om.SoftwareOptions["Deadline"].Value).ToDate());
             Assert.Equal(22235, om.SoftwareOptions["Opc"].Value);
-            Assert.Equal(40, om.SoftwareOptions["PliMaxCount"].Value);
-            Assert.Equal(12, om.SoftwareOptions["PlniMaxCount"].Value);
+            Assert.Equal(12, om.SoftwareOptions["PliMaxCount"].Value);
+            Assert.Equal(40, om.SoftwareOptions["PlniMaxCount"].Value);
+            Assert.Equal(40, om.SoftwareOptions.PLMaxCount);
             Assert.Equal(new[] { 0, 1, 0 }, new[] { om.SoftwareOptions["OperatingReport"].Value, om.SoftwareOptions["AlarmReport"].Value, om.SoftwareOptions["MimicDiagram"].Value });
         }
     }

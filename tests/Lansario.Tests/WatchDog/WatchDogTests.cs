@@ -105,6 +105,27 @@ class K : ServiceBase {
         }
 
         [Fact]
+        public void RestartAfterALongRun_IsNotAQuickOne()
+        {
+            File.WriteAllText(Path.Combine(m_Dir, "exit"), "");
+            StartWatchDog();
+            // The start and 2 quick restarts die; the 3rd restart lives over 30 s with its heartbeat, then stops: the
+            // next restart starts a new count, so it is a normal one, not the safe mode.
+            WaitStarts(3, 30);
+            Thread.Sleep(500);
+            File.Delete(Path.Combine(m_Dir, "exit"));
+            WaitStarts(4, 30);
+            IServerStateService client = Client();
+            for (int i = 0; i < 16; i++)
+            {
+                client.IAmAlive();
+                Thread.Sleep(2000);
+            }
+            m_Kernel.Stop();
+            Assert.Equal(new[] { "watchdog", "watchdog", "watchdog", "watchdog", "stop", "watchdog" }, WaitStarts(5, 20));
+        }
+
+        [Fact]
         public void SilentKernelIsKilledAndRestarted()
         {
             StartWatchDog();

@@ -36,7 +36,7 @@ namespace Galdabex.Lansario.Application.Kernel.Kernel.Business.Manager
                     LogHandler.Write(0, LOGID, "Watchdog unreachable: " + ex.Message, "DebugFile", SeverityLevel.Medium);
                     return false;
                 }
-                m_AliveTimer = new Timer(state => Alive(), null, TimeSpan.FromSeconds(p_Delay), TimeSpan.FromSeconds(p_Delay));
+                m_AliveTimer = new Timer(state => Alive(), null, TimeSpan.Zero, TimeSpan.FromSeconds(p_Delay));
                 return true;
             }
         }

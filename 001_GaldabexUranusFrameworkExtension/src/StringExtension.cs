@@ -15,7 +15,7 @@ namespace Galdabex.Uranus.Framework.Extension
             if (indexValue != -1)
             {
                 int index = indexValue + 1;
-                if (index < text.Length)
+                if (index <= text.Length)
                 {
                     // Each pass searches from just after the previous match.
                     for (int i = 0; i < occCount; i++)
@@ -24,7 +24,7 @@ namespace Galdabex.Uranus.Framework.Extension
                         if (indexValue != -1)
                         {
                             index = indexValue + 1;
-                            if (index < text.Length)
+                            if (index <= text.Length)
                             {
                                 continue;
                             }

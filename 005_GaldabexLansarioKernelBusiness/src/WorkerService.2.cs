@@ -433,8 +433,8 @@ namespace Galdabex.Lansario.Kernel.Business
                 m_IsFirstStart = true;
 
                 // A device counts as already configured when any .csv file in the Equipments
-                // folder has a name that contains the device name. For example, a file named
-                // "ST10" also matches the device "ST1".
+                // folder has a name "<device>_<part>". For example, a file named
+                // "ST10_1" does not match the device "ST1".
                 string[] eqpFiles = Directory.GetFiles(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\Equipments\");
                 List<string> eqpExisting = new List<string>();
                 foreach (string file in eqpFiles)
@@ -451,7 +451,7 @@ namespace Galdabex.Lansario.Kernel.Business
                 int numberOfUpdatedEquipment = 0;
                 foreach (Equipment eqp in m_EquipmentList)
                 {
-                    if (eqpExisting.Where(x => x.Contains(eqp.Name)).Count() > 0)
+                    if (eqpExisting.Where(x => x.StartsWith(eqp.Name + "_")).Count() > 0)
                     {
                         // The configuration is applied from the file, and the device is marked as
                         // read under the lock.

@@ -356,11 +356,11 @@ namespace Galdabex.Lansario.Kernel.Business
                 {
                     foreach (var deleteEqt in e.DeletedEquipments)
                     {
-                        // Matching is by substring of the file name, so deleting equipment "ST1"
-                        // also removes "ST12.csv". A file matched by several deleted equipments is
+                        // Matching is by the "<name>_" prefix, so deleting equipment "ST1" leaves
+                        // "ST12_1.csv". A file matched by several deleted equipments is
                         // listed more than once; File.Delete does not throw for a file already
                         // gone.
-                        if (System.IO.Path.GetFileNameWithoutExtension(file).Contains(deleteEqt.Name.ToString()))
+                        if (System.IO.Path.GetFileName(file).StartsWith(deleteEqt.Name.ToString() + "_"))
                         {
                             delete_nr_files.Add(file);
                         }

@@ -34,7 +34,7 @@ namespace SelecteurDeMode
         const string WATCHDOGNAME = " STAWatchdogService";
 
         /// <summary>
-        /// Polling interval in milliseconds. Each tick queues one UpdateIcon on the UI dispatcher.
+        /// Polling interval in milliseconds. Each tick runs one UpdateIcon on the UI dispatcher.
         /// </summary>
         const int TIMELOOPKRNELVERIFICATION = 500;
 
@@ -105,12 +105,13 @@ namespace SelecteurDeMode
         {
             while (m_NeedVerification)
             {
+                EnumWorkerState state = GetKernelState();
                 if (System.Windows.Application.Current.Dispatcher != null)
                 {
-                    // ApplicationIdle lets the check run only when the UI thread has no
-                    // higher-priority work. SelectedIcon is then set on the UI thread, where the
-                    // binding expects it.
-                    System.Windows.Application.Current.Dispatcher.BeginInvoke(new System.Action(() => UpdateIcon()), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+                    // The state is read on this thread. ApplicationIdle lets the icon update run
+                    // only when the UI thread has no higher-priority work. SelectedIcon is then set
+                    // on the UI thread, where the binding expects it.
+                    System.Windows.Application.Current.Dispatcher.Invoke(new System.Action(() => UpdateIcon(state)), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
                 }
 
 
@@ -151,10 +152,10 @@ namespace SelecteurDeMode
         }
               
 
-        private void UpdateIcon()
+        private void UpdateIcon(EnumWorkerState state)
         {
             // INIT and STOPPING share the busy icon. Any state not listed shows inactive.
-            switch (GetKernelState())
+            switch (state)
             {
                 case EnumWorkerState.RUNNING:
                     SelectedIcon = "/Active.ico";

@@ -129,6 +129,7 @@ namespace Galdabex.Lansario.Application.Cooperate.BusinessObjects
         {
             if (m_MediaSupportTypes != null)
             {
+                List<MediaSupportType> removedMediaSupportTypes = new List<MediaSupportType>(m_MediaSupportTypes);
                 // Stored media are queued for deletion before the list is cleared, since after
                 // Clear they can no longer be found.
                 foreach (MediaSupportType card in m_MediaSupportTypes)
@@ -139,9 +140,9 @@ namespace Galdabex.Lansario.Application.Cooperate.BusinessObjects
                     }
                 }
                 m_MediaSupportTypes.Clear();
-                // This loop covers every tracked medium, including those queued by earlier calls,
-                // and not only those just removed.
-                foreach (MediaSupportType card in m_OldMediaSupportTypes)
+                // This loop covers only the media just removed, stored or not, and leaves those
+                // queued by earlier calls untouched.
+                foreach (MediaSupportType card in removedMediaSupportTypes)
                 {
                     card.CommunicationModel = null;
                 }

@@ -169,6 +169,7 @@ namespace Galdabex.Lansario.Application.Cooperate.BusinessObjects
 
             if (m_CommunicationCards != null)
             {
+                List<CommunicationCard> removedCommunicationCards = new List<CommunicationCard>(m_CommunicationCards);
                 // Stored cards are queued before Clear, since after it they can no longer be
                 // found.
                 foreach (CommunicationCard card in m_CommunicationCards)
@@ -179,9 +180,9 @@ namespace Galdabex.Lansario.Application.Cooperate.BusinessObjects
                     }
                 }
                 m_CommunicationCards.Clear();
-                // This clears the back link of every tracked card, including those queued by
-                // earlier calls.
-                foreach (CommunicationCard card in m_OldCommunicationCards)
+                // This clears the back link of only the cards just removed, stored or not, and
+                // leaves those queued by earlier calls untouched.
+                foreach (CommunicationCard card in removedCommunicationCards)
                 {
                     card.FrontEnd = null;
                 }

@@ -120,6 +120,7 @@ namespace Galdabex.Lansario.Application.Cooperate.BusinessObjects
         {
             if (m_WeeklyPeriodTimeSlices != null)
             {
+                List<WPTimeSlice> removedWPTimeSlices = new List<WPTimeSlice>(m_WeeklyPeriodTimeSlices);
                 foreach (WPTimeSlice item in m_WeeklyPeriodTimeSlices)
                 {
                     if (item.Id != -2)
@@ -129,7 +130,7 @@ namespace Galdabex.Lansario.Application.Cooperate.BusinessObjects
                 }
                 m_WeeklyPeriodTimeSlices.Clear();
 
-                foreach (WPTimeSlice item in m_OldWeeklyPeriodTimeSlices)
+                foreach (WPTimeSlice item in removedWPTimeSlices)
                 {
                     item.WeeklyPeriodDay = null;
                 }

@@ -127,6 +127,7 @@ namespace Galdabex.Lansario.Application.Cooperate.BusinessObjects
         {
             if (m_WeeklyPeriodDays != null)
             {
+                List<WPDay> removedDays = new List<WPDay>(m_WeeklyPeriodDays);
                 foreach (WPDay item in m_WeeklyPeriodDays)
                 {
                     if (item.Id != -2)
@@ -136,7 +137,7 @@ namespace Galdabex.Lansario.Application.Cooperate.BusinessObjects
                 }
                 m_WeeklyPeriodDays.Clear();
 
-                foreach (WPDay item in m_OldWeeklyPeriodDays)
+                foreach (WPDay item in removedDays)
                 {
                     item.WeeklyPeriod = null;
                 }

@@ -271,7 +271,7 @@ namespace Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business
                 // m_WaitSending until it is signalled again.
                 if (m_IsConnected)
                 {
-                    if (m_SendingMessages.Count > 0)
+                    while (m_SendingMessages.Count > 0)
                     {
                         // Try to send TOD Lacbus message thanks to the ComIpManager
                         try
@@ -313,7 +313,10 @@ namespace Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business
                                                     errCode = (int)ComIpDataTransferErrorHandler.ErrorCode.CONVERT_DATA_FAILURE;
                                                 }
 
-                                                todList.Add(convertedTod);
+                                                if (convertedTod != null)
+                                                {
+                                                    todList.Add(convertedTod);
+                                                }
 
                                             }
                                             else

@@ -57,6 +57,7 @@ namespace Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business
                         }
                     }
                     InitComIp registereItem = null;
+                    actionPL = null;
                     if (!string.IsNullOrEmpty(PlSiteAddress))
                     {
                         if (m_ComIpManager != null)
@@ -373,6 +374,17 @@ namespace Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business
                                                                 System.Threading.Thread.Sleep(m_WaitingTimeBetweenInterrogation * LOOPSLEEP_DURATION_1S);
                                                                 PLIRequest(actionToExecute.PLinfos.SiteLabel, 0, false, out errCode);
                                                             });
+                                                        }
+                                                    }
+                                                    else
+                                                    {
+                                                        lock (actionPL.m_OrderListLock)
+                                                        {
+                                                            actionPL.OrderList.Remove(actionToExecute);
+                                                        }
+                                                        lock (m_lock)
+                                                        {
+                                                            actionPL.PriorityCurrentAction = -1;
                                                         }
                                                     }
                                                 }

@@ -86,6 +86,8 @@ namespace Galdabex.Lansario.Application.Cooperate.CommunicationManager
                     int setTransmissionError = 0;
                     foreach (List<TransmissionTOD> item2 in tods)
                     {
+                        try
+                        {
                         setTransmissionError = 0;
                         // A failed group is only logged and its items are not re-queued; the error
                         // code returned by the transfer layer is written to the log.
@@ -97,6 +99,15 @@ namespace Galdabex.Lansario.Application.Cooperate.CommunicationManager
                             logEvent.StationNumber = item2[0].StationSiteNumber.ToString();
                             string message = string.Format(CultureInfo.InvariantCulture, DTSETTRANSMISSIONTODERRORMESSAGE, item2[0].StationSiteNumber, item2[0].Protocol, item2[0].TransferNumber, setTransmissionError);
                             LogHandler.Write(0, MODULEID, message, "DebugFile", SeverityLevel.Information, logEvent);
+                        }
+                        }
+                        catch (Exception ex)
+                        {
+                            LogHandler.Write(0, MODULEID, "Exception in the sending thread: " + ex.Message, "DebugFile", SeverityLevel.Information);
+                            if (ExceptionHandler.HandleException(ex))
+                            {
+                                throw;
+                            }
                         }
                     }
                     // Blocks until SendingTimerCallback or another caller sets the event, so sends

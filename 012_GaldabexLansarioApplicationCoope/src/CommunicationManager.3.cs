@@ -168,16 +168,22 @@ namespace Galdabex.Lansario.Application.Cooperate.CommunicationManager
                         // Several workers may drain the same queue. The item count is checked
                         // separately from the Dequeue call, so another worker may take the last
                         // item between the two.
-                        while (m_ReceivedArchive.Count > 0)
+                        try
                         {
-                            LogHandler.Write(0, MODULEID, $"Time-stamped values TREATMENT position: {position}, number: {m_ReceivedArchive.Count}");
-                            archiveTOD = m_ReceivedArchive.Dequeue();
-                            this.ArchivesTreatment(archiveTOD, (int)position);
-                            nbItemsDealed = nbItemsDealed + 1;
+                            while (m_ReceivedArchive.Count > 0)
+                            {
+                                LogHandler.Write(0, MODULEID, $"Time-stamped values TREATMENT position: {position}, number: {m_ReceivedArchive.Count}");
+                                archiveTOD = m_ReceivedArchive.Dequeue();
+                                this.ArchivesTreatment(archiveTOD, (int)position);
+                                nbItemsDealed = nbItemsDealed + 1;
+                            }
                         }
-                        // Set even when no items were processed, so WaitAll in the notify thread
-                        // is never held up by an idle worker.
-                        m_ArchiveTerminatedEvents[(int)position].Set();
+                        finally
+                        {
+                            // Set even when no items were processed, so WaitAll in the notify thread
+                            // is never held up by an idle worker.
+                            m_ArchiveTerminatedEvents[(int)position].Set();
+                        }
 
                         if (nbItemsDealed != 0)
                         {

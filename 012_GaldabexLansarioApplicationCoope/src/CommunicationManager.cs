@@ -950,14 +950,13 @@ namespace Galdabex.Lansario.Application.Cooperate.CommunicationManager
                         // The worker polls every 500 ms as well as waiting on m_WaitConnection.
                         // Because m_WaitConnection is an AutoResetEvent, one Set wakes only one
                         // waiting worker, and the others detect the connection on their next
-                        // timeout. Once the flag is true the inner call runs and the loop exits,
+                        // timeout. Once the flag is true the loop exits and the call runs,
                         // so each queued request is sent at most once.
                         while (!m_IsConnectionEstablished)
                         {
                             m_WaitConnection.WaitOne(500);
-                            if (m_IsConnectionEstablished)
-                            { PLIRequest(label, maintaintime, requestType, link); }
                         }
+                        PLIRequest(label, maintaintime, requestType, link);
                     }
                     catch (Exception ex)
                     {

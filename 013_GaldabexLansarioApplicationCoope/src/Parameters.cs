@@ -1177,7 +1177,7 @@ namespace Galdabex.Lansario.Application.Cooperate.ConfigurationManager
                 // matches for length 4, while "a.b" gives 2 for length 3 and throws. An empty name
                 // gives 0 for 0 and passes.
                 System.Text.RegularExpressions.Regex rx = new System.Text.RegularExpressions.Regex("[a-z]|[A-Z]|[0-9]|\\-|_");//\\-|_  ...a ou z ou A ou Z ou 0 ou 9 ou - ou _    non accetté:  * @ ^°§%µ$£)[(,; ?:/!*¨^¤.
-                if (rx.Matches(StrName).Count == StrName.Length)
+                if (rx.Matches(StrName ?? string.Empty).Count == (StrName ?? string.Empty).Length)
                 {
                     return StrName;
                 }

@@ -158,9 +158,9 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
                 lock (Instance.EqContextLock)
                 {
 
-                    // A station that is not yet in memory starts here from a new, empty context.
-                    // This method does not read the saved file, so only what is written afterwards
-                    // is kept for that station.
+                    // A station that is not yet in memory is first loaded from the saved file. If
+                    // nothing can be loaded, it starts here from a new, empty context.
+                    LoadEquipmentContext(p_StationName);
                     eqContext = Instance.Context.GetOrAdd(p_StationName, new EquipmentContext());
 
                     // IdChannel 0 marks a station property. It is checked before the period flags,

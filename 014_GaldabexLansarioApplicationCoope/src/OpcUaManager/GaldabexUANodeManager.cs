@@ -430,6 +430,7 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
                 // Bumping the date makes reads of the control key nodes carry the time of this
                 // change.
                 m_ControlKeyUpdateDate = DateTime.Now.ToUniversalTime();
+                m_OpcEquipmentListSave.Remove(opcEquipment);
             }
         }
 
@@ -512,12 +513,11 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
                         DeleteChannel(ReadOnly + ch.Index.ToString("_0000"), equipment.Name + "/" + ReadOnly + "_" + ch.Index.ToString("0000"), idType, idEquipment, ch.Index, equipment.SiteNumber, equipment.Name, equipment.General_SerialNumber, ch.Archiving);
                     }
                 }
-                // Channels whose index is absent from the saved equipment get fresh nodes. A
-                // channel removed by the previous loop but whose index still exists is not
-                // recreated here.
+                // Channels that match no saved channel, including those removed by the previous
+                // loop, get fresh nodes.
                 foreach (Channel ch in equipment.Channels)
                 {
-                    if (opcEquipment.Channels.FirstOrDefault(x => (x.Index == ch.Index)) == null)
+                    if (opcEquipment.Channels.FirstOrDefault(x => (x.Archiving == ch.Archiving && x.ChannelType == ch.ChannelType && x.Index == ch.Index  && x.Name == ch.Name && x.ReadOnly == ch.ReadOnly)) == null)
                     {
                         lock (m_datasources_lock)
                         {

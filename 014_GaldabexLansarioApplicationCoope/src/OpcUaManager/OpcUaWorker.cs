@@ -36,6 +36,7 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
         static QueueThreadSafe<HistoricalValue> m_HistoricalValueList = null;
         public static ApplicationInstance m_application = null;
         static Thread archiveThread = null;
+        static volatile bool m_ArchiveRunning = false;
         public static AutoResetEvent archiveEvent = null;
         public static AutoResetEvent histoNotifDelayEvent = null;
         static int m_histoNotifDelay;
@@ -282,9 +283,9 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
 
         static void ArchiveTreatment()
         {
-            // Runs only while the server reports started; if Started is still false when the
-            // thread begins, it exits at once.
-            while ((m_ServerManager != null) && (m_ServerManager.Started == true))
+            // Runs from Start until Stop clears the running flag, whether or not the server
+            // already reports started.
+            while (m_ArchiveRunning && (m_ServerManager != null))
             {
                 List<HistoricalValue> lHV = new List<HistoricalValue>();
                 // Waits at most 10 ms so values enqueued close together go out in one batch.
@@ -448,6 +449,7 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
                 // both at once.
                 archiveEvent = new AutoResetEvent(false);
                 histoNotifDelayEvent = new AutoResetEvent(false);
+                m_ArchiveRunning = true;
                 archiveThread.Start();
 
                 return true;
@@ -683,17 +685,21 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
                 // Stop order: unhook events, flush remaining history, stop the server, release the
                 // archive thread, then dispose.
                 LogHandler.Write(0, LOGID, "Stop request, there are still time-stamped values to send: " + m_HistoricalValueList.Count, "DebugFile", SeverityLevel.Debug);
-                histoNotifDelayEvent.Set();
+                if (histoNotifDelayEvent != null)
+                    histoNotifDelayEvent.Set();
                 //Envoyer les dernières données stockées avant fermeture
-                archiveEvent.Set();
-                // Waits until the archive thread has dequeued everything; with no limit, this
-                // loops forever if that thread has already exited.
-                while (m_HistoricalValueList.Count > 0)
+                if (archiveEvent != null)
+                    archiveEvent.Set();
+                // Waits until the archive thread has dequeued everything, or until that thread
+                // is no longer running.
+                while (m_HistoricalValueList.Count > 0 && archiveThread != null && archiveThread.IsAlive)
                 {
                     System.Threading.Thread.Sleep(100);
                 }
                 m_ServerManager.Stop();
-                archiveEvent.Set();
+                m_ArchiveRunning = false;
+                if (archiveEvent != null)
+                    archiveEvent.Set();
 
                 if (m_ServerManager.nm != null)
                 {
@@ -703,7 +709,8 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
                 }
                 // Waits up to 5 s for the archive thread and then carries on even if it has not
                 // finished.
-                archiveThread.Join(5000);
+                if (archiveThread != null)
+                    archiveThread.Join(5000);
                 archiveThread = null;
                 m_ServerManager.Dispose();
                 m_ServerManager = null;

@@ -22,6 +22,10 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
         public TimePeriodsValue(TimePeriodsValue template)
             : base(template)
         {
+            if (template != null)
+            {
+                Value = template.Value;
+            }
         }
         #endregion
 

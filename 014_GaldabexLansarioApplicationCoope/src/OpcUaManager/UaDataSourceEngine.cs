@@ -299,12 +299,20 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
                 this.ServerTimestamp = new DateTime(2000, 1, 1, 0, 0, 0);
             }
             // Only a boxed int is accepted. Any other type, for example a boxed long, leaves the
-            // value and status as they were but still moves the source timestamp. This type never
-            // changes Status on a good value.
+            // value and status as they were but still moves the source timestamp. A good value
+            // updates Status as the other types do.
             int? val = NewValue as int?;
             if (val.HasValue)
             {
                 InternalValue = val.Value;
+                if (ValueDataSource.SendGoodMoreData && Status == StatusCodes.Good)
+                {
+                    Status = StatusCodes.GoodMoreData;
+                }
+                else
+                {
+                    this.Status = StatusCodes.Good;
+                }
                 this.ServerTimestamp = DateTime.UtcNow;
             }
             this.SourceTimestamp = TimeStamp;

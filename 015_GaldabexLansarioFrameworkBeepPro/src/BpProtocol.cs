@@ -624,8 +624,15 @@ namespace Galdabex.Lansario.Framework.BeepProtocol
                     // call takes a raw pointer. Its length is the string's character count, 6 for
                     // "<ok />".
                     IntPtr pMessage = Marshal.StringToHGlobalAnsi(LACBUSPCRESPONSEOK);
-                    return VortexWrapperNativeMethods.vortex_channel_send_rpy(Channel, pMessage, LACBUSPCRESPONSEOK.Length,
-                        messageNumber);
+                    try
+                    {
+                        return VortexWrapperNativeMethods.vortex_channel_send_rpy(Channel, pMessage, LACBUSPCRESPONSEOK.Length,
+                            messageNumber);
+                    }
+                    finally
+                    {
+                        Marshal.FreeHGlobal(pMessage);
+                    }
                 }
                 return false;
             }

@@ -178,6 +178,17 @@ namespace Galdabex.Lansario.Framework.ComIpManager
                             LogHandler.Write(0, IDFRAMEWORKCOMIPMANAGER, string.Format("<{0}_from_{1}>\t[MODBUS]\tTX: {2}", m_Port_Secured, msg.PlConnectedObject.EndPoint, ConvertToHex(modbusMsgOut.MessageFrame)), "Equipement", SeverityLevel.Verbose);
                             break;
                         
+						case LacbusRtuMsg.ResponseType.ConfSync:
+                            modbusMsgOut = m_ModbusTcpSlaveSecured.GetUisModbusMessage(msg.PlConnectedObject.EndPoint, ((LacbusPcMsg)msg).Stream);
+                            if (modbusMsgOut == null) break;
+
+                            if (msg.PrintLogs)
+                            {
+                                LogHandler.Write(0, IDFRAMEWORKCOMIPMANAGER, string.Format("<{0}_from_{1}>\t[LACBUS]\tSending UI S (sending the configuration)", m_Port_Secured, msg.PlConnectedObject.EndPoint), "Equipement", SeverityLevel.Info);
+                            }
+                            LogHandler.Write(0, IDFRAMEWORKCOMIPMANAGER, string.Format("<{0}_from_{1}>\t[MODBUS]\tTX: {2}", m_Port_Secured, msg.PlConnectedObject.EndPoint, ConvertToHex(modbusMsgOut.MessageFrame)), "Equipement", SeverityLevel.Verbose);
+                            break;
+
 						case LacbusRtuMsg.ResponseType.TableSync:
                             modbusMsgOut = m_ModbusTcpSlaveSecured.GetControlTableModbusMessage(msg.PlConnectedObject.EndPoint, ((LacbusPcMsg)msg).Stream);
                             if (modbusMsgOut == null) break;

@@ -68,7 +68,7 @@ namespace Galdabex.Lansario.Framework.ComIpManager
 						PLinfos.SiteNumber, NbTry);
 					LogHandler.Write(0, IDFRAMEWORKCOMIPMANAGER, MessageLog, "DebugFile", SeverityLevel.DEBUG);
 				}
-				else if (PLinfos.NbMaxRetries1 == 0 && PLinfos.NbMaxRetries2 == 0)
+				else if (((linkNumber == 0) ? PLinfos.NbMaxRetries1 : PLinfos.NbMaxRetries2) == 0)
 				{
 					NbTry = 1;
 					string MessageLog = string.Format("{0}\tThe number of callback attempts was set to 0: it is set to {1}", PLinfos.SiteNumber, NbTry);
@@ -238,6 +238,12 @@ namespace Galdabex.Lansario.Framework.ComIpManager
 										throw new TimeoutException();
 									}
 									client.EndConnect(result);
+								}
+								catch
+								{
+									client.Close();
+									client = null;
+									throw;
 								}
 								finally
 								{
@@ -864,8 +870,8 @@ namespace Galdabex.Lansario.Framework.ComIpManager
 												}
 											}
 											// A failed write consumes a try and raises the 11000
-											// message. The setpoint stays in the list, and the
-											// loop picks it again as the first pending one.
+											// message. The setpoint stays in the list for a later
+											// attempt, and the setpoint loop ends.
 											if (!isSettingSent)
 											{
 												NbTry--;
@@ -876,6 +882,7 @@ namespace Galdabex.Lansario.Framework.ComIpManager
 														RaiseRvcMsgTeleEvent(this, new Common.Events.GenericEventArgs<LacbusRtuMsg>(uiFRecevied));
 													}
 												}
+												break;
 											}
 											else
 											{
@@ -1313,7 +1320,7 @@ namespace Galdabex.Lansario.Framework.ComIpManager
 
 									// This is skipped when history is refused globally or when
 									// historiqueCount already reached NbHistoryToRead.
-									if (!Trytoresend && !m_StopDmd && !m_HistoricRefusal && historiqueCount < PLinfos.NbHistoryToRead && !mbValueReadError)
+									if (!Trytoresend && !m_StopDmd && !m_HistoricRefusal && (PLinfos.NbHistoryToRead == -1 || historiqueCount < PLinfos.NbHistoryToRead) && !mbValueReadError)
 									{
 										var parser = new BitStream(slaveIPAdress);
 										int retryGetHistoric = 0;

@@ -133,6 +133,7 @@ namespace Galdabex.Lansario.Framework.ComIpManager
                     {
                         hasError = false;
                         errorReadControlTable = false;
+                        cli = null;
                         try
                         {
                             // Attempt to connect
@@ -254,7 +255,7 @@ namespace Galdabex.Lansario.Framework.ComIpManager
                                                         RemoveTransactionIdDictionary(newConnectedPl.PlAddress);
                                                     }
                                                 }
-                                                return false;
+                                                continue;
                                             }
                                         }
                                         ModbusIpMaster master = ModbusIpMaster.CreateIp(cli, secureStream);

@@ -47,7 +47,7 @@ namespace Galdabex.Lansario.Framework.ComIpManager
             // `slaveID`, so a read is never sent to address 0.
             if (Id > MAX_PL_NUMBER)
             {
-                idToSnd = BitConverter.GetBytes(idToSnd % MODULO_PL_NUMBER)[0];
+                idToSnd = BitConverter.GetBytes(Id % MODULO_PL_NUMBER)[0];
             }
             else if (Id == broadcastAddress)
             {
@@ -287,19 +287,16 @@ namespace Galdabex.Lansario.Framework.ComIpManager
                             byteListLocal.Add(0x10);
                             //Start address
                             byteListLocal.AddRange(BitConverter.GetBytes(startAdress_tmp).Reverse());
-                            // Only the first request carries the count field. Later requests go
-                            // straight from the start address to the data.
-                            if (messageCounter == 1)
-                            {
-                                //Bit count
-                                byteListLocal.AddRange(BitConverter.GetBytes(setpoints.ReadUInt16(0)).Reverse());
-                            }
+                            // Each request carries the count of registers it writes, between the
+                            // start address and the data.
+                            //Bit count
+                            byteListLocal.AddRange(BitConverter.GetBytes(MAX_NUM_OF_REGISTERS).Reverse());
                             //Add buffer
-                            byteListLocal.AddRange(setpoints.ReadBytes(start_register_index, MAX_NUM_OF_REGISTERS));
+                            byteListLocal.AddRange(setpoints.ReadBytes((ushort)(start_register_index * 2), (ushort)(MAX_NUM_OF_REGISTERS * 2)));
 
                             // A chunk with an odd number of bytes gets a 0x00 pad, so the data
                             // fills whole 16-bit registers.
-                            if (setpoints.ReadBytes(start_register_index, MAX_NUM_OF_REGISTERS).Length % 2 != 0)
+                            if (setpoints.ReadBytes((ushort)(start_register_index * 2), (ushort)(MAX_NUM_OF_REGISTERS * 2)).Length % 2 != 0)
                             {
                                 byteListLocal.Add(0x00);
                             }
@@ -309,7 +306,7 @@ namespace Galdabex.Lansario.Framework.ComIpManager
                             // Full modbus Message
                             massiveByteList.Add(byteListLocal);
                             // The register address and the buffer index both advance by 125 for
-                            // each chunk. Bytes are taken from the buffer at the register index.
+                            // each chunk. Bytes are taken from the buffer at twice the register index.
                             startAdress_tmp += MAX_NUM_OF_REGISTERS;
                             start_register_index += MAX_NUM_OF_REGISTERS;
                             remainder -= MAX_NUM_OF_REGISTERS;
@@ -324,15 +321,12 @@ namespace Galdabex.Lansario.Framework.ComIpManager
                             byteListLocal.Add(0x10);
                             //Start address
                             byteListLocal.AddRange(BitConverter.GetBytes(startAdress_tmp).Reverse());
-                            if (messageCounter == 1)
-                            {
-                                //Bit count
-                                byteListLocal.AddRange(BitConverter.GetBytes(setpoints.ReadUInt16(0)).Reverse());
-                            }
+                            //Bit count
+                            byteListLocal.AddRange(BitConverter.GetBytes(remainder).Reverse());
                             //Add buffer
-                            byteListLocal.AddRange(setpoints.ReadBytes(start_register_index, remainder));
+                            byteListLocal.AddRange(setpoints.ReadBytes((ushort)(start_register_index * 2), (ushort)(remainder * 2)));
 
-                            if (setpoints.ReadBytes(start_register_index, MAX_NUM_OF_REGISTERS).Length % 2 != 0)
+                            if (setpoints.ReadBytes((ushort)(start_register_index * 2), (ushort)(remainder * 2)).Length % 2 != 0)
                             {
                                 byteListLocal.Add(0x00);
                             }

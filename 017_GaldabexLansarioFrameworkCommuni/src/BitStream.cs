@@ -602,7 +602,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
         {
             // Only the first character of format is used as the byte separator: "" gives "1234",
             // ":" gives "12:34".
-            if (format.Length == 0) { return BitConverter.ToString(ToArray()).Replace("-", string.Empty); }
+            if (string.IsNullOrEmpty(format)) { return BitConverter.ToString(ToArray()).Replace("-", string.Empty); }
             else
             {
                 char c = format[0];

@@ -321,7 +321,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                     }
                     else if (info.IsNumeric)
                     {
-                        numInfoFormat = BitConverter.GetBytes((double)info.Value).Length;
+                        numInfoFormat = info.Type == DataType.Numeric32 ? sizeof(float) : sizeof(double);
                         numInfoFormat = numInfoFormat * 8;
                     }
 
@@ -343,7 +343,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                     else if (numInfoFormat >= 32 && numInfoFormat < 64)
                     {
                         x.WriteByte(2, 3);
-                        x.WriteSingle(3, (float)info.Value);
+                        x.WriteSingle(3, Convert.ToSingle(info.Value, CultureInfo.InvariantCulture));
                     }
                 });
         }
@@ -498,7 +498,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
             {
                 string text = infoStream.ReadString(InformationDataFields.Value, InformationMsg.MAXLENGTHOFTEXTITEMINBYTE);
                 int index = text.IndexOf("\0");
-                information.Value = text.Remove(index, text.Length - index);
+                information.Value = index < 0 ? text : text.Remove(index, text.Length - index);
             }
             return information;
         }

@@ -340,7 +340,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
 
             // Parsing of header
             BitStream headerStream = new BitStream(msg.UiMsg.Header);
-            int bodyLength = 2 * headerStream.ReadUInt16(0);
+            int bodyLength = 2 * (headerStream.ReadUInt16(0) - 4); // header length counts the 4 header words
             int siteId = headerStream.ReadUInt16(2);
             int uiType = headerStream.ReadByte(4);
             byte timeStamping = headerStream.ReadByte(5); // 0x00 : no Time Stamping 0x10 : Time Stamping Ascending ordering 0x11 : Time Stamping Descending ordering 0xFF : Error during Blocs reading
@@ -351,7 +351,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
 
             BitStream bodyStream = new BitStream(msg.UiMsg.Body);
             int cursor = 0;
-            while (cursor < bodyLength)
+            while (cursor + 3 <= bodyLength) // a stuffing byte that ends an odd body starts no bloc
             {
                 // Parsing of header and body 
                 byte blocType = bodyStream.ReadByte(cursor);

@@ -116,6 +116,9 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
 
 			switch (blocType) {
 				case ManagedBlocG.ChainPLIndentify:
+					if (blocLenght < tempCpt + 4 + 5) {
+						break;
+					}
 					int concentratorAddress = blocBodyStream.ReadUInt16(tempCpt);
 					int plAddress = blocBodyStream.ReadUInt16(tempCpt + 2);
 					byte[] serialNumber = blocBodyStream.ReadBytes(tempCpt + 4, 5);
@@ -135,9 +138,8 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
 					byte[] serial4Bytes = new byte[8];
 					var tmp = blocBodyStream.ReadBytes(tempCpt, blocLenght);
 					// Right-aligns the serial bytes in an 8-byte buffer so they read as a 64-bit
-					// value. Index 0 of the source is never copied, and bytes that would fall
-					// before the buffer start are dropped.
-					for (int i = tmp.Length - 1; i > 0 && i + 8 - blocLenght >= 0; i--) {
+					// value. Bytes that would fall before the buffer start are dropped.
+					for (int i = tmp.Length - 1; i >= 0 && i + 8 - blocLenght >= 0; i--) {
 						serial4Bytes[i + 8 - blocLenght] = tmp[i];
 					}
 

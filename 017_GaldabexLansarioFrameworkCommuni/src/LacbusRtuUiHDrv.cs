@@ -109,7 +109,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
             ManagedBlocH blocType = (ManagedBlocH)blocHeader.ReadByte(0);
 
             int cursor = 0;
-            if (blocType == ManagedBlocH.ChainPLIndentify)
+            if (blocType == ManagedBlocH.ChainPLIndentify && l >= cursor + 4 + 5)
             {
                 int network = blocData.ReadUInt16(cursor);
                 int address = blocData.ReadUInt16(cursor + 2);
@@ -128,7 +128,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
             {
                 byte[] normalizedSn = new byte[8];
                 byte[] sn = blocData.ReadBytes(cursor, l);
-                for (int i = sn.Length - 1; i > 0 && i + 8 - l >= 0; i--)
+                for (int i = sn.Length - 1; i >= 0 && i + 8 - l >= 0; i--)
                     normalizedSn[i + 8 - l] = sn[i];
 
                 BitStream bs = new BitStream(8);

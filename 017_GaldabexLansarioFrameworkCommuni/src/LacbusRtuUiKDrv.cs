@@ -121,7 +121,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                 case ManagedBlocJ.S4SerialNumber:
                     byte[] fullSerial = new byte[8];
                     byte[] tempSerial = stream.ReadBytes(readIdx, blocLen);
-                    for (int i = tempSerial.Length - 1; i > 0 && i + 8 - blocLen >= 0; i--)
+                    for (int i = tempSerial.Length - 1; i >= 0 && i + 8 - blocLen >= 0; i--)
                     {
                         fullSerial[i + 8 - blocLen] = tempSerial[i];
                     }

@@ -302,6 +302,10 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                     readIdx += 5;
                     break;
                 case ManagedBlocP.ChainPLIndentify:
+                    if (blocLen < readIdx + 4 + 5)
+                    {
+                        break;
+                    }
                     int sitenumber = stream.ReadUInt16(readIdx);
                     int plnumber = stream.ReadUInt16(2 + readIdx);
                     byte[] serialNumber = stream.ReadBytes(4 + readIdx, 5);
@@ -319,7 +323,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                     byte[] fullSerial = new byte[8];
                     byte[] tempSerial = stream.ReadBytes(readIdx, blocLen);
 
-                    for (int i = tempSerial.Length - 1; i > 0 && i + 8 - blocLen >= 0; i--)
+                    for (int i = tempSerial.Length - 1; i >= 0 && i + 8 - blocLen >= 0; i--)
                     {
                         fullSerial[i + 8 - blocLen] = tempSerial[i];
                     }

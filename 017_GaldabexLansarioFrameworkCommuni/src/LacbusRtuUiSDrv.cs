@@ -85,6 +85,10 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                 errCode = ex.ErrorCode;
                 return false;
             }
+            catch (ArgumentOutOfRangeException)
+            {
+                return false;
+            }
         }
 
         #endregion

@@ -151,6 +151,9 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
 
 			switch (blocType) {
 				case ManagedBlocT.ChainPLIndentify:
+					if (blocLenght < tempCpt + 4 + 5) {
+						break;
+					}
 					int concentratorAddress = blocBodyStream.ReadUInt16(tempCpt);
 					int plAddress = blocBodyStream.ReadUInt16(tempCpt + 2);
 					byte[] serialNumber = blocBodyStream.ReadBytes(tempCpt + 4, 5);

@@ -234,6 +234,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                 SerialNum.WriteBits(j++, SerialNumBytes.ReadBits(i, 1), 1);
 
             ulong ui = SerialNum.ReadUInt64(0);
+            cursor += 34;
 
             // Version produit
             int version_product = (int)uiStream.ReadBits(cursor, 7);

@@ -288,6 +288,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
 
             catch (CommProtocolDriverException)
             {
+                throw;
             }
         }
     }

@@ -131,7 +131,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
 
 			// A descriptor needs at least 11 bits (7 number, 1 archiving, 3 code), so the loop
 			// stops when fewer than that are left.
-			while (m_Cursor + 11 < length)
+			while (m_Cursor + 11 <= length)
 			{
 				UiConfigurationInformationMsg ui = new UiConfigurationInformationMsg();
 				ui.Date = m_DtHorodatage;

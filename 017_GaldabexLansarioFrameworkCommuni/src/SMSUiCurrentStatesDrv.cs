@@ -104,7 +104,12 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
 					LogHandler.Write(SeverityLevel.DEBUG2_CAPTURE, LOG_EVENT_ID, "SMSDRV Current values Decode " + TraceTrame, DEBUG_FILENAME, SeverityLevel.DEBUG3);
 					// SplitBloc catches its own protocol exceptions; if one happens, m_Cursor does
 					// not move.
+					Int32 previousCursor = m_Cursor;
 					SplitBloc(msg.UiMsg, blocCSM, dt);
+					if (m_Cursor == previousCursor)
+					{
+						break;
+					}
 				}
 				// All points share one bloc; the bloc is still added when it holds no points.
 				msg.UiMsg.Blocs.Add(blocCSM);

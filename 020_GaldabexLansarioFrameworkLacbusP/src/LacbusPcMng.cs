@@ -410,6 +410,7 @@ namespace Galdabex.Lansario.Framework.LacbusPcManager
 
         private object IsRunningLock = new object();
         private object IsSendingRunnigLock = new object();
+        private readonly object m_ChannelLock = new object();
         
         /// <summary>
         /// Initialization
@@ -611,6 +612,7 @@ namespace Galdabex.Lansario.Framework.LacbusPcManager
             // Each message opens the PC2FR channel, sends, waits for a reply and closes the
             // channel again. One message therefore costs one channel open/close round trip on the
             // link.
+            lock (m_ChannelLock)
             if (IsCnxEstablished)
             {
                 int errclose;
@@ -655,6 +657,7 @@ namespace Galdabex.Lansario.Framework.LacbusPcManager
                             err     = ERR_SENDMSG_CHANNEL;
                             bret    = false;
                             boucle  = false;
+                            continue;
                         }
 
                         // waiting reply
@@ -765,9 +768,9 @@ namespace Galdabex.Lansario.Framework.LacbusPcManager
                     {
                         int err = 0;
 
-                        // A request that arrives while a connection is already established is not
-                        // cleared here. It stays set, so the close request and the link check are
-                        // never reached until the connection drops.
+                        // A request that arrives while a connection is already established is
+                        // cleared here, so the close request and the link check are reached again.
+                        m_IsOpenCnxDmd = false;
                         if (!IsCnxEstablished)
                         {
                             // This blocks the loop. Profile presentation alone can wait up to 500
@@ -822,6 +825,7 @@ namespace Galdabex.Lansario.Framework.LacbusPcManager
                         // opening the PC2FR channel. Success refreshes m_LastCommunicationDate
                         // inside OpenCommunicationChannel, so the next probe happens at least 15 s
                         // later.
+                        lock (m_ChannelLock)
                         if ((DateTime.Now - m_LastCommunicationDate).TotalMilliseconds >= DELAY_MAX_NOACTIVITY) 
                         {
                             bool IsConnexionAlive = false;
@@ -850,14 +854,13 @@ namespace Galdabex.Lansario.Framework.LacbusPcManager
                         {
                             // Coupure liaison     
                             LogHandler.Write(0, IDFRAMEWORKLACBUSPCMANAGER, @"Break in connection", @"DebugFile", SeverityLevel.Debug);
+                            m_CnxEstablished = false;
                             if (this.CnxEstablishEventHandler != null)
                             {
                                 ConnexionEventArgs cnx = new ConnexionEventArgs(ConnexionState.Failure);
 
                                 // diffusée le message
                                 CnxEstablishEventHandler(this, new GenericEventArgs<ConnexionEventArgs>(cnx));
-
-                                m_CnxEstablished = false;
                             }  
                         }
                     }

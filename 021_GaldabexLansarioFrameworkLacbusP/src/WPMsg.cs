@@ -86,7 +86,7 @@ namespace Galdabex.Lansario.Framework.LacbusPcMessage
 
         public WPSliceMsg GetWPSlice(int Index)
         {
-            if (Index > 0 && Index <= this.WPSliceCount())
+            if (Index >= 0 && Index < this.WPSliceCount())
                 return  this.m_SliceTable[Index];
             else
                 return null;

@@ -292,7 +292,7 @@ namespace Galdabex.Uranus.Application.DeviceCertificate.Infrastructure
                     {
                         // The first failing port stops the loop. Later ports are not bound and no
                         // service is restarted.
-                        if (!iis.CreateLink(cert.GetCertHash(), SITE_ID, port, true))
+                        if (cert == null || !iis.CreateLink(cert.GetCertHash(), SITE_ID, port, true))
                         {
                             Log.Write("CertificateFacade", "ImportProductCertificate : Impossible d'enregistrer le certificat dans IIS", Severity.WARNING);
                             ShowDialogBox(Properties.Resources.CertificateToolWindow_ImportProductCertificate_ImportError);
@@ -590,7 +590,13 @@ namespace Galdabex.Uranus.Application.DeviceCertificate.Infrastructure
                 // is found through the normalized subject name of the product certificate. So the
                 // product certificate and its chain must already be in this store before the CRL
                 // import.
-                subjectName = CertificateManager.GetNormalizedDistinguishedName((CertificateManager.GetApplicationCertificate(CertificateBank.CurrentUser, commonName).SubjectName.Name));
+                var productCert = CertificateManager.GetApplicationCertificate(CertificateBank.CurrentUser, commonName);
+                if (productCert == null)
+                {
+                    ShowDialogBox(Properties.Resources.CertificateToolWindow_ImportCrl_ImportError);
+                    return string.Empty;
+                }
+                subjectName = CertificateManager.GetNormalizedDistinguishedName(productCert.SubjectName.Name);
                 rootName = CertificateManager.GetApplicationCertificateRootAuthorityName(CertificateBank.CurrentUser, CertificateManager.FieldType.SubjectName, subjectName);
 
                 if (!CertificateManager.ImportAuthorityRevokedCertificateList(CertificateBank.CurrentUser, fileName, rootName))
@@ -602,7 +608,13 @@ namespace Galdabex.Uranus.Application.DeviceCertificate.Infrastructure
 
             if (localMachine)
             {
-                subjectName = CertificateManager.GetNormalizedDistinguishedName((CertificateManager.GetApplicationCertificate(CertificateBank.LocalMachine, commonName).SubjectName.Name));
+                var productCert = CertificateManager.GetApplicationCertificate(CertificateBank.LocalMachine, commonName);
+                if (productCert == null)
+                {
+                    ShowDialogBox(Properties.Resources.CertificateToolWindow_ImportCrl_ImportError);
+                    return string.Empty;
+                }
+                subjectName = CertificateManager.GetNormalizedDistinguishedName(productCert.SubjectName.Name);
                 rootName = CertificateManager.GetApplicationCertificateRootAuthorityName(CertificateBank.LocalMachine, CertificateManager.FieldType.SubjectName, subjectName);
 
                 if (!CertificateManager.ImportAuthorityRevokedCertificateList(CertificateBank.LocalMachine, fileName, rootName))

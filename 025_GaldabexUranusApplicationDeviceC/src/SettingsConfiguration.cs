@@ -321,11 +321,13 @@ namespace Galdabex.Uranus.Application.DeviceCertificate.Infrastructure
             object obj;
             try
             {
-                // The reader is closed only on success. If Deserialize throws, it is left for the
-                // garbage collector to release.
-                StreamReader sr = new StreamReader(appPath);
-                obj = serializer.Deserialize(sr);
-                sr.Close();
+                // The using block disposes the reader even if Deserialize throws, so the file handle
+                // is not left open.
+                using (StreamReader sr = new StreamReader(appPath))
+                {
+                    obj = serializer.Deserialize(sr);
+                    sr.Close();
+                }
             }
             catch
             {

@@ -2230,10 +2230,11 @@ namespace Galdabex.Uranus.Framework.Security
                 {
                     Log.Write(MethodBase.GetCurrentMethod().Name, "Refus explicite de l'utilisateur d'importer dans la banque des CA", Severity.Warning);    
                     Log.Write(MethodBase.GetCurrentMethod().Name, ex);
+                    return importedCertificateOutputFieldValue;
                 }
 
-                // The field value is taken from the loaded certificate, so it is returned even
-                // when adding it to the store failed.
+                // The field value is taken from the loaded certificate, and is returned only
+                // when adding it to the store succeeded.
                 if (outputFieldType == FieldType.SubjectName)
                 {
                     importedCertificateOutputFieldValue = subjectName;
@@ -2544,9 +2545,9 @@ namespace Galdabex.Uranus.Framework.Security
             StoreLocation storeLocation = GetStoreLocation(bank);
             X509Store x509Store = GetStore(storeLocation, storeType);
 
-            // The store is opened ReadWrite although it is only read here. The collection is taken
+            // The store is opened read-only since it is only read here. The collection is taken
             // before Close, and the certificates in it are still usable after.
-            x509Store.Open(OpenFlags.ReadWrite | OpenFlags.OpenExistingOnly);
+            x509Store.Open(OpenFlags.ReadOnly | OpenFlags.OpenExistingOnly);
 
             ContentType contentType = GetContentType(fieldType);
             // A subject search here needs the normalized DN to match exactly. A thumbprint search

@@ -328,7 +328,7 @@ namespace Galdabex.Uranus.Framework.Security
     /// <returns>Résultat de la validation</returns>
     public static bool ManagementServerCertificateValidationCallbackHandler(object sender, X509Certificate serverCertificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
     {
-      return ServerCertificateValidationCallbackHandler(string.Format("{0}.", ClientLinkManager.MANAGEMENT_COMMON_NAME_ROOT), serverCertificate, chain, SslPolicyErrors.None);
+      return ServerCertificateValidationCallbackHandler(string.Format("{0}.", ClientLinkManager.MANAGEMENT_COMMON_NAME_ROOT), serverCertificate, chain, sslPolicyErrors);
     }
 
 

@@ -337,9 +337,11 @@ namespace NormeTra.UaBase
                 }
             }
 
+            bool nameMismatch = (sslPolicyErrors & SslPolicyErrors.RemoteCertificateNameMismatch) != 0;
+
             // Thumbprints accepted once are cached for the process lifetime, so the handler is not
-            // asked again for the same server certificate.
-            if (s_AcceptedHttpsCertificates.Contains(serverCertificate.Thumbprint))
+            // asked again for the same server certificate when its host name matches.
+            if (!nameMismatch && s_AcceptedHttpsCertificates.Contains(serverCertificate.Thumbprint))
             {
                 return true;
             }
@@ -351,12 +353,21 @@ namespace NormeTra.UaBase
                 X509ChainStatusFlags flags = status.Status;
 
                 // Only an untrusted root or a partial chain is reported as untrusted. Other chain
-                // errors leave the status Good, but the certificate is still refused unless a
-                // handler accepts it.
+                // or policy errors are reported as invalid below, and the certificate is still
+                // refused unless a handler accepts it.
                 if (flags == X509ChainStatusFlags.UntrustedRoot || flags == X509ChainStatusFlags.PartialChain)
                 {
                     error = (StatusCode)StatusCodes.BadCertificateUntrusted;
                 }
+            }
+
+            if (nameMismatch)
+            {
+                error = (StatusCode)StatusCodes.BadCertificateHostNameInvalid;
+            }
+            else if (sslPolicyErrors != SslPolicyErrors.None && error == StatusCodes.Good)
+            {
+                error = (StatusCode)StatusCodes.BadCertificateInvalid;
             }
 
             CertificateValidationEventArgs validationArgs = new CertificateValidationEventArgs(null, null, null, error, serverCertificate, issuers.ToArray());
@@ -368,7 +379,11 @@ namespace NormeTra.UaBase
 
                 if (args.Accept)
                 {
-                    s_AcceptedHttpsCertificates.Add(serverCertificate.Thumbprint);
+                    if (!nameMismatch)
+                    {
+                        s_AcceptedHttpsCertificates.Add(serverCertificate.Thumbprint);
+                    }
+
                     return true;
                 }
             }

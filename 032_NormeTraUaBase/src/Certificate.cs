@@ -328,7 +328,7 @@ namespace NormeTra.UaBase
                 RSACryptoServiceProvider rsaPrivateKey = certificate.PrivateKey as RSACryptoServiceProvider;
 
                 // check if the persisted key exists in the machine key folder.
-                if (loadOntoMachine)
+                if (loadOntoMachine && rsaPrivateKey != null)
                 {
                     // The machine key folder is built from the common application data path plus
                     // the fixed Microsoft\Crypto\RSA\MachineKeys subfolder.

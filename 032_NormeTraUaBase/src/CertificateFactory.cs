@@ -270,7 +270,7 @@ namespace NormeTra.UaBase
 				// The tool expects subject parts separated by '/'.
 				settings.SubjectName = SecurityUtils.ChangeSubjectNameDelimiter(settings.SubjectName, '/');
 
-				string commandFilePath = Path.GetTempFileName();
+				string commandFilePath = GetTempFile();
 
 				// create input file.
 				#endregion
@@ -602,7 +602,7 @@ namespace NormeTra.UaBase
 			}
 
 			string publicKeyFilePath = Path.GetTempFileName();
-			string commandFilePath = Path.GetTempFileName();
+			string commandFilePath = GetTempFile();
 
 			#endregion
 

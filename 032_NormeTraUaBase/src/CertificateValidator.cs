@@ -186,8 +186,7 @@ namespace NormeTra.UaBase
                     {
                         validationError = AddValidationError(new StatusCode(StatusCodes.BadCertificateHostNameInvalid, "Cannot check certificate host name because the supplied endpoint URL is invalid: {0}", endpointUrl), validationError, ref validationErrorSet);
                     }
-
-                    if (!SecurityUtils.DoesUrlMatchCertificate(certificate.InternalCertificate, new Uri(endpointUrl)))
+                    else if (!SecurityUtils.DoesUrlMatchCertificate(certificate.InternalCertificate, new Uri(endpointUrl)))
                     {
                         IList<string> domains = SecurityUtils.GetDomainsFromCertficate(certificate.InternalCertificate);
                         validationError = AddValidationError(new StatusCode(StatusCodes.BadCertificateHostNameInvalid, "Certificate domains are {0}. They do not match the expected endpoint URL {1}.", new Variant(domains), endpointUrl), validationError, ref validationErrorSet);
@@ -268,17 +267,20 @@ namespace NormeTra.UaBase
                 // Reached only when every failure was accepted. The accepted errors are stored
                 // under the thumbprint, so the cached path in InternalValidate can later skip this
                 // same set of errors.
-                CertificateWrapper old = null;
+                lock (m_lock)
+                {
+                    CertificateWrapper old = null;
 
-                if (m_validatedCertificates.TryGetValue(certificate.Thumbprint, out old))
-                {
-                    // An earlier entry keeps its old errors, and the new errors are nested into
-                    // the same status instead of replacing them.
-                    old.ValidationError = new StatusCode(old.ValidationError, validationError);
-                }
-                else
-                {
-                    m_validatedCertificates[certificate.Thumbprint] = new CertificateWrapper() { Certificate = certificate, ValidationError = validationError };
+                    if (m_validatedCertificates.TryGetValue(certificate.Thumbprint, out old))
+                    {
+                        // An earlier entry keeps its old errors, and the new errors are nested into
+                        // the same status instead of replacing them.
+                        old.ValidationError = new StatusCode(old.ValidationError, validationError);
+                    }
+                    else
+                    {
+                        m_validatedCertificates[certificate.Thumbprint] = new CertificateWrapper() { Certificate = certificate, ValidationError = validationError };
+                    }
                 }
             }
         }
@@ -442,6 +444,8 @@ namespace NormeTra.UaBase
                                 break;
                             }
                         }
+
+                        files = new DirectoryInfo(absolutePath).GetFiles("*.der");
                     }
                 }
             }
@@ -670,6 +674,13 @@ namespace NormeTra.UaBase
                     {
                         // don't use anything left in the chain because they don't form a valid chain.
                         chainIndex = chain.Length;
+
+                        issuer = GetIssuer(certificate, m_trustedCertificateStore, subjectName, akid, serial, true, settings, ref revocationUnknownStatus);
+
+                        if (issuer == null)
+                        {
+                            issuer = GetIssuer(certificate, m_issuerCertificateStore, subjectName, akid, serial, true, settings, ref revocationUnknownStatus);
+                        }
                     }
 
                     // use the next cert in the chain the issuer next time.

@@ -333,6 +333,11 @@ namespace NormeTra.UaBase
             string privateKeyPath;
 
 
+            if (certificate.HasPrivateKey && savePrivateKey && m_noPrivateKeys)
+            {
+                throw new StatusException(StatusCodes.Bad, "Store does not allow private keys to be saved.");
+            }
+
             if (!string.IsNullOrEmpty(publicKeyPath))
             {
                 if (!replaceExisting)
@@ -363,8 +368,7 @@ namespace NormeTra.UaBase
             if (certificate.HasPrivateKey && savePrivateKey)
             {
                 // Asking to save a private key in a store opened with noPrivateKeys throws before
-                // any file is written, but any existing files were already deleted above when
-                // replacing.
+                // any file is written or deleted.
                 if (m_noPrivateKeys)
                 {
                     throw new StatusException(StatusCodes.Bad, "Store does not allow private keys to be saved.");
@@ -411,8 +415,7 @@ namespace NormeTra.UaBase
                     try
                     {
                         // publicKey keeps the last certificate parsed even when none matched, so
-                        // the CRL step below can run for a certificate authority that was not
-                        // deleted.
+                        // the CRL step below also requires that a matching file was deleted.
                         publicKey = new Certificate(file.FullName);
 
                         // check for match.
@@ -431,7 +434,7 @@ namespace NormeTra.UaBase
             }
 
             // delete any CRLs for an issuer.
-            if (publicKey != null && publicKey.IsCertificateAuthority)
+            if (publicKeyFile != null && publicKey != null && publicKey.IsCertificateAuthority)
             {
                 // CRLs live in a "crl" subfolder of the store root, which the constructor does not
                 // create.
@@ -695,6 +698,11 @@ namespace NormeTra.UaBase
             {
                 // get directory where the CRLs are stored.
                 DirectoryInfo crlDirectory = new DirectoryInfo(m_storePath + Path.DirectorySeparatorChar + "crl");
+
+                if (!crlDirectory.Exists)
+                {
+                    return crlPaths.ToArray();
+                }
 
                 // get all the files in the directory.
                 FileInfo[] files = crlDirectory.GetFiles("*.crl");

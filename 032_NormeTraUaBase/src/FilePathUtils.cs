@@ -103,11 +103,11 @@ namespace NormeTra.UaBase
                         // CheckFilePath throws, creates the file or returns a missing path
                         // depending on the settings. The executable-directory search below is
                         // reached only when it returns null.
-                        filePath = CheckFilePath(file, settings);
+                        string result = CheckFilePath(file, settings);
 
-                        if (filePath != null)
+                        if (result != null)
                         {
-                            return filePath;
+                            return result;
                         }
                     }
 

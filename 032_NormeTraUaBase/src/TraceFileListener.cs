@@ -142,7 +142,7 @@ namespace NormeTra.UaBase
                     FileInfo logFile = new FileInfo(LogFilePath);
                     // Matches every file in the log directory that starts with the prefix, e.g.
                     // "trace*.*", so backups and numbered logs are all counted.
-                    string wildcard = basePath.Substring(logFile.Directory.FullName.Length + 1) + "*.*";
+                    string wildcard = Path.GetFileName(basePath) + "*.*";
 
                     List<string> files = new List<string>();
 

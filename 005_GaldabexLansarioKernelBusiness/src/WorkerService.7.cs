@@ -24,7 +24,7 @@ namespace Galdabex.Lansario.Kernel.Business
         /// <summary>
         /// Rebuilds stations and their OPC UA equipment from the CSV files in the Equipments folder
         /// next to the executing assembly. With no name, every file is processed. With a name, only
-        /// files whose path contains that name are read, or the single file "&lt;name&gt;_1.csv".
+        /// files named "&lt;name&gt;_&lt;part&gt;.csv" are read, or the single file "&lt;name&gt;_1.csv".
         /// Each file holds a header line, then a digital section, a meter section, a weekly period
         /// section and an annual period section. Sections are separated by empty lines.
         /// </summary>
@@ -36,15 +36,15 @@ namespace Galdabex.Lansario.Kernel.Business
             List<string> files = Directory.GetFiles(path).ToList();
             if (!string.IsNullOrEmpty(p_EquipemntName))
             {
-                // More than one file containing the name switches to modify-output mode. In that
+                // More than one file of the name switches to modify-output mode. In that
                 // mode, only files whose header carries modify flag 1 clear and re-register the
                 // station. The other files only add or replace entries.
-                if(files.Where(x=>x.Contains(p_EquipemntName)).Count()>1)
+                if(files.Where(x=>Path.GetFileName(x).StartsWith(p_EquipemntName + "_")).Count()>1)
                 {
                     modifyOutput = true;
                 }
                 if (modifyOutput)
-                    files.RemoveAll(x => !x.Contains(p_EquipemntName));
+                    files.RemoveAll(x => !Path.GetFileName(x).StartsWith(p_EquipemntName + "_"));
                 else
                 {
                     // With a single match or none, only "<name>_1.csv" is tried. A missing file is

@@ -69,6 +69,10 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                 errCode = ex.ErrorCode;
                 return false;
             }
+            catch (ArgumentOutOfRangeException)
+            {
+                return false;
+            }
         }
 
         #endregion
@@ -114,6 +118,10 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
             switch (blocType)
             {
                 case ManagedBlocV.ChainPLIndentify:
+                    if (lengthAsInt < bit + 4 + 5)
+                    {
+                        break;
+                    }
                     int majorStation = temp.ReadUInt16(bit);
                     int minorStation = temp.ReadUInt16(bit + 2);
                     byte[] bestValue = temp.ReadBytes(bit + 4, 5);

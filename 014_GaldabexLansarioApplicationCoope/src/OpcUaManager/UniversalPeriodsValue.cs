@@ -23,6 +23,10 @@ namespace Galdabex.Lansario.Application.Cooperate.OpcUaManager
         public UniversalPeriodsValue(UniversalPeriodsValue template)
             : base(template)
         {
+            if (template != null)
+            {
+                Value = template.Value;
+            }
         }
         #endregion
 

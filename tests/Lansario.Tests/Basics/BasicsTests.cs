@@ -17,6 +17,7 @@ namespace Lansario.Tests.Basics
         public void Extensions_find_occurrences_and_enum_names()
         {
             Assert.Equal(3, "a,b,c".IndexOfOccurence(',', 1));
+            Assert.Equal(3, "a,b,".IndexOfOccurence(',', 1));
             Assert.Equal(-1, "a,b".IndexOfOccurence(',', 2));
             Assert.Equal("Described", Sample.WithDescription.ToName());
             Assert.Equal("Plain", Sample.Plain.ToName());

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business;
 using Galdabex.Lansario.Application.Cooperate.DataTransfer.Services;
 using Galdabex.Lansario.Framework.CommTransferObjectData;
@@ -61,8 +62,8 @@ namespace Lansario.Tests.ComIp
 
         public void Dispose()
         {
-            int err;
-            m_Service.Stop(false, out err);
+            // a stop held up by lists left queued fails the test run instead of hanging it
+            Assert.True(Task.Run(() => m_Service.Stop(false, out int err)).Wait(10000));
             m_Rtu.Stop();
             File.Delete(m_Record);
         }
@@ -100,6 +101,24 @@ namespace Lansario.Tests.ComIp
             Assert.Equal("13/3/7", m_States.First(x => x.TransferNumber == 1).StationAdress);
         }
     
+
+        [Fact]
+        public void Setpoint_lists_queued_together_are_all_sent()
+        {
+            int err;
+            foreach (double value in new[] { 1.5, 2.5, 3.5 })
+            {
+                Assert.True(m_Service.SetTransmissionTOD(new List<TransmissionTOD> { new TransmissionInformationTOD
+                {
+                    StationAddress = "12/3/7", StationSiteNumber = 12, TransferNumber = 1, DataType = DataTypeTOD.ANALOG, Value = value, Protocol = SubProtocol.LACBUSR,
+                } }, out err));
+            }
+
+            // 1.5, 2.5 and 3.5 as doubles
+            string[] values = { "3FF8000000000000", "4004000000000000", "400C000000000000" };
+            for (int i = 0; i < 100 && !values.All(File.ReadAllText(m_Record).Contains); i++) Thread.Sleep(100);
+            Assert.All(values, hex => Assert.Contains(hex, File.ReadAllText(m_Record)));
+        }
 
         [Fact]
         public void Service_stopped_then_started_again_still_interrogates()

@@ -84,11 +84,13 @@ namespace Lansario.Tests.ComIp
             Assert.Contains("UI F, end of call", File.ReadAllText(m_Record));
         }
 
-        [Fact]
-        public void Interrogation_reads_the_histories_only_when_they_are_allowed()
+        [Theory]
+        [InlineData(1)]
+        [InlineData(-1)] // no limit
+        public void Interrogation_reads_the_histories_only_when_they_are_allowed(int nbHistoryToRead)
         {
             var pl = new InitComIp("127.0.0.1:" + m_Rtu.Port, null, 12, "STATION1", false, false, "", 1, 1, 1, false, false,
-                123456, false, false, 0, 0, false, "S500", "12/3/7", 1, 0, 0);
+                123456, false, false, 0, 0, false, "S500", "12/3/7", nbHistoryToRead, 0, 0);
             Interrogate(pl, false);
             Assert.DoesNotContain((int)'H', ReceivedUis());
 

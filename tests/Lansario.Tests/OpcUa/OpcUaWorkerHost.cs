@@ -21,7 +21,7 @@ namespace Lansario.Tests.OpcUa
 
         public override object InitializeLifetimeService() { return null; }
 
-        public bool Start(bool anonymous, int maxClients)
+        public bool Start(bool anonymous, int maxClients, bool serve = true)
         {
             List<OpcClient> clients = new List<OpcClient> { new OpcClient { Name = "Supervisor", UserName = "sup", Password = "pw", UserIdentityToken = EnumOpcIdentityToken.UserName } };
             List<OpcEndPoint> endpoints = new List<OpcEndPoint> { new OpcEndPoint { MessageSecurityMode = EnumOpcSecurityMode.None, SecurityPolicy = EnumOpcSecurityPolicy.None } };
@@ -34,6 +34,8 @@ namespace Lansario.Tests.OpcUa
             OpcUaWorker.ExploitationParametersAsked += (s, e) => Record("ExploitationParametersAsked {0}", e.StationAddress);
             OpcUaWorker.ConfigurationReadAsked += (s, e) => Record("ConfigurationReadAsked {0} {1}", e.StationAddress, e.StopConnexion);
             OpcUaWorker.OrderAsked += (s, e) => Record("OrderAsked {0} {1} {2} locked={3} kind{4}", e.Address, e.ChanelIndex, e.NewValue ?? "null", e.Locked, e.Kind);
+            if (!serve)
+                return true;
             if (!OpcUaWorker.Start())
                 return false;
 

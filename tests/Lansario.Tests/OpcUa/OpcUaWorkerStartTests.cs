@@ -64,6 +64,18 @@ namespace Lansario.Tests.OpcUa
             }
         }
 
+        // A stop after Init alone, with a time-stamped value queued, ends at once.
+        [Fact]
+        public void Stop_AfterInitAlone_Ends()
+        {
+            using (OpcUaKernel kernel = new OpcUaKernel())
+            {
+                Assert.True(kernel.Host.Start(true, 2, false));
+                kernel.Host.Worker("AddHistoricalData", "PL1", "12/3/4", 1, 1.0, DateTime.UtcNow, "A12");
+                Assert.True(Task.Run(() => kernel.Host.Worker("Stop")).Wait(15000));
+            }
+        }
+
         // The context thread saves the node values per equipment in the program folder; a restarted program
         // gives them back to the rebuilt channel nodes and to the core.
         [Fact]

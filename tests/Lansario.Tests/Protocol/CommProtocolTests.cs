@@ -122,6 +122,15 @@ namespace Lansario.Tests.Protocol
         }
 
         [Theory]
+        [InlineData('I')]
+        [InlineData('K')]
+        [InlineData('H')]
+        public void S4SerialNumber_KeepsItsFirstByte(char letter)
+        {
+            Assert.Equal(0x01020304UL, Decode(Ui(letter, new byte[] { 0x4E, 0, 4, 1, 2, 3, 4 })).SerialNumber);
+        }
+
+        [Theory]
         [InlineData('Z', new byte[0])]                                   // unknown UI
         [InlineData('H', new byte[] { 0x45, 0, 40, 14, 6, 25, 10, 20, 30 })] // bloc longer than the UI
         public void BadFrame_IsRejected(char letter, byte[] bloc)

@@ -326,7 +326,6 @@ namespace Galdabex.Uranus.Application.DeviceCertificate.Infrastructure
                 using (StreamReader sr = new StreamReader(appPath))
                 {
                     obj = serializer.Deserialize(sr);
-                    sr.Close();
                 }
             }
             catch

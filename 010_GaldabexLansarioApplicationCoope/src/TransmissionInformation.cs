@@ -197,7 +197,7 @@ namespace Galdabex.Lansario.Application.Cooperate.BusinessObjects
             set { m_Conversion = value; }
         }
 
-        #region ConversionSteinhart
+        #region ConversionAffine
 
         /// <summary>
         /// Gets or sets the AffineCoefA.

@@ -203,16 +203,16 @@ namespace Galdabex.Lansario.Application.Cooperate.CommunicationManager
 
                             if (PL.PLSupport.Count > 0)
                             {
-                                InitComIp birectConn;
+                                InitComIp directConn;
                                 if (PL.CommunicationModel.MediaSupportTypes.Count > 0)
                                 {
-                                    birectConn = new InitComIp(PL.PLSupport.ToArray()[0].IPAdress, PL.PLSupport.ElementAtOrDefault(1)?.IPAdress, PL.SiteNumber, PL.Label, PL.CommunicationModel.AuthenticationPwd, PL.CommunicationModel.PLIAlarmAcknowledgement, PL.CommunicationModel.Pwd, PL.PLSupport.ToArray()[0].NbRetry, (PL.PLSupport.ElementAtOrDefault(1)?.NbRetry ?? 0), PL.CommunicationModel.NumberPC, PL.CommunicationModel.PLISettingDate, PL.CommunicationModel.AuthenticationChallenge, PL.SerialNumber, PL.ReadConfiguration, PL.NoHistory, initComObject.CommunicationParameters.PortNumber, initComObject.CommunicationParameters.PortNumberSecure, PL.CommunicationModel.SecuredAuthentication, PL.EquipmentType, PL.Adress,PL.NbHistoryToRead, PL.PLSupport.ToArray()[0].MinimumCommunicationInterval, (PL.PLSupport.ElementAtOrDefault(1)?.MinimumCommunicationInterval ?? 0));
+                                    directConn = new InitComIp(PL.PLSupport.ToArray()[0].IPAdress, PL.PLSupport.ElementAtOrDefault(1)?.IPAdress, PL.SiteNumber, PL.Label, PL.CommunicationModel.AuthenticationPwd, PL.CommunicationModel.PLIAlarmAcknowledgement, PL.CommunicationModel.Pwd, PL.PLSupport.ToArray()[0].NbRetry, (PL.PLSupport.ElementAtOrDefault(1)?.NbRetry ?? 0), PL.CommunicationModel.NumberPC, PL.CommunicationModel.PLISettingDate, PL.CommunicationModel.AuthenticationChallenge, PL.SerialNumber, PL.ReadConfiguration, PL.NoHistory, initComObject.CommunicationParameters.PortNumber, initComObject.CommunicationParameters.PortNumberSecure, PL.CommunicationModel.SecuredAuthentication, PL.EquipmentType, PL.Adress,PL.NbHistoryToRead, PL.PLSupport.ToArray()[0].MinimumCommunicationInterval, (PL.PLSupport.ElementAtOrDefault(1)?.MinimumCommunicationInterval ?? 0));
                                 }
                                 else
                                 {
                                     // With no media support types in the communication model, both
                                     // primary and secondary retry counts fall back to 3.
-                                    birectConn = new InitComIp(PL.PLSupport.ToArray()[0].IPAdress, PL.PLSupport.ElementAtOrDefault(1)?.IPAdress, PL.SiteNumber, PL.Label, PL.CommunicationModel.AuthenticationPwd, PL.CommunicationModel.PLIAlarmAcknowledgement, PL.CommunicationModel.Pwd, 3, 3, PL.CommunicationModel.NumberPC, PL.CommunicationModel.PLISettingDate, PL.CommunicationModel.AuthenticationChallenge, PL.SerialNumber, PL.ReadConfiguration, PL.NoHistory, initComObject.CommunicationParameters.PortNumber, initComObject.CommunicationParameters.PortNumberSecure, PL.CommunicationModel.SecuredAuthentication, PL.EquipmentType, PL.Adress, PL.NbHistoryToRead, PL.PLSupport.ToArray()[0].MinimumCommunicationInterval, (PL.PLSupport.ElementAtOrDefault(1)?.MinimumCommunicationInterval ?? 0));
+                                    directConn = new InitComIp(PL.PLSupport.ToArray()[0].IPAdress, PL.PLSupport.ElementAtOrDefault(1)?.IPAdress, PL.SiteNumber, PL.Label, PL.CommunicationModel.AuthenticationPwd, PL.CommunicationModel.PLIAlarmAcknowledgement, PL.CommunicationModel.Pwd, 3, 3, PL.CommunicationModel.NumberPC, PL.CommunicationModel.PLISettingDate, PL.CommunicationModel.AuthenticationChallenge, PL.SerialNumber, PL.ReadConfiguration, PL.NoHistory, initComObject.CommunicationParameters.PortNumber, initComObject.CommunicationParameters.PortNumberSecure, PL.CommunicationModel.SecuredAuthentication, PL.EquipmentType, PL.Adress, PL.NbHistoryToRead, PL.PLSupport.ToArray()[0].MinimumCommunicationInterval, (PL.PLSupport.ElementAtOrDefault(1)?.MinimumCommunicationInterval ?? 0));
                                 }
                                
                                 // Keeps at most one connection setting per site label; the new one
@@ -222,8 +222,8 @@ namespace Galdabex.Lansario.Application.Cooperate.CommunicationManager
                                     m_PLIList.Remove(m_PLIList.FirstOrDefault(x => x.SiteLabel == PL.Label));
                                 }
 
-                                m_PLIList.Add(birectConn);
-                                m_DataTransfer.AddStationToDelayDictionnary(birectConn);
+                                m_PLIList.Add(directConn);
+                                m_DataTransfer.AddStationToDelayDictionnary(directConn);
                             }
                         }
                     }

@@ -76,12 +76,12 @@ namespace Galdabex.Lansario.Framework.ComIpManager
         private const string NB_MAX_SIMULTANEOUS_CONNECTIONS = "IpDirectTelegestionMaxCnx";
 
         /// <summary>
-        /// Maximum de picolettres gérés
+        /// Maximum de PL gérés
         /// </summary>
         private const int MAX_PL_NUMBER = 255;
 
         /// <summary>
-        /// Modulo to find number corresponding to the 255 picolettres limit
+        /// Modulo to find number corresponding to the 255 PL limit
         /// </summary>
         private const int MODULO_PL_NUMBER = 256;
 
@@ -208,7 +208,7 @@ namespace Galdabex.Lansario.Framework.ComIpManager
         private bool m_IsCloseCnxDmd;
 
         /// <summary>
-        /// Maximum de picolettres pour connexion simultannées (référence à la config)
+        /// Maximum de PL pour connexion simultannées (référence à la config)
         /// </summary>
         private int m_MaxPlConnections;
 
@@ -447,7 +447,7 @@ namespace Galdabex.Lansario.Framework.ComIpManager
         }
 
         /// <summary>
-        /// Compteur de picolettres
+        /// Compteur de PL
         /// </summary>
         public int ConnectedPlCurrentNumber
         {
@@ -487,7 +487,7 @@ namespace Galdabex.Lansario.Framework.ComIpManager
         public bool IsUnitTest { get; set; }
 
         /// <summary>
-        /// Liste des picolettres connectés
+        /// Liste des PL connectés
         /// </summary>
         private SynchronizedCollection<PlConnectedObject> PlConnectedList
         {
@@ -558,7 +558,7 @@ namespace Galdabex.Lansario.Framework.ComIpManager
         #region Methodes publiques
 
         /// <summary>
-        /// Définit le nombre maximum de picolettre en connexion simultanées
+        /// Définit le nombre maximum de PL en connexion simultanées
         /// </summary>
         public void SetMaximumPlConnected (int maximum)
         {

@@ -1719,12 +1719,12 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
 
                 HexConfigurationFileSize = configAvailable && !String.IsNullOrEmpty(configurationPath) ? HexConfigurationFileSize : "0000";
                 string CONTROLTABLE_FILE_STATUS_2 = "000" + CONTROLTABLE_FILE_STATUS;
-                string CONTROLTABLE_FILE_MYSTERY = "000000000000";
-                string CONTROLTABLE_FILE_MYSTERY_2 = "00000000000000000000";
-                string CONTROLTABLE_FILE_MYSTERY_3 = "000000000000";
+                string CONTROLTABLE_FILE_RESERVED = "000000000000";
+                string CONTROLTABLE_FILE_RESERVED_2 = "00000000000000000000";
+                string CONTROLTABLE_FILE_RESERVED_3 = "000000000000";
 
 
-                string CONTROLTABLE_TAIL_UI_QTY = CONTROLTABLE_FILE_MYSTERY_2 + CONTROLTABLE_FILE_MYSTERY_2 + CONTROLTABLE_FILE_MYSTERY_2 + CONTROLTABLE_FILE_MYSTERY_2 + CONTROLTABLE_FILE_MYSTERY_2 + CONTROLTABLE_FILE_MYSTERY_2 + CONTROLTABLE_FILE_MYSTERY_2 + CONTROLTABLE_FILE_MYSTERY_2 + CONTROLTABLE_FILE_MYSTERY_2 + CONTROLTABLE_FILE_MYSTERY_2 + CONTROLTABLE_FILE_MYSTERY_2 + CONTROLTABLE_FILE_MYSTERY_3;
+                string CONTROLTABLE_TAIL_UI_QTY = CONTROLTABLE_FILE_RESERVED_2 + CONTROLTABLE_FILE_RESERVED_2 + CONTROLTABLE_FILE_RESERVED_2 + CONTROLTABLE_FILE_RESERVED_2 + CONTROLTABLE_FILE_RESERVED_2 + CONTROLTABLE_FILE_RESERVED_2 + CONTROLTABLE_FILE_RESERVED_2 + CONTROLTABLE_FILE_RESERVED_2 + CONTROLTABLE_FILE_RESERVED_2 + CONTROLTABLE_FILE_RESERVED_2 + CONTROLTABLE_FILE_RESERVED_2 + CONTROLTABLE_FILE_RESERVED_3;
 
                 // Only types 0x08 and 0x44 produce a table. Any other type returns null while
                 // errCode stays SUCCESS.
@@ -1733,7 +1733,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                     case 0x08:
                         moComIpMsg = new BitStream(CONTROLTABLE_TYPE + CONTROLTABLE_FILE_SIZE +
                                                     CONTROLTABLE_FILE_TIME_FILE_NAME + CONTROLTABLE_FILE_TIME_FILE_SIZE +
-                                                    CONTROLTABLE_FILE_STATUS_2 + CONTROLTABLE_FILE_MYSTERY);
+                                                    CONTROLTABLE_FILE_STATUS_2 + CONTROLTABLE_FILE_RESERVED);
                         break;
                     case 0x44:
                         moComIpMsg = new BitStream(CONTROLTABLE_TYPE_CONFIG +
@@ -1741,7 +1741,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                                                     CONTROLTABLE_FILE_TIME_FILE_NAME +
                                                     CONTROLTABLE_FILE_TIME_FILE_SIZE +
                                                     CONTROLTABLE_FILE_STATUS_2 +
-                                                    CONTROLTABLE_FILE_MYSTERY +
+                                                    CONTROLTABLE_FILE_RESERVED +
                                                     CONTROLTABLE_FILE_CONF_WAIT +
                                                     HexConfigurationFileSize +
                                                     CONTROLTABLE_TAIL_UI_QTY);
@@ -1793,7 +1793,7 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
         }
 
         /// <summary>
-        /// Create the Langustine message to stop communication
+        /// Create the end-of-communication message to stop communication
         /// </summary>
         /// <param name="msg"></param>
         /// <param name="errCode"></param>

@@ -117,9 +117,9 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                         int sitenumber = stream.ReadUInt16(readIdx);
                         int plnumber = stream.ReadUInt16(2 + readIdx);
                         byte[] serialNumber = stream.ReadBytes(4 + readIdx, 5);
-                        BitStream fromageBit = new BitStream(8);
-                        fromageBit.WriteBytes(3, serialNumber);
-                        ulong sn = fromageBit.ReadUInt64(0);
+                        BitStream serialBits = new BitStream(8);
+                        serialBits.WriteBytes(3, serialNumber);
+                        ulong sn = serialBits.ReadUInt64(0);
                         readIdx = readIdx + 9;
                         msg.SerialNumber = sn;
                         msg.PLAddress = $"{msg.StationSiteNumber}/{sitenumber}/{plnumber}";
@@ -135,9 +135,9 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                             fullSerial[i + 8 - blocLen] = tempSerial[i];
                         }
 
-                        BitStream fromageBit = new BitStream(8);
-                        fromageBit.WriteBytes(0, fullSerial);
-                        ulong sn = fromageBit.ReadUInt64(0);
+                        BitStream serialBits = new BitStream(8);
+                        serialBits.WriteBytes(0, fullSerial);
+                        ulong sn = serialBits.ReadUInt64(0);
                         readIdx = readIdx + blocLen;
                         msg.SerialNumber = sn;
                     }

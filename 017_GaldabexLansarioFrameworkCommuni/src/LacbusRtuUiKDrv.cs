@@ -126,9 +126,9 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                         fullSerial[i + 8 - blocLen] = tempSerial[i];
                     }
 
-                    BitStream fromageBit = new BitStream(8);
-                    fromageBit.WriteBytes(0, fullSerial);
-                    ulong sn = fromageBit.ReadUInt64(0);
+                    BitStream serialBits = new BitStream(8);
+                    serialBits.WriteBytes(0, fullSerial);
+                    ulong sn = serialBits.ReadUInt64(0);
                     readIdx = readIdx + blocLen;
                     msg.SerialNumber = sn;
                     break;

@@ -310,9 +310,9 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                     int plnumber = stream.ReadUInt16(2 + readIdx);
                     byte[] serialNumber = stream.ReadBytes(4 + readIdx, 5);
 
-                    BitStream fromageBit = new BitStream(8);
-                    fromageBit.WriteBytes(3, serialNumber);
-                    m_PLSerialNumber = fromageBit.ReadUInt64(0);
+                    BitStream serialBits = new BitStream(8);
+                    serialBits.WriteBytes(3, serialNumber);
+                    m_PLSerialNumber = serialBits.ReadUInt64(0);
 
                     readIdx += 9;
                     m_UiconfStationMsg.SerialNumber = m_PLSerialNumber;
@@ -328,9 +328,9 @@ namespace Galdabex.Lansario.Framework.CommunicationProtocol
                         fullSerial[i + 8 - blocLen] = tempSerial[i];
                     }
 
-                    BitStream fromageBit2 = new BitStream(8);
-                    fromageBit2.WriteBytes(0, fullSerial);
-                    ulong sn = fromageBit2.ReadUInt64(0);
+                    BitStream s4SerialBits = new BitStream(8);
+                    s4SerialBits.WriteBytes(0, fullSerial);
+                    ulong sn = s4SerialBits.ReadUInt64(0);
                     readIdx = readIdx + blocLen;
                     msg.SerialNumber = sn;
                     break;

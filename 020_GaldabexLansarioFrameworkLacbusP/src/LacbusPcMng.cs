@@ -111,7 +111,7 @@ namespace Galdabex.Lansario.Framework.LacbusPcManager
         private const int PROFILE_PRESENTATION_TIMEOUT          = 500000;
 
         /// <summary>
-        /// Timeout de création du canal IDENTPC et TCWX2T
+        /// Timeout de création du canal IDENTPC et PC2FR
         /// en millisecondes : 5000 = 5s
         /// nombre de boucles d'attentes
         /// </summary>

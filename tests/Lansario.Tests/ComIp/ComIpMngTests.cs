@@ -124,6 +124,15 @@ namespace Lansario.Tests.ComIp
         }
 
         [Fact]
+        public void Configuration_call_whose_secured_link_fails_fails()
+        {
+            var pl = new InitComIp("127.0.0.1:" + m_Rtu.Port, null, 12, "STATION1", false, false, "", 1, 1, 1, false, false,
+                123456, false, false, 0, 0, true, "S500", "12/3/7", 0, 0, 0);
+
+            Assert.True(m_Mng.StartConfigurationRequest(pl, false, false, 1, null, false));
+        }
+
+        [Fact]
         public void Interrogation_of_a_station_that_does_not_answer_fails()
         {
             var result = Interrogate(Station(Loopback.FreePort(), 123456), false);

@@ -14,8 +14,10 @@ namespace Lansario.Tests.Protocol
     /// </summary>
     public class LacbusPcMngTests
     {
-        [Fact]
-        public void Connect_SendToWinbox_ReceiveFromWinbox()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)] // an open request while already connected leaves the close to be handled
+        public void Connect_SendToWinbox_ReceiveFromWinbox(bool openTwice)
         {
             byte[] toWinbox = { 33, 1, 1, 0x43, 0, 12, 0xAA, 0xBB };
             byte[] fromWinbox = { 33, 1, 1, 0x45, 0, 12, 0x01, 0x02, 0x03 };
@@ -43,6 +45,8 @@ namespace Lansario.Tests.Protocol
                     Assert.True(received.TryTake(out LacbusPcMsg msg, 5000));
                     Assert.Equal(fromWinbox, msg.Stream);
 
+                    if (openTwice)
+                        manager.OpenConnexion(new ConnexionParameters { HostAddress = "127.0.0.1", HostPort = winbox.Port }, 2, out err);
                     manager.CloseConnexion();
                     Assert.True(states.TryTake(out state, 20000));
                     Assert.Equal(ConnexionState.Failure, state);

@@ -294,12 +294,6 @@ namespace Galdabex.Lansario.Framework.ComIpManager
                             //Add buffer
                             byteListLocal.AddRange(setpoints.ReadBytes((ushort)(start_register_index * 2), (ushort)(MAX_NUM_OF_REGISTERS * 2)));
 
-                            // A chunk with an odd number of bytes gets a 0x00 pad, so the data
-                            // fills whole 16-bit registers.
-                            if (setpoints.ReadBytes((ushort)(start_register_index * 2), (ushort)(MAX_NUM_OF_REGISTERS * 2)).Length % 2 != 0)
-                            {
-                                byteListLocal.Add(0x00);
-                            }
                             //Byte count
                             byte byteCountLocal = Byte.Parse((byteListLocal.Count() - 6).ToString());
                             byteListLocal.Insert(6, byteCountLocal);
@@ -326,10 +320,6 @@ namespace Galdabex.Lansario.Framework.ComIpManager
                             //Add buffer
                             byteListLocal.AddRange(setpoints.ReadBytes((ushort)(start_register_index * 2), (ushort)(remainder * 2)));
 
-                            if (setpoints.ReadBytes((ushort)(start_register_index * 2), (ushort)(remainder * 2)).Length % 2 != 0)
-                            {
-                                byteListLocal.Add(0x00);
-                            }
                             //Byte count
                             byte byteCountLocal = Byte.Parse((byteListLocal.Count() - 6).ToString());
                             byteListLocal.Insert(6, byteCountLocal);

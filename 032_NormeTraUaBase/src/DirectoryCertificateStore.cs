@@ -333,6 +333,8 @@ namespace NormeTra.UaBase
             string privateKeyPath;
 
 
+            // Asking to save a private key in a store opened with noPrivateKeys throws before
+            // any file is written or deleted.
             if (certificate.HasPrivateKey && savePrivateKey && m_noPrivateKeys)
             {
                 throw new StatusException(StatusCodes.Bad, "Store does not allow private keys to be saved.");
@@ -367,13 +369,6 @@ namespace NormeTra.UaBase
             // save private key.
             if (certificate.HasPrivateKey && savePrivateKey)
             {
-                // Asking to save a private key in a store opened with noPrivateKeys throws before
-                // any file is written or deleted.
-                if (m_noPrivateKeys)
-                {
-                    throw new StatusException(StatusCodes.Bad, "Store does not allow private keys to be saved.");
-                }
-
                 // create directory if it does not exist.
                 if (!m_privateKeys.Exists)
                 {

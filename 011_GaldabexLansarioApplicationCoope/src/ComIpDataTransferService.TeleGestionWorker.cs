@@ -116,9 +116,9 @@ namespace Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business
                                     isDmd = actionPL.OrderList.FirstOrDefault(x => x.Type == TypeOfComIpTransfertObject.MAINTENANCEMNT) != null;
                                 }
                                 // The non-short-circuit | evaluates both operands. An order runs
-                                // when no action is recorded as current (-1) or when a maintenance
-                                // order is pending.
-                                if (actionPL.PriorityCurrentAction == -1 | isDmd)
+                                // when no action is recorded as current (-1, or 0 once an order
+                                // was added meanwhile) or when a maintenance order is pending.
+                                if (actionPL.PriorityCurrentAction <= 0 | isDmd)
                                 {
                                     ComIpTransfertObject actionToExecute = null;
 

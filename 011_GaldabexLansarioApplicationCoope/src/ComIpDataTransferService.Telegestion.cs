@@ -288,12 +288,18 @@ namespace Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business
                         {
                             if (string.IsNullOrEmpty(this.m_PLConnexion[i]))
                             {
-                                // The connection slot takes the waiting request at position 0 of
-                                // the list's enumeration, and that key is then removed. Both steps
-                                // stay under m_PLConnexionLock so no other thread sees the request
-                                // both waiting and assigned.
-                                this.m_PLConnexion[i] = this.m_TeleGestionList.ElementAt(0).Value;
-                                this.m_TeleGestionList.Remove(this.m_TeleGestionList.ElementAt(0).Key);
+                                // The connection slot takes the first waiting request whose station
+                                // holds no other slot, so a station never has two sessions at once,
+                                // and that key is then removed. Both steps stay under
+                                // m_PLConnexionLock so no other thread sees the request both
+                                // waiting and assigned.
+                                KeyValuePair<string, string> waiting = this.m_TeleGestionList.FirstOrDefault(x => !this.m_PLConnexion.Contains(x.Value));
+                                if (waiting.Key == null)
+                                {
+                                    break;
+                                }
+                                this.m_PLConnexion[i] = waiting.Value;
+                                this.m_TeleGestionList.Remove(waiting.Key);
                                 // This wakes the worker bound to slot i. The send queue is then
                                 // released again so the new session can pick up its pending
                                 // orders.

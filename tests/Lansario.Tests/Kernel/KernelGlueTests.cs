@@ -165,8 +165,15 @@ namespace Lansario.Tests.Kernel
                 Assert.True(File.Exists(Path.Combine(m_Folder, "Equipments", "RTU1_1.csv")));
                 // the RTU's informations appear as nodes while running, and the client is told a configuration was received
                 Assert.Equal("True", Value(client, "ns=2;s=Global.CfgReceived", v => v == "True"));
-                string nodes = client.Send("BROWSE ns=2;s=RTU1");
-                Assert.True(new[] { "NI_0001", "LI_0002", "NO_0003" }.All(x => nodes.Contains("ns=2;s=RTU1." + x + "=")), nodes);
+                // the flag is raised before the equipment's nodes are rebuilt
+                Func<string, bool> hasNodes = nodes => new[] { "NI_0001", "LI_0002", "NO_0003" }.All(x => nodes.Contains("ns=2;s=RTU1." + x + "="));
+                string browsed = client.Send("BROWSE ns=2;s=RTU1");
+                for (int i = 0; i < 100 && !hasNodes(browsed); i++)
+                {
+                    Thread.Sleep(100);
+                    browsed = client.Send("BROWSE ns=2;s=RTU1");
+                }
+                Assert.True(hasNodes(browsed), browsed);
             }
         }
     }

@@ -88,18 +88,18 @@ namespace Galdabex.Lansario.Application.Cooperate.CommunicationManager
                     {
                         try
                         {
-                        setTransmissionError = 0;
-                        // A failed group is only logged and its items are not re-queued; the error
-                        // code returned by the transfer layer is written to the log.
-                        if (!m_DataTransfer.SetTransmissionTOD(item2, out setTransmissionError))
-                        {
-                            EventLogComplements logEvent = new EventLogComplements();
-                            // Site number, protocol and transfer number are read from the first
-                            // item, as every item in the group shares the same station address.
-                            logEvent.StationNumber = item2[0].StationSiteNumber.ToString();
-                            string message = string.Format(CultureInfo.InvariantCulture, DTSETTRANSMISSIONTODERRORMESSAGE, item2[0].StationSiteNumber, item2[0].Protocol, item2[0].TransferNumber, setTransmissionError);
-                            LogHandler.Write(0, MODULEID, message, "DebugFile", SeverityLevel.Information, logEvent);
-                        }
+                            setTransmissionError = 0;
+                            // A failed group is only logged and its items are not re-queued; the error
+                            // code returned by the transfer layer is written to the log.
+                            if (!m_DataTransfer.SetTransmissionTOD(item2, out setTransmissionError))
+                            {
+                                EventLogComplements logEvent = new EventLogComplements();
+                                // Site number, protocol and transfer number are read from the first
+                                // item, as every item in the group shares the same station address.
+                                logEvent.StationNumber = item2[0].StationSiteNumber.ToString();
+                                string message = string.Format(CultureInfo.InvariantCulture, DTSETTRANSMISSIONTODERRORMESSAGE, item2[0].StationSiteNumber, item2[0].Protocol, item2[0].TransferNumber, setTransmissionError);
+                                LogHandler.Write(0, MODULEID, message, "DebugFile", SeverityLevel.Information, logEvent);
+                            }
                         }
                         catch (Exception ex)
                         {

@@ -87,17 +87,27 @@ namespace Lansario.Tests.Kernel
             return File.Exists(m_Record) ? File.ReadAllText(m_Record) : string.Empty;
         }
 
-        // READ's value ("OK status timestamp value"), waited for until it passes the test
-        static string Value(UaLineClient client, string node, Func<string, bool> until = null)
+        // the command's reply, asked again until it passes the test
+        static string Reply(UaLineClient client, string command, Func<string, bool> until)
         {
             for (int i = 0; ; i++)
             {
-                string[] reply = client.Send("READ " + node).Split(new[] { ' ' }, 4);
-                string value = reply.Length == 4 ? reply[3] : string.Join(" ", reply);
-                if (until == null || until(value) || i == 100)
-                    return value;
+                string reply = client.Send(command);
+                if (until(reply) || i == 100)
+                    return reply;
                 Thread.Sleep(100);
             }
+        }
+
+        // READ's value ("OK status timestamp value"), waited for until it passes the test
+        static string Value(UaLineClient client, string node, Func<string, bool> until = null)
+        {
+            Func<string, string> value = reply =>
+            {
+                string[] fields = reply.Split(new[] { ' ' }, 4);
+                return fields.Length == 4 ? fields[3] : string.Join(" ", fields);
+            };
+            return value(Reply(client, "READ " + node, reply => until == null || until(value(reply))));
         }
 
         [Fact]
@@ -167,12 +177,7 @@ namespace Lansario.Tests.Kernel
                 Assert.Equal("True", Value(client, "ns=2;s=Global.CfgReceived", v => v == "True"));
                 // the flag is raised before the equipment's nodes are rebuilt
                 Func<string, bool> hasNodes = nodes => new[] { "NI_0001", "LI_0002", "NO_0003" }.All(x => nodes.Contains("ns=2;s=RTU1." + x + "="));
-                string browsed = client.Send("BROWSE ns=2;s=RTU1");
-                for (int i = 0; i < 100 && !hasNodes(browsed); i++)
-                {
-                    Thread.Sleep(100);
-                    browsed = client.Send("BROWSE ns=2;s=RTU1");
-                }
+                string browsed = Reply(client, "BROWSE ns=2;s=RTU1", hasNodes);
                 Assert.True(hasNodes(browsed), browsed);
             }
         }

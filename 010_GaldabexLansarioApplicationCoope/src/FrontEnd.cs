@@ -102,7 +102,9 @@ namespace Galdabex.Lansario.Application.Cooperate.BusinessObjects
             if (ReadOnly) throw new System.NotSupportedException();
             #endregion
 
-            if (!m_CommunicationCards.Contains(newCommunicationCard))
+            // A card that already belongs to another front end is not listed: the card's setter
+            // does not move it.
+            if (!m_CommunicationCards.Contains(newCommunicationCard) && (newCommunicationCard.FrontEnd == null || newCommunicationCard.FrontEnd == this))
             {
                 m_CommunicationCards.Add(newCommunicationCard);
                 // The back link is set only when it differs, which ends any mutual call with the

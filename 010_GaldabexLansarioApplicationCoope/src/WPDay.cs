@@ -68,7 +68,9 @@ namespace Galdabex.Lansario.Application.Cooperate.BusinessObjects
             {
                 return;
             }
-            if (!m_WeeklyPeriodTimeSlices.Contains(newWPTimeSlice))
+            // A slice that already belongs to another day is not listed: the WPTimeSlice setter
+            // does not move it.
+            if (!m_WeeklyPeriodTimeSlices.Contains(newWPTimeSlice) && (newWPTimeSlice.WeeklyPeriodDay == null || newWPTimeSlice.WeeklyPeriodDay == this))
             {
                 // The slice is listed before its parent is set, so the setter's call back into
                 // this method stops at the Contains check.

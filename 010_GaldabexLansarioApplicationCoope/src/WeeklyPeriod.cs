@@ -74,12 +74,11 @@ namespace Galdabex.Lansario.Application.Cooperate.BusinessObjects
                 return;
             }
             // The day is put in the list before its parent is set, so the setter's call back into
-            // this method stops at the Contains check.
-            if (!m_WeeklyPeriodDays.Contains(newWPDay))
+            // this method stops at the Contains check. A day that already belongs to another
+            // period is not listed: the WPDay setter does not move it.
+            if (!m_WeeklyPeriodDays.Contains(newWPDay) && (newWPDay.WeeklyPeriod == null || newWPDay.WeeklyPeriod == this))
             {
                 m_WeeklyPeriodDays.Add(newWPDay);
-                // If the day already belongs to another period, the WPDay setter does not move it.
-                // The first attempt is ignored, and the second throws InvalidOperationException.
                 if (newWPDay.WeeklyPeriod != this)
                 {
                     newWPDay.WeeklyPeriod = this;

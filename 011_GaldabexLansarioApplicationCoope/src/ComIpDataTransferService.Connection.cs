@@ -68,9 +68,10 @@ namespace Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business
                 case 0x10:
                     {
                         int z = 0;
-                        // If byte 6 cannot be parsed, the count stays 0, so only a 7-byte stream
-                        // matches.
-                        int.TryParse(msg.Stream.GetValue(6).ToString(), out z);
+                        // If byte 6 is missing or cannot be parsed, the count stays 0, so only a
+                        // 7-byte stream matches.
+                        if (msg.Stream.Length > 6)
+                            int.TryParse(msg.Stream.GetValue(6).ToString(), out z);
                         rc = msg.Stream.Length - 7 == z;
                         break;
                     }
@@ -145,8 +146,8 @@ namespace Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business
                 foreach (var objTOD in ritToConvert)
                 {
                     ReceivedInformationTOD data = this.m_DataConversion.ConvertTypedToBanalized(objTOD, out errCode);
-                    // A failed conversion does not stop the batch. Error 21 is kept, but the null
-                    // entry is still added, so subscribers can receive null items.
+                    // A failed conversion does not stop the batch. Error 21 is kept, and the item
+                    // is left out of the list.
                     if (data == null)
                     {
                         string traceDebug = string.Format(CultureInfo.InvariantCulture,
@@ -457,7 +458,8 @@ namespace Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business
 
         /// <summary>
         /// Loop run by the IP fault thread. It sends the fault state once at start, then only when
-        /// the state changes, and ends when the service leaves Running and Paused.
+        /// the state changes, and ends when the service leaves Running and Paused, or when the
+        /// listening is stopped.
         /// </summary>
         private void DefaultIpThread()
         {
@@ -527,9 +529,10 @@ namespace Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business
                     }
                 }
                 isFirstLoop = false;
-                // The stop event also ends this wait, so a stop request is seen at the next check
-                // of the state.
-                m_WaitDefautIp.WaitOne(m_IpDefaultFrequency);
+                // The stop event also ends this wait, and ends the loop even while the service
+                // stays running.
+                if (m_WaitDefautIp.WaitOne(m_IpDefaultFrequency))
+                    break;
             }
         }
 

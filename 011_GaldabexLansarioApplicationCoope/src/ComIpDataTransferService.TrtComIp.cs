@@ -42,10 +42,9 @@ namespace Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business
             // plain acknowledgements, and lacbusRtuMsgTx_2 carries the replies whose payload
             // Stream is replaced by a generated frame.
             LacbusRtuMsg lacbusRtuMsgTx_2 = new LacbusRtuMsg(lacbusRtuMsg);
-            // The error message starts with no connection attached. Every branch that sends it
-            // must first set PlConnectedObject, either here or on the found logger, or SendMessage
-            // runs with no connection.
-            LacbusRtuMsg lacbusRtuMsgError = new LacbusRtuMsg();
+            // The error message starts on the connection the request came from. A branch that has
+            // found the logger may attach it instead.
+            LacbusRtuMsg lacbusRtuMsgError = new LacbusRtuMsg { PlConnectedObject = lacbusRtuMsg.PlConnectedObject };
 
             char codeService;
 

@@ -265,7 +265,7 @@ namespace Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business
         /// <summary>
         /// Semaphore pour l'envoi de la trame DefautIP (activation de la com)
         /// </summary>
-        private AutoResetEvent m_WaitDefautIp;
+        private ManualResetEvent m_WaitDefautIp;
         private AutoResetEvent m_WaitSendingTele;
         /// <summary>
         /// Sémaphore pour les threads de ComIpManager
@@ -408,7 +408,7 @@ namespace Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business
             m_WaitReceptionTele = new AutoResetEvent(false);
             m_WaitSending = new AutoResetEvent(false);
             m_WaitSendingTele= new AutoResetEvent(false);
-            m_WaitDefautIp = new AutoResetEvent(false);
+            m_WaitDefautIp = new ManualResetEvent(false);
             m_WaitCnxEstablish = new AutoResetEvent(false);
             // Zero means the CommProtocol has not been initialized yet.
             m_InitializationNumber = 0;

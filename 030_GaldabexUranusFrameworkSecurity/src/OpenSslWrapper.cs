@@ -1015,7 +1015,8 @@ namespace Galdabex.Uranus.Framework.Security
             else
             {
                 // If no key is existing in the key store, try the suffixed key which has the same name pemCertificateFullFileName
-                if (!RetryCreatePkcs12PackageCng(pemCertificateFullFileName, keyIdentifier, password, friendlyName, pkcs12PackageFullFileName, deleteKey))
+                returnValue = RetryCreatePkcs12PackageCng(pemCertificateFullFileName, keyIdentifier, password, friendlyName, pkcs12PackageFullFileName, deleteKey);
+                if (!returnValue)
                 {
                     Log.Write(MethodBase.GetCurrentMethod().Name, string.Format("Impossible de récupérer la clé {0} du Key Storage Provider", keyIdentifier), Severity.Error);
                 }
@@ -1517,9 +1518,9 @@ namespace Galdabex.Uranus.Framework.Security
 
             string distinguishedName = GetDistinguishedNameCnPart(commonName);
 
-            // -nodes writes the new private key without encryption, and -batch skips the prompts.
+            // The new private key is written encrypted under the given password, and -batch skips the prompts.
             string arguments = string.Format(
-                "req -batch -new -x509 -config \"{0}\" -newkey ec:\"{1}\" -sha256 -nodes -extensions ca_extensions -days {2} -passin pass:\"{3}\" -subj /\"{4}\" -keyout \"{5}\" -out \"{6}\"",
+                "req -batch -new -x509 -config \"{0}\" -newkey ec:\"{1}\" -sha256 -extensions ca_extensions -days {2} -passout pass:\"{3}\" -subj /\"{4}\" -keyout \"{5}\" -out \"{6}\"",
                 OpenSslConfigurationFullFileName,
                 EllipticCurveParametersFullFileName,
                 validityDays,
@@ -1662,10 +1663,10 @@ namespace Galdabex.Uranus.Framework.Security
                     // Compare to expected
                     foreach (string dn in NormalizedDistinguishedName(caDistinguishedName).Split(NORMALIZED_SEPARATOR.ToCharArray()))
                     {
-                        // Each normalized attribute of the expected DN must appear as a substring
-                        // of the issuer. The order does not matter, and extra issuer attributes
-                        // are accepted.
-                        returnValue &= ca.Contains(dn);
+                        // Each normalized attribute of the expected DN must be one of the
+                        // issuer's attributes. The order does not matter, and extra issuer
+                        // attributes are accepted.
+                        returnValue &= ca.Split(NORMALIZED_SEPARATOR.ToCharArray()).Contains(dn);
                     }
 
                     if (returnValue)

@@ -33,13 +33,12 @@ namespace Galdabex.Uranus.Application.DeviceCertificate.Infrastructure.Extension
         }
 
         /// <summary>
-        /// This subtracts only the millisecond component. For example, 10:15:30.742 becomes
-        /// 10:15:30.000, but ticks below one millisecond remain, so the result may not equal a
-        /// value built from whole seconds.
+        /// This removes everything below the second. For example, 10:15:30.742 becomes
+        /// 10:15:30.000.
         /// </summary>
         public static DateTime TruncateMiliseconds(this DateTime dateTime)
         {
-            return dateTime.AddMilliseconds(-(dateTime.Millisecond));
+            return dateTime.AddTicks(-(dateTime.Ticks % TimeSpan.TicksPerSecond));
         }
 
         /// <summary>

@@ -121,6 +121,33 @@ namespace Lansario.Tests.ComIp
         }
 
         [Fact]
+        public void Write_frame_too_short_for_its_byte_count_is_answered_with_a_length_error()
+        {
+            using (var client = new TcpClient())
+            {
+                client.Connect(IPAddress.Loopback, m_ListenPort);
+                client.ReceiveTimeout = 5000;
+                NetworkStream stream = client.GetStream();
+                // MBAP header, then unit 1, function 0x10, address 0, one register, and no byte count
+                stream.Write(new byte[] { 0, 1, 0, 0, 0, 6, 1, 0x10, 0, 0, 0, 1 }, 0, 12);
+
+                byte[] reply = new byte[9];
+                for (int read = 0, n = 1; read < reply.Length && n > 0; read += n) n = stream.Read(reply, read, reply.Length - read);
+                Assert.Equal(new byte[] { 0x90, 4 }, reply.Skip(7).ToArray());
+            }
+        }
+
+        [Fact]
+        public void Ip_fault_listening_stopped_while_running_ends_its_thread()
+        {
+            Assert.True(m_Service.StartListeningToIpDefault(new[] { "127.0.0.1" }, 1));
+            Thread.Sleep(200);
+
+            // the thread's end is waited for up to 20 s: a loop that goes on after the stop holds the call that long
+            Assert.True(Task.Run(() => m_Service.StopListeningToIpDefault()).Wait(10000));
+        }
+
+        [Fact]
         public void Service_stopped_then_started_again_still_interrogates()
         {
             int err;

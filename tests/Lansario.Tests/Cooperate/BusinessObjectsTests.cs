@@ -73,6 +73,15 @@ namespace Lansario.Tests.Cooperate
             Assert.Same(pl, period.Station);
             Assert.Same(period, pl.ExploitationParameters.Single(x => x.TransfertNumber == 3));
 
+            // A time slice of another day is not listed in a second one.
+            var monday = new WPDay();
+            var slice = new WPTimeSlice();
+            monday.AddWeeklyPeriodTimeSlices(slice);
+            var tuesday = new WPDay();
+            tuesday.AddWeeklyPeriodTimeSlices(slice);
+            Assert.Same(monday, slice.WeeklyPeriodDay);
+            Assert.Empty(tuesday.WeeklyPeriodTimeSlices);
+
             pl.AddLogicalInformations(new LogicalInformation { NumberInStation = 1 });
             pl.AddLogicalInformations(new LogicalInformation { NumberInStation = 4 });
             Assert.Equal(2, Station.GetFirstAvailableNumberInStation(pl.ConcatInformations()));

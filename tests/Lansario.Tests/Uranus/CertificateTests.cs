@@ -108,6 +108,8 @@ namespace Lansario.Tests.Uranus
             Assert.True(CertificateManager.ExportCrl(crl, m_Ca.CaCertificate, m_Ca.CaKey));
 
             Assert.True(CertificateManager.ControlAuthorityRevocationList("CN=" + CertificateAuthorityFixture.CaName, crl));
+            // An expected name that is only the start of the issuer's is another authority.
+            Assert.False(CertificateManager.ControlAuthorityRevocationList("CN=Lansario Test", crl));
             string serial = new X509Certificate2(m_Ca.DeviceCertificate).SerialNumber;
             Assert.Contains(File.ReadAllLines(Path.Combine(UranusEnvironment.GetApplicationProgramAppDataFolder(), "index.txt")), x => x.StartsWith("R\t") && x.Contains(serial));
         }
@@ -166,6 +168,15 @@ namespace Lansario.Tests.Uranus
             X509Certificate2 changed = new X509Certificate2(package, "<PKCS8_PASSWORD>");
             Assert.Equal(new X509Certificate2(m_Ca.DeviceCertificate).Thumbprint, changed.Thumbprint);
             Assert.True(changed.HasPrivateKey);
+        }
+
+        [Fact]
+        public void EccSelfSignedCertificate_KeyIsWrittenUnderThePassword()
+        {
+            string key = Path.Combine(m_Ca.Folder, "ecc.key");
+            Assert.True(CertificateManager.CreateEccSelfSignedCertificate(30, "Lansario Test ECC", key, Path.Combine(m_Ca.Folder, "ecc.crt")));
+
+            Assert.Contains("BEGIN ENCRYPTED PRIVATE KEY", File.ReadAllText(key));
         }
 
         [Fact]

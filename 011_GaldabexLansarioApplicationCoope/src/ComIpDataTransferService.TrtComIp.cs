@@ -143,7 +143,6 @@ namespace Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business
                                     lacbusRtuMsg.PlConnectedObject.PlAddress = foundPl.PlAddress;
                                     lacbusRtuMsg.PlConnectedObject.SerialNumber = foundPl.SerialNumber;
                                     lacbusRtuMsg.PlConnectedObject.Name = foundPl.Name;
-                                    lacbusRtuMsgError.PlConnectedObject = lacbusRtuMsg.PlConnectedObject;
 
                                     InitComIp initComIp;
 
@@ -407,7 +406,6 @@ namespace Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business
                                     lacbusRtuMsgError.TypeReponse = LacbusRtuMsg.ResponseType.ERREUR;
                                     lacbusRtuMsgError.TypeErreur = LacbusRtuMsg.ErrorType.ERR_1_ADDR_RELATED;
                                     lacbusRtuMsgError.ModbusRtuMsg = reponseAlarm;
-                                    lacbusRtuMsgError.PlConnectedObject = lacbusRtuMsg.PlConnectedObject;
                                     SendMessage(lacbusRtuMsgError, out retErrCode);
                                     retErrCode = 25;
                                 }
@@ -421,7 +419,6 @@ namespace Galdabex.Lansario.Application.Cooperate.ComIpDataTransfer.Business
                                 lacbusRtuMsgError.TypeReponse = LacbusRtuMsg.ResponseType.ERREUR;
                                 lacbusRtuMsgError.TypeErreur = LacbusRtuMsg.ErrorType.ERR_2_DATA_OUT;
                                 lacbusRtuMsgError.ModbusRtuMsg = reponseAlarm;
-                                lacbusRtuMsgError.PlConnectedObject = lacbusRtuMsg.PlConnectedObject;
                                 SendMessage(lacbusRtuMsgError, out retErrCode);
                             }
                         }
